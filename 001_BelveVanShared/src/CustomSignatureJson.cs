@@ -5,7 +5,7 @@ namespace BelveVan.Shared;
 
 /// <summary>A custom file-content signature. The SHA-256 is the signature
 /// key; the other fields are display metadata.</summary>
-public sealed record CustomSignature(
+public sealed partial record CustomSignature(
     string Id,
     string Name,
     string Sha256,

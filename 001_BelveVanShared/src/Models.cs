@@ -79,10 +79,9 @@ public sealed record AuthorizeScanResponse(
     public string? DefinitionsSignature { get; init; }
 }
 
-public sealed record CustomSignature(
-    string RuleType,
-    string? Path,
-    string? NamePattern,
-    string? Sha256,
-    string Risk,
-    string? Note);
+public sealed partial record CustomSignature
+{
+    public string? Path { get; init; }
+    public string? NamePattern { get; init; }
+    public string? Note { get; init; }
+}

@@ -39,10 +39,8 @@ public static class RiskScorer
     /// </summary>
     public static bool HasCheatEvidence(IReadOnlyList<Finding> findings) =>
         findings.Any(f => (int)f.Severity >= (int)Severity.High
-            && (f.Category is FindingCategory.CheatProcess
-                            or FindingCategory.SuspiciousDll
-                            or FindingCategory.LiveProcess
-                            or FindingCategory.FileSignature or FindingCategory.FileTimestamp
+            && (f.Category is FindingCategory.LiveProcess
+                            or FindingCategory.KnownCheatArtifact or FindingCategory.GameIntegrity
                 || (f.Category == FindingCategory.Correlation && f.IndicatorId is not null)));
 
     /// <summary>Scores the findings and decides the verdict.</summary>
@@ -63,19 +61,19 @@ public static class RiskScorer
         // Without cheat-specific evidence the score is capped below the
         // threshold that denies.
         bool cheat = HasCheatEvidence(findings);
-        // 69 sits one below the 70 threshold for Denied, so without cheat evidence the score alone
-        // can never deny. namedHit also needs cheat evidence, so Denied cannot happen at all in
+        // 69 sits one below the 70 threshold for Critical, so without cheat evidence the score alone
+        // can never deny. namedHit also needs cheat evidence, so Critical cannot happen at all in
         // that case.
         if (!cheat) score = Math.Min(score, 69);
         // With cheat evidence, one confident Critical finding is enough to deny.
         bool namedHit = cheat && findings.Any(f => f.Severity == Severity.Critical && f.Confidence >= 60);
-        // Confirmed overrides every other verdict, including one from a capped score. Any Medium
-        // or higher finding lifts a low score from Clear to at least Inconclusive.
+        // CheatDetected overrides every other verdict, including one from a capped score. Any Medium
+        // or higher finding lifts a low score from Safe to at least LowRisk.
         var verdict = !IsCheatConfirmed(findings)
-            ? (namedHit || score >= 70 ? RiskVerdict.Denied :
+            ? (namedHit || score >= 70 ? RiskVerdict.Critical :
                score >= 40 ? RiskVerdict.Suspicious :
-               score >= 12 || findings.Any(f => (int)f.Severity >= (int)Severity.Medium) ? RiskVerdict.Inconclusive : RiskVerdict.Clear)
-            : RiskVerdict.Confirmed;
+               score >= 12 || findings.Any(f => (int)f.Severity >= (int)Severity.Medium) ? RiskVerdict.LowRisk : RiskVerdict.Safe)
+            : RiskVerdict.CheatDetected;
 
         // Counts include both correlations and their member findings. Distinct keeps the first
         // occurrence of each title in sorted order, so a repeated title takes its highest-ranked
