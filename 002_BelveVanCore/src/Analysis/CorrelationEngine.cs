@@ -25,7 +25,7 @@ public static class CorrelationEngine
         // Index file-level findings by their artifact, so the same file seen by two modules
         // (e.g. "dropped to disk" and "currently on disk") can be seen as one thing.
         var fileFindings = findings.Where(f => f.Subject is { Length: > 0 } && f.Severity >= Severity.Low
-            && f.Category is FindingCategory.Classified or FindingCategory.FileTrace or FindingCategory.FakeFile or FindingCategory.AntiForensic)
+            && f.Category is FindingCategory.KnownCheatArtifact or FindingCategory.HistoricalActivity or FindingCategory.AntiForensics)
             .ToList();
 
         // Maps each subject name to the distinct file keys seen under it; this feeds the name
@@ -44,9 +44,9 @@ public static class CorrelationEngine
             var timedItems = items.Where(f => f.Timestamp is not null)
                 .Select(f => (Finding: f, Session: NearestSession(sessions, f.Timestamp!.Value)))
                 .Where(x => x.Session is not null).ToList();
-            var anyExecuted = items.Any(f => f.Kind is EvidenceKind.ForensicTrace or EvidenceKind.PrefetchExecution);
-            var anyDeleted = items.Any(f => f.Kind == EvidenceKind.RemovedFile)
-                || items.Any(f => f.Kind == EvidenceKind.ForensicTrace && f.Metadata.GetValueOrDefault("fileExists") == "no");
+            var anyExecuted = items.Any(f => f.Kind is EvidenceKind.Execution);
+            var anyDeleted = items.Any(f => f.Kind == EvidenceKind.Deletion)
+                || items.Any(f => f.Kind == EvidenceKind.Execution && f.Metadata.GetValueOrDefault("fileExists") == "no");
             var anyIndicator = items.Any(f => f.IndicatorId is not null);
 
             // Only interesting when at least two independent sources agree, or when a known
@@ -96,7 +96,7 @@ public static class CorrelationEngine
                 // The jump to Critical needs all of these at once: a classified lead carrying an
                 // indicator, three or more sources, execution evidence and an indicator match at
                 // confidence 60 or more.
-                if (lead.Category == FindingCategory.Classified && lead.IndicatorId is not null
+                if (lead.Category == FindingCategory.KnownCheatArtifact && lead.IndicatorId is not null
                     && tier < Severity.Critical && sources.Count >= 3 && anyExecuted && strongIndicator)
                 {
                     tier = Severity.Critical;
@@ -104,9 +104,9 @@ public static class CorrelationEngine
 
                 // Without an indicator match, or with only a weak one, corroboration alone
                 // can't lift a file past the evidence behind it.
-                if (!anyIndicator && tier > Severity.Warning)
+                if (!anyIndicator && tier > Severity.Medium)
                 {
-                    tier = Severity.Warning;
+                    tier = Severity.Medium;
                 }
                 else if (!strongIndicator && tier > Severity.High)
                 {
@@ -116,9 +116,9 @@ public static class CorrelationEngine
                 derived.Add(new Finding
                 {
                     Module = "Correlation",
-                    Category = FindingCategory.CrossReference,
+                    Category = FindingCategory.Correlation,
                     // Execution evidence in the group makes the conclusion an execution trace.
-                    Kind = anyExecuted ? EvidenceKind.ForensicTrace : lead.Kind,
+                    Kind = anyExecuted ? EvidenceKind.Execution : lead.Kind,
                     Severity = tier,
                     Confidence = Math.Clamp(confidence, 0, 98),
                     Title = "Corroborated: " + lead.Subject + (lead.IndicatorId is null ? ""
@@ -143,7 +143,7 @@ public static class CorrelationEngine
         }
 
         // Several independent anti-forensic indicators together are worse than any one of them.
-        var evidence = findings.Where(f => f.Category == FindingCategory.AntiForensic && f.Severity >= Severity.Warning).ToList();
+        var evidence = findings.Where(f => f.Category == FindingCategory.AntiForensics && f.Severity >= Severity.Medium).ToList();
         // Indicators of the same kind differing only in quoted values or numbers count once, so
         // for example two "cleared" records do not look like independent signals.
         var kindCount = evidence.Select(IndicatorKind).Distinct(StringComparer.OrdinalIgnoreCase).Count();
@@ -152,9 +152,9 @@ public static class CorrelationEngine
             derived.Add(new Finding
             {
                 Module = "Correlation",
-                Category = FindingCategory.CrossReference,
-                Severity = kindCount >= 3 ? Severity.High : Severity.Warning,
-                Kind = EvidenceKind.AntiForensic,
+                Category = FindingCategory.Correlation,
+                Severity = kindCount >= 3 ? Severity.High : Severity.Medium,
+                Kind = EvidenceKind.Tampering,
                 Confidence = Math.Min(90, 30 + kindCount * 12),
                 Title = $"{kindCount} independent anti-forensic indicators",
                 Reason = "Several forensic records were cleared, disabled or recreated. Each has innocent explanations " +

@@ -64,12 +64,12 @@ public sealed partial class AccountsModule : IScanModule
                  account.Source}
                 .Where(s => !string.IsNullOrEmpty(s)));
         }
-        run.Report(FindingCategory.Accounts, Severity.Info, EvidenceKind.None, 5,
+        run.Report(FindingCategory.Accounts, Severity.Info, EvidenceKind.Presence, 5,
             $"Accounts on this PC ({accounts.Count})",
             "Steam, Discord and Rockstar accounts that have been used on this PC, " +
             "with the identifiers FiveM servers see. Compare them with your ban list " +
             "to spot alt accounts.",
-            attributes: evidence, sourcePath: "accounts");
+            metadata: evidence, subject: "accounts");
 
         // Three accounts per platform used recently is a pattern, but shared family
         // computers produce it legitimately, so it is a flag rather than a finding.
@@ -80,12 +80,12 @@ public sealed partial class AccountsModule : IScanModule
             var recent = group.Where(a => a.LastUsed is not { } used || used >= context.CutoffUtc).ToList();
             // Fewer than three recent accounts on a platform gives no flag; exactly three does.
             if (recent.Count < 3) continue;
-            run.Report(FindingCategory.Accounts, Severity.Suspicious, EvidenceKind.None, 20,
+            run.Report(FindingCategory.Accounts, Severity.Medium, EvidenceKind.Presence, 20,
                 $"{recent.Count} {group.Key} accounts used on this PC",
                 $"Several {group.Key} accounts were used recently. Shared family PCs " +
                 "explain this, but switching accounts is also how banned players return.",
-                attributes: recent.ToDictionary(a => a.Identifier ?? a.AccountId, a => a.DisplayName ?? ""),
-                sourcePath: "accounts:" + group.Key);
+                metadata: recent.ToDictionary(a => a.Identifier ?? a.AccountId, a => a.DisplayName ?? ""),
+                subject: "accounts:" + group.Key);
         }
         return Task.CompletedTask;
     }
@@ -417,12 +417,12 @@ public sealed partial class AccountsModule : IScanModule
 
         // A single license file is normal, so the summary finding needs at least two.
         if (files.Count > 1)
-            run.Report(FindingCategory.Accounts, Severity.Info, EvidenceKind.None, 10,
+            run.Report(FindingCategory.Accounts, Severity.Info, EvidenceKind.Presence, 10,
                 $"{files.Count} Rockstar license files used by FiveM",
                 "Each file is a Rockstar license FiveM has signed in with on this PC. " +
                 "More than one means more than one Rockstar account (FiveM license " +
                 "identifier) was used.",
-                dir, attributes: evidence, sourcePath: "accounts:entitlements");
+                dir, metadata: evidence, subject: "accounts:entitlements");
 
         // License files created recently, long after the FiveM folder, were most
         // likely deleted and made again.
@@ -434,12 +434,12 @@ public sealed partial class AccountsModule : IScanModule
             // created over 30 days after the FiveM folder. A folder made on the 1st and licenses
             // first created on the 40th, scanned on the 43rd, is flagged.
             if (DateTimeOffset.UtcNow - first < TimeSpan.FromDays(7) && first - installed > TimeSpan.FromDays(30))
-                run.Report(FindingCategory.Accounts, Severity.Suspicious, EvidenceKind.Timestamp, 30,
+                run.Report(FindingCategory.Accounts, Severity.Medium, EvidenceKind.Modification, 30,
                     "FiveM license files were reset recently",
                     $"FiveM was installed {installed:yyyy-MM-dd}, but its license files were only " +
                     $"created {first:yyyy-MM-dd}. Deleting them gives FiveM a new license identifier, " +
                     "a common ban-evasion step; reinstalling Windows or FiveM also does this.",
-                    dir, first, evidence, sourcePath: "accounts:entitlements");
+                    dir, first, evidence, subject: "accounts:entitlements");
         }
     }
 

@@ -86,14 +86,14 @@ public sealed class AlternateStreamsModule : IScanModule
         {
             // Large non-program streams are grouped into one low-severity lead; only the first 20
             // are listed, while the title counts them all.
-            run.Report(FindingCategory.Persistence, Severity.Low, EvidenceKind.Match, 20,
+            run.Report(FindingCategory.Persistence, Severity.Low, EvidenceKind.Presence, 20,
                 $"{leads.Count} large hidden data stream(s)",
                 "Files carry large alternate data streams that Explorer does not show. Some backup and sync tools store data this way; they are listed so staff can see what is attached where.",
                 metadata: new Dictionary<string, string>
                 {
                     ["source"] = "NTFS streams",
                     ["streams"] = string.Join('\n', leads.Take(20).Select(s => $"{s.Host}  ({s.Size:N0} bytes, {s.Reason})")),
-                }, dedupKey: "ads-large");
+                }, subject: "ads-large");
         }
         return Task.CompletedTask;
     }
@@ -143,7 +143,7 @@ public sealed class AlternateStreamsModule : IScanModule
                     metadata["matchedOn"] = "SHA-256";
                     run.Report(new Finding
                     {
-                        Category = FindingCategory.CheatSignature, Severity = Severity.Critical, Kind = EvidenceKind.Match,
+                        Category = FindingCategory.KnownCheatArtifact, Severity = Severity.Critical, Kind = EvidenceKind.Presence,
                         Confidence = Math.Max(90, indicator.Confidence),
                         Title = $"{indicator.Name} hidden in a data stream of {Path.GetFileName(host)}",
                         Reason = $"\"{stream}\" is a program hidden inside \"{Path.GetFileName(host)}\" and its SHA-256 is listed for {indicator.Name}.",
@@ -155,7 +155,7 @@ public sealed class AlternateStreamsModule : IScanModule
                     return;
                 }
                 if (context.Options.ContentScan && YaraReporting.ScanAndReport(context, run, bytes, stream,
-                        $"hidden data stream", EvidenceKind.Match, hostTime, metadata, sha256) > 0)
+                        $"hidden data stream", EvidenceKind.Presence, hostTime, metadata, sha256) > 0)
                 {
                     // ScanAndReport returns how many rules reported; any hit ends inspection so
                     // the stream is not reported twice.
@@ -173,9 +173,9 @@ public sealed class AlternateStreamsModule : IScanModule
                         metadata["matchedStrings"] = fileMatch.MatchedValue;
                         run.Report(new Finding
                         {
-                            Category = FindingCategory.CheatSignature,
+                            Category = FindingCategory.KnownCheatArtifact,
                             Severity = fileMatch.Indicator.Severity < Severity.High ? Severity.High : fileMatch.Indicator.Severity,
-                            Kind = EvidenceKind.Match,
+                            Kind = EvidenceKind.Presence,
                             Confidence = Math.Max(fileMatch.Indicator.Confidence, 75),
                             Title = $"{fileMatch.Indicator.Name} hidden in a data stream of {Path.GetFileName(host)}",
                             Reason = $"\"{stream}\" is a program hidden inside \"{Path.GetFileName(host)}\" and contains strings that identify {fileMatch.Indicator.Name} ({fileMatch.MatchedValue}).",
@@ -193,7 +193,7 @@ public sealed class AlternateStreamsModule : IScanModule
         // header in a stream is still reported, at confidence 60.
         run.Report(new Finding
         {
-            Category = FindingCategory.CheatSignature, Severity = Severity.High, Kind = EvidenceKind.Match, Confidence = 60,
+            Category = FindingCategory.KnownCheatArtifact, Severity = Severity.High, Kind = EvidenceKind.Presence, Confidence = 60,
             Title = $"Program hidden in a data stream of {Path.GetFileName(host)}",
             Reason = $"\"{Path.GetFileName(host)}\" carries a hidden Windows program in the stream \"{name}\" ({size:N0} bytes). Explorer never shows it, and " +
                      "normal software has no reason to store programs this way; it is a known trick to hide loaders inside harmless-looking files.",

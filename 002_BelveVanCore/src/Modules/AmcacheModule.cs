@@ -48,8 +48,8 @@ public sealed class AmcacheModule : IScanModule
             // Amcache holds compiled cheats the MFT no longer mentions (their file
             // records have been reused). Feed every executable through the same
             // evidence pipeline as the file system scan.
-            var verdict = context.MatchArtifact(run, entry.Path, "Amcache", EvidenceKind.Match,
-                entry.Recorded, meta, entry.Sha1, skipNameMatch: true);
+            var verdict = context.MatchArtifact(run, entry.Path, "Amcache", EvidenceKind.Execution,
+                entry.Recorded, meta, entry.Sha1);
 
             // Deleted, unsigned programs that were run from user folders are arguably
             // the most actionable historical lead: a loader that ran and removed itself.
@@ -65,14 +65,14 @@ public sealed class AmcacheModule : IScanModule
             // Newest first, then one row per path (keeping its newest record) and at most 40,
             // since path is the dictionary key and duplicates would throw.
             var recent = deleted.OrderByDescending(e => e.Recorded).DistinctBy(e => e.Path).Take(40).ToList();
-            run.Report(FindingCategory.Execution, Severity.Info, EvidenceKind.Lead, 10,
+            run.Report(FindingCategory.HistoricalActivity, Severity.Info, EvidenceKind.Deletion, 10,
                 $"Amcache: {deleted.Count} deleted program(s) without a publisher from user folders",
                 "Windows recorded these programs (with their SHA-1) in Amcache, but the " +
                 "files are gone. Programs from Downloads, Desktop, AppData or Temp with no " +
                 "publisher are where loaders usually live; the SHA-1 lets staff look them up " +
                 "even after deletion.",
                 metadata: recent.ToDictionary(e => e.Path, e => $"{e.Recorded:yyyy-MM-dd HH:mm} · SHA-1 {e.Sha1 ?? "?"}"),
-                dedupKey: "amcache:deleted");
+                subject: "amcache:deleted");
         }
 
         return Task.CompletedTask;

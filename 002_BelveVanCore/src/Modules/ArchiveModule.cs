@@ -74,7 +74,7 @@ public sealed class ArchiveModule : IScanModule
                 catch (Exception ex) when (
                     ex is InvalidOperationException or InvalidFormatException or
                            IOException or UnauthorizedAccessException or NotSupportedException or
-                           ArgumentException or CryptographicException or SharpCompressException or
+                           ArgumentException or System.Security.Cryptography.CryptographicException or SharpCompressException or
                            IndexOutOfRangeException)
                 {
                     // Truncated, lies about its sizes, or seeks that run off the end of what it holds.
@@ -87,15 +87,15 @@ public sealed class ArchiveModule : IScanModule
         if (encryptedWithPrograms.Count > 0)
         {
             run.Report(
-                category: FindingCategory.Traces, severity: Severity.Info,
-                kind: EvidenceKind.Observed, score: 10,
+                category: FindingCategory.AntiForensics, severity: Severity.Info,
+                kind: EvidenceKind.Presence, confidence: 10,
                 title: $"{encryptedWithPrograms.Count} password-protected archive(s) containing programs",
-                description: "These archives contain executables but are password-protected, so their contents " +
+                reason: "These archives contain executables but are password-protected, so their contents " +
                     "could not be checked. Paid cheats are often shipped this way; so are some mods. " +
                     "Ask the player to open them if they matter.",
-                properties: encryptedWithPrograms.Take(30)
+                metadata: encryptedWithPrograms.Take(30)
                     .ToDictionary(p => p.Path, p => p.Size.ToString("N0") + " bytes"),
-                artifactKey: "archives:encrypted");
+                subject: "archives:encrypted");
         }
 
         return Task.CompletedTask;
@@ -131,7 +131,7 @@ public sealed class ArchiveModule : IScanModule
 
             // An archived binary has the same identity as the loose one — the same vendor
             // can ship a cheat as a downloaded .zip or as an installed .exe.
-            if (context.MatchArtifact(run, virtualPath, $"{type} archive", EvidenceKind.Observed,
+            if (context.MatchArtifact(run, virtualPath, $"{type} archive", EvidenceKind.Presence,
                     entry.LastModifiedTime?.ToUniversalTime(), evidence) is not null)
                 return false;
 
@@ -181,8 +181,8 @@ public sealed class ArchiveModule : IScanModule
                 ["entrySha256"] = entryHash,
             };
 
-            return context.MatchArtifact(run, path, $"{type} archive", EvidenceKind.Observed,
-                entry.LastModifiedTime?.ToUniversalTime(), evidence, sha256: entryHash) is not null;
+            return context.MatchArtifact(run, path, $"{type} archive", EvidenceKind.Presence,
+                entry.LastModifiedTime?.ToUniversalTime(), evidence, knownSha256: entryHash) is not null;
         }
 
         // Solid archives and every 7z are read through one forward-only pass, so entries are

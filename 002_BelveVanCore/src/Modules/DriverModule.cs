@@ -10,7 +10,6 @@ using BelveVan.Core.Detection;
 using BelveVan.Core.Forensics;
 using BelveVan.Core.Native;
 using BelveVan.Core.Scanning;
-using BelveVan.Core.Scanning.Evidence;
 using BelveVan.Shared;
 using Microsoft.Win32;
 
@@ -38,7 +37,7 @@ public sealed class DriverModule : IScanModule
             ct.ThrowIfCancellationRequested();
             run.Examined();
 
-            if (context.MatchArtifact(run, path, "loaded kernel driver", EvidenceKind.SystemInventory) != null)
+            if (context.MatchArtifact(run, path, "loaded kernel driver", EvidenceKind.Live) != null)
                 continue;
 
             // A known vulnerable or malicious driver produces its own finding, so the location
@@ -53,15 +52,15 @@ public sealed class DriverModule : IScanModule
             var writable = PathUtil.IsUserWritableLocation(path);
             // Score rule: user-writable gives 65, otherwise untrusted gives 50 and trusted gives
             // 15; severity is High unless the driver is both outside user folders and trusted.
-            run.Report(FindingCategory.SuspiciousExecution,
+            run.Report(FindingCategory.SystemConfiguration,
                 writable || !sig.IsTrusted ? Severity.High : Severity.Low,
-                EvidenceKind.SystemInventory,
+                EvidenceKind.Live,
                 writable ? 65 : sig.IsTrusted ? 15 : 50,
                 "Kernel driver loaded from a non-standard location",
                 $"A kernel driver is loaded from \"{path}\" ({sig.State}{(sig.Signer is null ? "" : ", " + sig.Signer)}). Drivers normally live in System32\\drivers or the DriverStore; kernel cheats and mappers often load from temporary folders.",
                 path,
-                details: new Dictionary<string, string> { ["signature"] = sig.State.ToString(), ["signer"] = sig.Signer ?? "" },
-                SHA256: File.Exists(path) ? FileHasher.Sha256(path) : null);
+                metadata: new Dictionary<string, string> { ["signature"] = sig.State.ToString(), ["signer"] = sig.Signer ?? "" },
+                sha256: File.Exists(path) ? FileHasher.Sha256(path) : null);
         }
 
         // Registered kernel driver services.
@@ -83,8 +82,8 @@ public sealed class DriverModule : IScanModule
             var normalized = PathUtil.NormalizeDevicePath(Environment.ExpandEnvironmentVariables(imagePath.Trim('"')));
 
             var serviceDetails = new Dictionary<string, string> { ["service"] = name, ["start"] = key.GetValue("Start")?.ToString() ?? "" };
-            if (context.MatchArtifact(run, normalized, "driver service", EvidenceKind.NoEvidence,
-                    details: serviceDetails) != null)
+            if (context.MatchArtifact(run, normalized, "driver service", EvidenceKind.Configuration,
+                    metadata: serviceDetails) != null)
                 continue;
 
             // Drivers already loaded were hash-checked in the first loop; skipping them here
@@ -97,10 +96,10 @@ public sealed class DriverModule : IScanModule
             {
                 // Legitimate drivers are installed under Windows; a driver service pointing into a
                 // user folder is anomalous.
-                run.Report(FindingCategory.CheatArtifact, Severity.Medium, EvidenceKind.SystemRegistry, 45,
+                run.Report(FindingCategory.SystemConfiguration, Severity.Medium, EvidenceKind.Configuration, 45,
                     "Driver service '" + name + "' points to a user folder",
                     $"The kernel driver service \"{name}\" is registered with image \"{normalized}\". Legitimate drivers are installed under Windows; user-folder drivers are typical of cheat or spoofer loaders.",
-                    normalized, details: serviceDetails);
+                    normalized, metadata: serviceDetails);
             }
         }
 
@@ -117,8 +116,8 @@ public sealed class DriverModule : IScanModule
 
         var writable = PathUtil.IsUserWritableLocation(path);
         // Malicious entries are always High/80; a vulnerable one is High/65 if loaded from a user
-        // folder, Low/15 if loaded elsewhere, and Informational/5 if only installed.
-        var sev = entry.Malicious ? Severity.High : (loaded && writable ? Severity.High : loaded ? Severity.Low : Severity.Informational);
+        // folder, Low/15 if loaded elsewhere, and Info/5 if only installed.
+        var sev = entry.Malicious ? Severity.High : (loaded && writable ? Severity.High : loaded ? Severity.Low : Severity.Info);
         var score = entry.Malicious ? 80 : (loaded && writable ? 65 : loaded ? 15 : 5);
         var details = new Dictionary<string, string>
         {
@@ -135,8 +134,8 @@ public sealed class DriverModule : IScanModule
             ? "This driver's hash is listed as malicious on loldrivers.io (rootkits, cheat and spoofer drivers)."
             : "This signed driver has a known flaw that lets programs run code in the kernel. Kernel cheats and HWID spoofers load themselves through such drivers; some hardware and overclocking tools also ship them legitimately (e.g. MSI Afterburner, ASUS and Gigabyte utilities).";
 
-        run.Report(FindingCategory.SuspiciousExecution, sev, EvidenceKind.SystemInventory, score, title, explanation, path,
-            details: details, SHA256: sha);
+        run.Report(FindingCategory.SystemConfiguration, sev, EvidenceKind.Live, score, title, explanation, path,
+            metadata: details, sha256: sha);
         return true;
     }
 

@@ -28,18 +28,18 @@ public sealed class EventLogModule : IScanModule
             // TryAdd keeps the first time seen; with newest-first reading that is the most recent
             // clearing.
             if (Utc(ev) is { } t) context.TimelineEvents.TryAdd("Security log last cleared", t);
-            run.Report(FindingCategory.Anomaly, Severity.High, EvidenceKind.Event, 55,
+            run.Report(FindingCategory.AntiForensics, Severity.High, EvidenceKind.Tampering, 55,
                 "Security event log was cleared",
                 "The Security log was cleared" + User(ev) + ". Clearing logs removes evidence; it is also done by some cleanup utilities.",
-                source: "Security", when: Utc(ev), evidence: new() { ["eventId"] = "1102" });
+                subject: "Security", timestamp: Utc(ev), metadata: new() { ["eventId"] = "1102" });
         });
 
         Query(run, "System", Time("EventID=104"), 50, ev =>
         {
             if (Utc(ev) is { } t) context.TimelineEvents.TryAdd("An event log was last cleared", t);
-            run.Report(FindingCategory.Anomaly, Severity.High, EvidenceKind.Event, 50,
+            run.Report(FindingCategory.AntiForensics, Severity.High, EvidenceKind.Tampering, 50,
                 "Event log '" + (Prop(ev, 1) ?? "unknown") + "' was cleared",
-                "An event log was cleared" + User(ev) + ".", source: Prop(ev, 1), when: Utc(ev), evidence: new() { ["eventId"] = "104" });
+                "An event log was cleared" + User(ev) + ".", subject: Prop(ev, 1), timestamp: Utc(ev), metadata: new() { ["eventId"] = "104" });
         });
 
         Query(run, "System", $"*[System[Provider[@Name='Microsoft-Windows-Kernel-General'] and EventID=1 and TimeCreated[timediff(@SystemTime) <= {windowMs}]]]", 500, ev =>
@@ -52,10 +52,10 @@ public sealed class EventLogModule : IScanModule
             // Shifts under an hour are ignored; a day or more raises severity from Low to Medium.
             if (Math.Abs(delta.TotalMinutes) < 60) return;
             bool large = Math.Abs(delta.TotalHours) >= 24;
-            run.Report(FindingCategory.Anomaly, large ? Severity.Medium : Severity.Low, EvidenceKind.Event, large ? 40 : 15,
+            run.Report(FindingCategory.AntiForensics, large ? Severity.Medium : Severity.Low, EvidenceKind.Tampering, large ? 40 : 15,
                 "System clock was changed significantly",
                 $"The clock was moved by {delta.TotalHours:+0.0;-0.0} hours (from {oldTime.ToUniversalTime():u} to {newTime.ToUniversalTime():u}). Changing the clock can make artifacts appear older or newer than they are.",
-                when: Utc(ev), evidence: new() { ["oldTime"] = oldTime.ToUniversalTime().ToString("u"), ["newTime"] = newTime.ToUniversalTime().ToString("u") });
+                timestamp: Utc(ev), metadata: new() { ["oldTime"] = oldTime.ToUniversalTime().ToString("u"), ["newTime"] = newTime.ToUniversalTime().ToString("u") });
         });
 
         // Defender: 1116 = detection, 1117 = remediation action taken. Only game-relevant names matter.
@@ -70,7 +70,7 @@ public sealed class EventLogModule : IScanModule
             var evidence = new Dictionary<string, string> { ["threat"] = threat, ["eventId"] = ev.Id.ToString(), ["category"] = Prop(ev, 11) ?? "" };
             // When the file matches a known artifact, that finding is reported instead and no
             // Defender finding follows.
-            if (context.MatchArtifact(run, file, "Microsoft Defender detection", EvidenceKind.File, Utc(ev), evidence) != null)
+            if (context.MatchArtifact(run, file, "Microsoft Defender detection", EvidenceKind.Presence, Utc(ev), evidence) != null)
                 return;
 
             // Activation and crack tool names are dropped before the cheat check, so a name
@@ -81,7 +81,7 @@ public sealed class EventLogModule : IScanModule
             bool isHackTool = threat.Contains("HackTool", StringComparison.OrdinalIgnoreCase);
             if (!isCheat && !isHackTool) return;
 
-            run.Report(FindingCategory.Suspicious, isCheat ? Severity.Medium : Severity.Low, EvidenceKind.File, isCheat ? 45 : 20,
+            run.Report(FindingCategory.HistoricalActivity, isCheat ? Severity.Medium : Severity.Low, EvidenceKind.Presence, isCheat ? 45 : 20,
                 "Defender detected " + threat,
                 isCheat
                     ? "Microsoft Defender classified a file as a game hack, cheat trainer or injector."
@@ -110,7 +110,7 @@ public sealed class EventLogModule : IScanModule
             var evidence = new Dictionary<string, string> { ["application"] = application, ["faultingModule"] = Prop(ev, 3) ?? "", ["exceptionCode"] = Prop(ev, 6) ?? "" };
 
             // A real artifact already covers a module that is a known file; this adds the crash context.
-            if (context.MatchArtifact(run, faultingModule, "game crash report (faulting module)", EvidenceKind.Behavior, Utc(ev), evidence) != null)
+            if (context.MatchArtifact(run, faultingModule, "game crash report (faulting module)", EvidenceKind.Execution, Utc(ev), evidence) != null)
                 return;
 
             // Only an unbacked module inside the game folder stands on its own. The
@@ -119,7 +119,7 @@ public sealed class EventLogModule : IScanModule
                 PrefetchModule.IsExpectedGameLocation(context, faultingModule) || Forensics.KnownApps.IsKnownOverlay(faultingModule))
                 return;
 
-            run.Report(FindingCategory.Injection, Severity.Low, EvidenceKind.Behavior, 25,
+            run.Report(FindingCategory.LiveProcess, Severity.Low, EvidenceKind.Execution, 25,
                 $"{application} crashed inside a foreign module",
                 $"Windows recorded a crash of {application} in \"{faultingModule}\", a module outside the game, FiveM and Windows folders. A module from that location was therefore loaded in the game.",
                 faultingModule, Utc(ev), evidence);

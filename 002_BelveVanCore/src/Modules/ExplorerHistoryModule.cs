@@ -239,7 +239,7 @@ public sealed class ExplorerHistoryModule : IScanModule
             // First throws if no rule has this id. The id always came from CleaningRules in the
             // loop above.
             var rule = PowerShellHistoryModule.CleaningRules.First(r => r.Id == id);
-            run.Report(FindingCategory.CleanupOrTampering, rule.Severity, EvidenceKind.TamperingIndicator, flag: rule.Flag,
+            run.Report(FindingCategory.AntiForensics, rule.Severity, EvidenceKind.Tampering, confidence: rule.Flag,
                 $"Run dialog command that {rule.Detail}",
                 $"The Run dialog (Win+R) history has {hits.Count} command(s) that {rule.Detail}. " +
                 $"Some tuning guides and \"PC cleaner\" scripts do this too; compare with what else is missing from this PC.",
@@ -355,7 +355,7 @@ public sealed class ExplorerHistoryModule : IScanModule
             else
             {
                 context.MatchArtifact(run, entry, $"taskbar history (FeatureUsage, {kind})",
-                    EvidenceKind.Artifact, null, artifactDetails);
+                    EvidenceKind.Presence, null, artifactDetails);
             }
         }
     }
@@ -393,7 +393,7 @@ public sealed class ExplorerHistoryModule : IScanModule
     }
 
     static void Report(ModuleRun run, IndicatorMatch match, string source, string value, int position, int count,
-        DateTimeOffset? time, string title, string reason, string registryKey, EvidenceKind kind = EvidenceKind.Artifact)
+        DateTimeOffset? time, string title, string reason, string registryKey, EvidenceKind kind = EvidenceKind.Presence)
     {
         var indicator = match.Indicator;
         var details = new Dictionary<string, string>
@@ -409,7 +409,7 @@ public sealed class ExplorerHistoryModule : IScanModule
 
         run.Report(new Finding
         {
-            Category = FindingCategory.SuspiciousArtifact,
+            Category = FindingCategory.KnownCheatArtifact,
             Severity = TextUtil.MinSeverity(indicator.Severity, kind == EvidenceKind.Execution ? Severity.Medium : Severity.Low),
             Kind = kind,
             Confidence = Math.Clamp(indicator.Confidence - (kind == EvidenceKind.Execution ? 0 : 15), 0, 100),

@@ -227,16 +227,15 @@ public sealed class FileSystemModule : IScanModule
         try
         {
             var info = new FileInfo(path);
-            // Passing no hash lets the matcher compute one itself; isStrongValue marks the full
-            // path as a strong subject for matching.
+            // Passing no hash lets the matcher compute one itself.
             _ = context.MatchArtifact(run, path, "file on " + Path.GetPathRoot(path)?.TrimEnd('\\'),
-                EvidenceKind.Immutable, new DateTimeOffset(info.LastWriteTimeUtc, TimeSpan.Zero),
+                EvidenceKind.Presence, new DateTimeOffset(info.LastWriteTimeUtc, TimeSpan.Zero),
                 new Dictionary<string, string>
                 {
                     ["size"] = info.Length.ToString(),
                     ["modified"] = info.LastWriteTimeUtc.ToString("u"),
                     ["created"] = info.CreationTimeUtc.ToString("u"),
-                }, sha256: null, keyOverride: null, isStrongValue: true);
+                }, knownSha256: null);
         }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
@@ -341,10 +340,10 @@ public sealed class FileSystemModule : IScanModule
             // A file that is not a PE is only worth matching when its name is known.
             if (!isPe && context.Database.MatchName(file.FullName) is null) return;
 
-            var matched = context.MatchArtifact(run, file.FullName, "file system", EvidenceKind.Immutable, timestamp, metadata);
+            var matchedFinding = context.MatchArtifact(run, file.FullName, "file system", EvidenceKind.Presence, timestamp, metadata);
             // A database match ends inspection, so a matched file never also gets a disguise or
             // content finding.
-            if (matched is not null) return;
+            if (matchedFinding is not null) return;
         }
 
         if (!isPe) return;
@@ -381,13 +380,13 @@ public sealed class FileSystemModule : IScanModule
             // setup programs unpack themselves this way.
             bool inDrop = IsDropLocation(file.FullName) && !inTemp;
             run.Report(
-                FindingCategory.CheatTool,
-                severity: inDrop ? Severity.Suspicious : inTemp ? Severity.Info : Severity.Review,
-                EvidenceKind.Immutable,
+                FindingCategory.KnownCheatArtifact,
+                severity: inDrop ? Severity.Medium : inTemp ? Severity.Info : Severity.Low,
+                EvidenceKind.Presence,
                 confidence: inDrop ? 45 : inTemp ? 10 : 20,
                 "Executable disguised as \"" + (ext.Length == 0 ? "no extension" : ext) + "\"",
                 "\"" + file.Name + "\" is a Windows executable (PE) but uses a non-executable extension. Hiding loaders this way is a common evasion technique" + (inTemp ? ", but setup programs also unpack themselves into the Temp folder like this, so on its own it means little." : "."),
-                artifactPath: file.FullName,
+                path: file.FullName,
                 timestamp: timestamp, metadata: metadata,
                 sha256: FileHasher.Sha256(file.FullName));
             return;
@@ -414,7 +413,7 @@ public sealed class FileSystemModule : IScanModule
         if (contentProcess)
         {
             var yaraReported = YaraReporting.ScanAndReport(context, run, data, file.FullName,
-                "file content", EvidenceKind.Immutable, timestamp,
+                "file content", EvidenceKind.Presence, timestamp,
                 new Dictionary<string, string>(metadata) { ["signature"] = signature.State.ToString() },
                 FileHasher.Sha256(file.FullName));
             // A YARA hit replaces the string search, so one file gets at most one content finding.
@@ -431,9 +430,9 @@ public sealed class FileSystemModule : IScanModule
         metadata["signature"] = signature.State.ToString();
         run.Report(new Finding
         {
-            Category = FindingCategory.CheatTool,
+            Category = FindingCategory.KnownCheatArtifact,
             Severity = hits.Indicator.Severity,
-            Kind = EvidenceKind.Immutable,
+            Kind = EvidenceKind.Presence,
             Confidence = Math.Max(hits.Indicator.Confidence, 70),
             Title = hits.Indicator.Name + " content signature",
             Reason = hits.Describe() + " The strings were found inside the binary, so the match holds even if the file was renamed.",

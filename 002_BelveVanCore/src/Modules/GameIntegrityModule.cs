@@ -61,8 +61,8 @@ public sealed class GameIntegrityModule : IScanModule
             bool hash = HashedExtensions.Contains(Path.GetExtension(path));
 
             // Artifact database match first
-            if (context.MatchArtifact(run, path, location + " folder", EvidenceKind.Artifact,
-                info.LastWriteTimeUtc, hashIt: hash) is not null)
+            if (context.MatchArtifact(run, path, location + " folder", EvidenceKind.Presence,
+                info.LastWriteTimeUtc, hashFile: hash) is not null)
                 continue;
 
             // Fall back to the known-file rules (filename based)
@@ -93,7 +93,7 @@ public sealed class GameIntegrityModule : IScanModule
 
                 // A trusted signature lowers confidence by 10 and an untrusted one raises it by
                 // 10, so a rule with confidence 60 reports 50 or 70.
-                run.Report(FindingCategory.Cheat, severity, EvidenceKind.FileExists,
+                run.Report(FindingCategory.GameIntegrity, severity, EvidenceKind.Presence,
                     rule.Confidence + (sig.IsTrusted ? -10 : 10),
                     $"Suspicious file in {location}: {fileName}", rule.Reason,
                     path, info.LastWriteTimeUtc, data, null, FileHasher.Sha256(path));
@@ -119,7 +119,7 @@ public sealed class GameIntegrityModule : IScanModule
             if (Directory.Exists(dir))
             {
                 var count = SafeCount(dir);
-                run.Report(FindingCategory.Cheat, Severity.Low, EvidenceKind.FileExists, 20, title, why,
+                run.Report(FindingCategory.GameIntegrity, Severity.Low, EvidenceKind.Presence, 20, title, why,
                     dir, Directory.GetLastWriteTimeUtc(dir), new() { ["fileCount"] = count.ToString() });
                 // The mods and scripts folders are walked recursively with the GtaRoot location,
                 // so the same rule set applies there as to the game root.
@@ -139,7 +139,7 @@ public sealed class GameIntegrityModule : IScanModule
                 gtaExe = alt;
             else
             {
-                run.Report(FindingCategory.Cheat, Severity.Info, EvidenceKind.FileExists, 10, "GTA5.exe missing from the game folder",
+                run.Report(FindingCategory.GameIntegrity, Severity.Info, EvidenceKind.Presence, 10, "GTA5.exe missing from the game folder",
                     "The detected GTA V folder has no GTA5.exe (an old or partly removed install).", gta);
                 return;
             }
@@ -165,7 +165,7 @@ public sealed class GameIntegrityModule : IScanModule
             // The report points at the newest archive and lists at most 25 entries, newest first,
             // so the data field stays bounded however many archives were rewritten.
             var newest = modified.Max(m => m.Modified);
-            run.Report(FindingCategory.Cheat, Severity.Low, EvidenceKind.FileExists, 20,
+            run.Report(FindingCategory.GameIntegrity, Severity.Low, EvidenceKind.Presence, 20,
                 $"{modified.Count} game archive(s) modified after the last game update",
                 $"These RPF archives were written after GTA5.exe was last updated ({exeTime:u}). Usually single-player modding tools or a \"verify game files\" repair; FiveM does not load edited GTA archives.",
                 modified.OrderByDescending(m => m.Modified).First().File, newest,
@@ -197,7 +197,7 @@ public sealed class GameIntegrityModule : IScanModule
             {
                 // Only the first 40 file names are listed; the count in the title still reflects
                 // every RPF found.
-                run.Report(FindingCategory.Cheat, Severity.Low, EvidenceKind.FileExists, 20,
+                run.Report(FindingCategory.GameIntegrity, Severity.Low, EvidenceKind.Presence, 20,
                     $"{rpfs.Count} client-side RPF mod(s) in FiveM.app\\mods",
                     "FiveM loads RPF archives from this folder (graphics packs, sounds, and on some servers prohibited advantages such as removed props). Check server rules.",
                     mods, null, new() { ["files"] = string.Join("; ", rpfs.Take(40).Select(Path.GetFileName)) });
@@ -216,7 +216,7 @@ public sealed class GameIntegrityModule : IScanModule
             // comes from the context cutoff, not from a fixed age.
             if (recent.Count >= 3)
             {
-                run.Report(FindingCategory.Cheat, Severity.Info, EvidenceKind.FileExists, 10,
+                run.Report(FindingCategory.GameIntegrity, Severity.Info, EvidenceKind.Presence, 10,
                     $"{recent.Count} FiveM crash dumps in the look-back window",
                     "Frequent crashes can accompany failed injection attempts, but are also common with unstable mods or hardware.",
                     crashes, recent.Max(d => d.LastWriteTimeUtc),

@@ -143,16 +143,16 @@ public sealed class HardwareIdModule : IScanModule
             // Critical/40. A disk/MAC suspect with 2 in total gives Suspicious/25. Board, BIOS,
             // UUID or monitor suspects alone give Info/10.
             if (placeholderCount >= 1 && suspects.Count >= 3) { sev = Severity.Critical; impact = 40; }
-            else if (placeholderCount >= 1) { sev = Severity.Suspicious; impact = 25; }
+            else if (placeholderCount >= 1) { sev = Severity.Medium; impact = 25; }
             else { sev = Severity.Info; impact = 10; }
 
-            run.Report(FindingCategory.Spoofing, sev, EvidenceKind.VerifiedFile, impact,
+            run.Report(FindingCategory.Hardware, sev, EvidenceKind.Configuration, impact,
                 "Blank or placeholder hardware identifiers",
                 placeholderCount >= 1
                     ? "Disk or network identifiers are empty or placeholders. HWID spoofers blank or replace these values to dodge hardware bans."
                     : "Motherboard / BIOS identifiers are OEM placeholders. This is normal on many budget and self-built PCs; listed for context.",
                 metadata: suspects.Select((s, i) => (s, i)).ToDictionary(x => "#" + (x.i + 1).ToString("00"), x => x.s),
-                matchKey: "spoof:placeholder");
+                subject: "spoof:placeholder");
         }
 
         // Grouping ignores case, so "abc123" and "ABC123" on two disks count as one duplicate
@@ -164,14 +164,14 @@ public sealed class HardwareIdModule : IScanModule
             // identical placeholder serials come from cheap drives and RAID setups; identical real serials
             // point to overwritten values.
             var placeholder = duplicates.All(IsPlaceholder);
-            run.Report(FindingCategory.Spoofing, placeholder ? Severity.Info : Severity.Suspicious,
-                EvidenceKind.VerifiedFile, placeholder ? 10 : 30,
+            run.Report(FindingCategory.Hardware, placeholder ? Severity.Info : Severity.Medium,
+                EvidenceKind.Configuration, placeholder ? 10 : 30,
                 "Several disks report the same serial number",
                 placeholder
                     ? "Several disks report the same placeholder serial. Some cheap drives and RAID setups do this; listed for context."
                     : "Physical disks normally have unique serials. Identical serials on different disks can mean the serials were overwritten by a spoofer.",
                 metadata: new Dictionary<string, string> { ["disks"] = diskSerials.Count.ToString(), ["duplicateCount"] = duplicates.Count.ToString() },
-                matchKey: "spoof:disk");
+                subject: "spoof:disk");
         }
 
         CheckMacOverrides(run, macs);
@@ -204,12 +204,12 @@ public sealed class HardwareIdModule : IScanModule
                 // reported.
                 if (IsVirtualAdapter(desc)) continue;
 
-                run.Report(FindingCategory.Spoofing, Severity.Suspicious, EvidenceKind.VerifiedFile, 30,
+                run.Report(FindingCategory.Hardware, Severity.Medium, EvidenceKind.Configuration, 30,
                     $"MAC address manually overridden on \"{desc}\"",
                     "The adapter is configured to use a custom MAC address instead of its hardware address. Some users do this for privacy, but it is also a standard step of HWID spoofers.",
-                    location: $@"HKLM\SYSTEM\CurrentControlSet\Control\Class\{{4d36e972-e325-11ce-bfc1-08002be10318}}\{sub}",
+                    path: $@"HKLM\SYSTEM\CurrentControlSet\Control\Class\{{4d36e972-e325-11ce-bfc1-08002be10318}}\{sub}",
                     metadata: new Dictionary<string, string> { ["adapter"] = desc },
-                    matchKey: "spoof:mac");
+                    subject: "spoof:mac");
             }
         }
 
@@ -229,11 +229,11 @@ public sealed class HardwareIdModule : IScanModule
                 name.Contains("802.11", StringComparison.OrdinalIgnoreCase) ||
                 IsVirtualAdapter(name)) continue;
 
-            run.Report(FindingCategory.Spoofing, Severity.Suspicious, EvidenceKind.VerifiedFile, 25,
+            run.Report(FindingCategory.Hardware, Severity.Medium, EvidenceKind.Configuration, 25,
                 $"Software-assigned MAC address on \"{name}\"",
                 "This wired adapter uses a locally administered (software-generated) MAC address rather than the manufacturer's. Common with VMs and MAC spoofing.",
                 metadata: new Dictionary<string, string> { ["adapter"] = name },
-                matchKey: "spoof:mac");
+                subject: "spoof:mac");
         }
     }
 
@@ -277,10 +277,10 @@ public sealed class HardwareIdModule : IScanModule
         var md = new Dictionary<string, string>();
         foreach (var (group, set) in groups)
             md[$"{group} ({set.Count})"] = string.Join("  ·  ", set.Take(20)) + (set.Count > 20 ? $"  · +{set.Count - 20} more" : "");
-        run.Report(FindingCategory.Spoofing, Severity.Info, EvidenceKind.Heuristic, 5,
+        run.Report(FindingCategory.Hardware, Severity.Info, EvidenceKind.Presence, 5,
             $"Connected devices ({total})",
             "Hardware connected during the scan, grouped by type (names only, no serial numbers). Context for the DMA, programmable-input and spoofing checks — e.g. an unexpected serial device or second network adapter.",
-            metadata: md, matchKey: "devices");
+            metadata: md, subject: "devices");
     }
 
     /// <summary>Salted SHA-256 of a normalized value. The raw serial is never stored.</summary>

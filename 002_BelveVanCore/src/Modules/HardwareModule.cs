@@ -28,25 +28,25 @@ public sealed class HardwareModule : IScanModule
     /// </summary>
     private static readonly DeviceRule[] Rules =
     [
-        new("PCI", @"VEN_10EE&DEV_0666", Severity.Suspicious, 75,
+        new("PCI", @"VEN_10EE&DEV_0666", Severity.Medium, 75,
             "PCILeech DMA device ID detected",
             "Vendor 10EE (Xilinx) device 0666 is the default ID of PCILeech FPGA firmware used by DMA cheat cards, which read game memory from a second PC."),
-        new("PCI", @"VEN_10EE", Severity.Suspicious, 50,
+        new("PCI", @"VEN_10EE", Severity.Medium, 50,
             "Xilinx FPGA PCIe device present",
             "A Xilinx FPGA board is or was installed in a PCIe slot. These are used by DMA cheat cards (and by legitimate FPGA development)."),
         new("PCI", @"VEN_1172", Severity.Low, 35,
             "Altera/Intel FPGA PCIe device present",
             "An FPGA board is or was installed in a PCIe slot. FPGA boards can be used as DMA cheat hardware."),
-        new("USB", @"VID_2508", Severity.Informational, 25,
+        new("USB", @"VID_2508", Severity.Info, 25,
             "Cronus / input-adapter device used",
             "Cronus-style input adapters can run scripts (anti-recoil, rapid fire) outside the PC."),
-        new("USB", @"VID_2341", Severity.Informational, 15,
+        new("USB", @"VID_2341", Severity.Info, 15,
             "Arduino board used",
             "Arduino boards can emulate a mouse or keyboard and are used for hardware macros / aim assistance. Many are used for hobby projects."),
-        new("USB", @"VID_2A03", Severity.Informational, 15,
+        new("USB", @"VID_2A03", Severity.Info, 15,
             "Arduino board used",
             "Arduino boards can emulate a mouse or keyboard and are used for hardware macros / aim assistance."),
-        new("USB", @"VID_16C0&PID_0486", Severity.Informational, 15,
+        new("USB", @"VID_16C0&PID_0486", Severity.Info, 15,
             "Teensy HID device used",
             "Teensy boards can emulate HID devices for hardware macros.")
     ];
@@ -99,10 +99,10 @@ public sealed class HardwareModule : IScanModule
                     friendly = friendly[(friendly.LastIndexOf(';') + 1)..];
 
                 // Evidence points at the device ID key, not at an instance key.
-                run.Report(FindingCategory.Hardware, rule.Severity, EvidenceKind.Registry, rule.Confidence,
+                run.Report(FindingCategory.Hardware, rule.Severity, EvidenceKind.Presence, rule.Confidence,
                     rule.Title,
                     rule.Reason + " The registry keeps devices that were connected in the past, so the device may no longer be attached.",
-                    evidencePath: $@"HKLM\SYSTEM\CurrentControlSet\Enum\{bus}\{id}",
+                    path: $@"HKLM\SYSTEM\CurrentControlSet\Enum\{bus}\{id}",
                     metadata: new Dictionary<string, string>
                     {
                         ["deviceId"] = id,

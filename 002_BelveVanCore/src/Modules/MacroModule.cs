@@ -51,10 +51,10 @@ public sealed partial class MacroModule : IScanModule
             run.Examined();
             // Razer macro files last written before the cutoff are skipped without a finding.
             if (new FileInfo(file).LastWriteTimeUtc < context.CutoffUtc.UtcDateTime) continue;
-            run.Report(FindingCategory.Software, Severity.Info, EvidenceKind.Behaviour, 10,
+            run.Report(FindingCategory.KnownCheatArtifact, Severity.Info, EvidenceKind.Presence, 10,
                 "Razer Synapse macro file",
                 "Razer Synapse stores recorded macros here. Macros are allowed on many servers; check what it does if recoil or fire rate looks unnatural.",
-                file, new DateTimeOffset(File.GetLastWriteTimeUtc(file), TimeSpan.Zero), key: "macro:razer");
+                file, new DateTimeOffset(File.GetLastWriteTimeUtc(file), TimeSpan.Zero), subject: "macro:razer");
         }
 
         foreach (var scriptDir in new[] { Path.Combine(home, "Desktop"), Path.Combine(home, "Documents"),
@@ -76,10 +76,10 @@ public sealed partial class MacroModule : IScanModule
             using (process)
             {
                 if (!process.ProcessName.StartsWith("AutoHotkey", StringComparison.OrdinalIgnoreCase)) continue;
-                run.Report(FindingCategory.Process, Severity.Notice, EvidenceKind.Live, 25,
+                run.Report(FindingCategory.LiveProcess, Severity.Low, EvidenceKind.Live, 25,
                     "AutoHotkey is running",
                     "An AutoHotkey script is running during the scan. It can be harmless (hotkeys) or a macro; ask what it does.",
-                    key: "macro:ahk-live");
+                    subject: "macro:ahk-live");
             }
             // This is reached only for an AutoHotkey process, because other processes hit continue
             // first.
@@ -94,9 +94,9 @@ public sealed partial class MacroModule : IScanModule
         var when = new DateTimeOffset(File.GetLastWriteTimeUtc(file), TimeSpan.Zero);
         var (severity, weight, title, detail) = kind switch
         {
-            MacroKind.NoRecoil => (Severity.Warning, 50, "No-recoil macro in " + what,
+            MacroKind.NoRecoil => (Severity.Medium, 50, "No-recoil macro in " + what,
                 "The script moves the mouse while the fire button is held, which is how no-recoil macros work. This gives an unfair advantage in PvP."),
-            MacroKind.RapidFire => (Severity.Warning, 40, "Rapid-fire macro in " + what,
+            MacroKind.RapidFire => (Severity.Medium, 40, "Rapid-fire macro in " + what,
                 "The script repeatedly presses the fire button in a loop, which is how rapid-fire macros work."),
             _ => (Severity.Info, 10, what + " present",
                 "A mouse script exists. Most are harmless (DPI shifts, media keys); it was not recognised as recoil or rapid-fire."),
@@ -104,9 +104,9 @@ public sealed partial class MacroModule : IScanModule
         // Old plain scripts are dropped, but old no-recoil and rapid-fire scripts are still
         // reported whatever their age.
         if (when < context.CutoffUtc && kind == MacroKind.Script) return;
-        run.Report(FindingCategory.Macro, severity, EvidenceKind.Behaviour, weight, title, detail,
-            file: file, fileModified: when, details: new() { ["macroType"] = kind.ToString() },
-            key: "macro:" + Path.GetFileName(file));
+        run.Report(FindingCategory.KnownCheatArtifact, severity, EvidenceKind.Presence, weight, title, detail,
+            path: file, timestamp: when, metadata: new() { ["macroType"] = kind.ToString() },
+            subject: "macro:" + Path.GetFileName(file));
     }
 
     /// <summary>Classify macro source text. Lua is the Logitech G HUB scripting language.</summary>

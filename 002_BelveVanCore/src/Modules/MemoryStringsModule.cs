@@ -148,13 +148,13 @@ public sealed class MemoryStringsModule : IScanModule
                 // A path with its own DPS run time, or a full program path held by the PcaSvc host, records a run.
                 var selfReported = dps.TryGetValue(raw, out var selfTime);
                 var isExe = np.Path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
-                // Only Planted or Associated is chosen here. A path seen in several processes
+                // Only Execution or Live is chosen here. A path seen in several processes
                 // keeps the first process's source, unless a later one records a run and the first
                 // did not.
-                var kind = selfReported || (trace && isExe && np.IsFullPath) ? EvidenceKind.Planted : EvidenceKind.Associated;
+                var kind = selfReported || (trace && isExe && np.IsFullPath) ? EvidenceKind.Execution : EvidenceKind.Live;
                 if (!traces.TryGetValue(np.Path, out var existing))
                     traces[np.Path] = existing = new Trace { Path = np, Source = $"{name} memory", Pid = pid, Kind = kind };
-                else if (kind == EvidenceKind.Planted && existing.Kind != EvidenceKind.Planted)
+                else if (kind == EvidenceKind.Execution && existing.Kind != EvidenceKind.Execution)
                 {
                     existing.Kind = kind;
                     existing.Source = $"{name} memory";
@@ -197,7 +197,7 @@ public sealed class MemoryStringsModule : IScanModule
     private static void ReportTraces(ScanContext context, ModuleRun run, IEnumerable<Trace> all, Func<TimeSpan> left, CancellationToken ct)
     {
         // Recorded runs first, newest first.
-        var ordered = all.OrderByDescending(t => t.Kind == EvidenceKind.Planted).ThenByDescending(t => t.Time).ToList();
+        var ordered = all.OrderByDescending(t => t.Kind == EvidenceKind.Execution).ThenByDescending(t => t.Time).ToList();
         var matched = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
         var gone = new List<Trace>();
         foreach (var trace in ordered)
@@ -285,7 +285,7 @@ public sealed class MemoryStringsModule : IScanModule
     private static void ReportGone(ModuleRun run, List<(Trace Trace, string? Drive)> gone)
     {
         // Recorded program runs first, capped, each with the process that held the record; the rest summarized.
-        var executables = gone.Where(g => g.Trace.Kind == EvidenceKind.Planted && g.Trace.Path.Path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)).Take(10).ToList();
+        var executables = gone.Where(g => g.Trace.Kind == EvidenceKind.Execution && g.Trace.Path.Path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)).Take(10).ToList();
         foreach (var (trace, drive) in executables)
         {
             var path = trace.Path.Path;
@@ -294,7 +294,7 @@ public sealed class MemoryStringsModule : IScanModule
             var metadata = Meta(trace);
             metadata["fileExists"] = "no";
             if (drive != null) metadata["drive"] = drive;
-            run.Report(FindingCategory.Process, Severity.Medium, EvidenceKind.Planted, 25,
+            run.Report(FindingCategory.LiveProcess, Severity.Medium, EvidenceKind.Execution, 25,
                 $"{(unplugged ? "Program ran from a drive that is not connected now: " : "Program ran and has been deleted since: ")}{Path.GetFileName(path)}",
                 $"The {trace.Source} records that \"{path}\" was started{when}. " +
                 (unplugged
@@ -302,13 +302,13 @@ public sealed class MemoryStringsModule : IScanModule
                       "Running a tool from a stick and unplugging it leaves no file behind, but most such programs are portable apps and installers."
                     : "The file is no longer there. Installers, updaters and portable tools often remove themselves, " +
                       "so this alone means little; compare the name with the other execution records."),
-                artifactPath: path, timestamp: trace.Time, metadata: metadata);
+                path: path, timestamp: trace.Time, metadata: metadata);
         }
         // Except uses tuple equality, so a second identical trace-drive pair would also be removed
         // from the summary.
         var others = gone.Except(executables).ToList();
         if (others.Count == 0) return;
-        run.Report(FindingCategory.Process, Severity.Info, EvidenceKind.Associated, 10,
+        run.Report(FindingCategory.LiveProcess, Severity.Info, EvidenceKind.Live, 10,
             $"{others.Count} program file(s) named in Windows' memory no longer exist",
             "Windows services and explorer still hold these program paths from earlier in this session, but the " +
             "files are gone or on a drive that is not connected now. Usually installers, updaters and temporary " +
@@ -323,24 +323,24 @@ public sealed class MemoryStringsModule : IScanModule
     private static void ReportUnsigned(ModuleRun run, List<(Trace Trace, SignatureInfo Signature, string? Sha256)> unsigned)
     {
         // Recorded runs from user folders are listed one by one, capped; the rest summarized.
-        var listed = unsigned.Where(u => u.Trace.Kind == EvidenceKind.Planted && PathUtil.IsUserWritableLocation(u.Trace.Path.Path)
+        var listed = unsigned.Where(u => u.Trace.Kind == EvidenceKind.Execution && PathUtil.IsUserWritableLocation(u.Trace.Path.Path)
             && !KnownApps.IsKnownOverlay(u.Trace.Path.Path)).Take(10).ToList();
         foreach (var (trace, signature, hash) in listed)
         {
             var path = trace.Path.Path;
             var metadata = Meta(trace);
             metadata["signature"] = signature.State.ToString();
-            run.Report(FindingCategory.Process, Severity.Medium, EvidenceKind.Planted, 25,
+            run.Report(FindingCategory.LiveProcess, Severity.Medium, EvidenceKind.Execution, 25,
                 $"Unsigned program from a user folder was started: {Path.GetFileName(path)}",
                 $"The {trace.Source} records that \"{path}\" was started" +
                 (trace.Time is { } t ? $" at {t:u}" : "") +
                 ". It is not digitally signed and its hash matches no known cheat. Many small tools, game mods and " +
                 "self-made programs are unsigned too, so this is a lead for staff, not proof.",
-                artifactPath: path, timestamp: trace.Time, metadata: metadata, sha256: hash);
+                path: path, timestamp: trace.Time, metadata: metadata, sha256: hash);
         }
         var rest = unsigned.Except(listed).ToList();
         if (rest.Count == 0) return;
-        run.Report(FindingCategory.Process, Severity.Info, EvidenceKind.Associated, 10,
+        run.Report(FindingCategory.LiveProcess, Severity.Info, EvidenceKind.Live, 10,
             $"{rest.Count} unsigned program file(s) named in Windows' memory",
             "Program files outside Windows and Program Files that Windows services or explorer touched this " +
             "session and that carry no digital signature. Their hashes match no known cheat; most are ordinary " +
@@ -354,7 +354,7 @@ public sealed class MemoryStringsModule : IScanModule
 
     /// <summary>
     /// Host names found in the DNS Client service's memory that match a domain indicator, one finding per
-    /// indicator, skipping indicators the DNS cache module already reported. Always at Associated strength:
+    /// indicator, skipping indicators the DNS cache module already reported. Always at Live strength:
     /// a looked-up name does not show that a cheat ran.
     /// </summary>
     private static void ReportHosts(ScanContext context, ModuleRun run, HashSet<string> hosts)
@@ -372,7 +372,7 @@ public sealed class MemoryStringsModule : IScanModule
             var list = group.Select(x => x.Host).Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.Ordinal).ToList();
             run.Report(new Finding
             {
-                Category = FindingCategory.Network, Severity = Severity.Medium, Kind = EvidenceKind.Associated, Confidence = 35,
+                Category = FindingCategory.HistoricalActivity, Severity = Severity.Medium, Kind = EvidenceKind.Live, Confidence = 35,
                 Title = $"{indicator.Name} website name in the DNS Client's memory ({string.Join(", ", list.Take(3))})",
                 Reason = $"The memory of the Windows DNS Client service holds {string.Join(", ", list.Take(5))}, " +
                          $"listed for {indicator.Name}. Something on this PC looked up that address since Windows was started, " +
@@ -447,7 +447,7 @@ public sealed class MemoryStringsModule : IScanModule
                     metadata["matchedStrings"] = match.MatchedValue;
                     run.Report(new Finding
                     {
-                        Category = FindingCategory.File, Severity = Severity.High, Kind = EvidenceKind.Presence,
+                        Category = FindingCategory.LiveProcess, Severity = Severity.High, Kind = EvidenceKind.Presence,
                         Confidence = Math.Min(Math.Max(match.Indicator.Confidence, 55), 65),
                         Title = $"{match.Indicator.Name} found in the memory of {Path.GetFileName(path)}",
                         Reason = $"The running program \"{path}\" holds strings that identify {match.Indicator.Name} in its memory " +
@@ -467,7 +467,7 @@ public sealed class MemoryStringsModule : IScanModule
                 if (yaraHit.Strings.Count > 0) yaraMetadata["yaraStrings"] = string.Join(", ", yaraHit.Strings.Take(10));
                 run.Report(new Finding
                 {
-                    Category = FindingCategory.File,
+                    Category = FindingCategory.LiveProcess,
                     Severity = yaraHit.Rule.Severity,
                     Kind = EvidenceKind.Presence,
                     Confidence = yaraHit.Rule.Confidence,

@@ -29,7 +29,7 @@ public sealed class PrefetchModule : IScanModule
         string dir = PrefetchDirectory;
         if (!Directory.Exists(dir))
         {
-            run.Report(FindingCategory.Anomaly, Severity.Warning, EvidenceKind.Derived, 40,
+            run.Report(FindingCategory.AntiForensics, Severity.Medium, EvidenceKind.Tampering, 40,
                 "Prefetch folder is missing",
                 "The Windows Prefetch folder does not exist. It is created by Windows and is normally only absent if it was deleted or prefetching is disabled.",
                 dir);
@@ -80,7 +80,7 @@ public sealed class PrefetchModule : IScanModule
                 ["version"] = entry.Version.ToString(),
             };
 
-            context.MatchArtifact(run, executable, "Prefetch", EvidenceKind.Recovered, entry.LastRun,
+            context.MatchArtifact(run, executable, "Prefetch", EvidenceKind.Execution, entry.LastRun,
                 evidenceMetadata);
 
             // Only prefetch entries whose executable name, without extension, is a game process
@@ -118,7 +118,7 @@ public sealed class PrefetchModule : IScanModule
             };
 
             var match = context.MatchArtifact(run, path, entry.ExecutableName + " prefetch (loaded module)",
-                EvidenceKind.Recovered, entry.LastRun, metadata);
+                EvidenceKind.Execution, entry.LastRun, metadata);
             // An indicator match has already been reported by MatchArtifact, so it is not reported
             // a second time as an unsigned module.
             if (match is not null)
@@ -141,14 +141,14 @@ public sealed class PrefetchModule : IScanModule
             // A file that is unsigned or gone and sits in a user folder inside a *game* process
             // image is the textbook DLL-injection artifact. Known overlays are reported at a lower level.
             bool knownOverlay = KnownApps.IsKnownOverlay(path);
-            run.Report(FindingCategory.Suspicious,
+            run.Report(FindingCategory.HistoricalActivity,
                 knownOverlay ? Severity.Info : Severity.High,
-                EvidenceKind.Recovered,
+                EvidenceKind.Execution,
                 knownOverlay ? 20 : 55,
                 "Game process loaded an unsigned module from a user folder",
                 $"Prefetch for {entry.ExecutableName} shows it loaded \"{path}\", which lives in a user-writable folder outside the game and FiveM directories and is {(File.Exists(path) ? "not signed" : "no longer on disk")}. This pattern is typical of DLL injection.",
-                artifactPath: path, executedAt: entry.LastRun, metadata: metadata,
-                subject: File.Exists(path) ? FileHasher.Sha256(path) : null);
+                path: path, timestamp: entry.LastRun, metadata: metadata,
+                sha256: File.Exists(path) ? FileHasher.Sha256(path) : null);
         }
     }
 
@@ -182,8 +182,8 @@ public sealed class PrefetchModule : IScanModule
                     "SYSTEM\\CurrentControlSet\\Control\\Session Manager\\Memory Management\\PrefetchParameters",
                     "EnablePrefetcher") == 0;
 
-            run.Report(FindingCategory.Anomaly, disabled ? Severity.Info : Severity.Warning,
-                EvidenceKind.Derived, disabled ? 20 : 45,
+            run.Report(FindingCategory.AntiForensics, disabled ? Severity.Info : Severity.Medium,
+                EvidenceKind.Tampering, disabled ? 20 : 45,
                 "Prefetch folder is almost empty",
                 $"Only {files.Length} prefetch files exist. A normally used Windows system keeps hundreds; this usually means the folder was cleared." +
                 (disabled ? " Prefetch is switched off on this PC (often by tuning tools), which stops it from being written and explains the empty folder (it is still a loss of execution history)." : ""),
@@ -204,10 +204,10 @@ public sealed class PrefetchModule : IScanModule
             context.System.OsInstallDate is { } installed &&
             DateTimeOffset.UtcNow - installed > TimeSpan.FromDays(2))
         {
-            run.Report(FindingCategory.Anomaly, Severity.High, EvidenceKind.Derived, 60,
+            run.Report(FindingCategory.AntiForensics, Severity.High, EvidenceKind.Tampering, 60,
                 "Prefetch history starts only hours ago",
                 $"The oldest prefetch file was created at {oldest:u} although Windows was installed on {installed:u}. Prefetch history appears to have been deleted recently.",
-                PrefetchDirectory, executedAt: new DateTimeOffset(oldest, TimeSpan.Zero),
+                PrefetchDirectory, timestamp: new DateTimeOffset(oldest, TimeSpan.Zero),
                 metadata: new() { ["oldestPrefetch"] = oldest.ToString("u"), ["lastBoot"] = lastBoot?.ToString("u") ?? "" });
         }
 
@@ -216,7 +216,7 @@ public sealed class PrefetchModule : IScanModule
         if (!entries.Any(e => e.ExecutableName.StartsWith("FIVEM", StringComparison.OrdinalIgnoreCase)) &&
             context.Game.FiveMPath is not null)
         {
-            run.Report(FindingCategory.Anomaly, Severity.Info, EvidenceKind.Derived, 20,
+            run.Report(FindingCategory.AntiForensics, Severity.Info, EvidenceKind.Tampering, 20,
                 "No FiveM prefetch records although FiveM is installed",
                 "FiveM is installed but has no prefetch entries. Either it was not run recently, or its prefetch files were removed.",
                 context.FiveMAppPath);

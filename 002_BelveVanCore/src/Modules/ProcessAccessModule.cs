@@ -101,7 +101,7 @@ public sealed class ProcessAccessModule : IScanModule
                     // With a known path, holders inside the game install folder are skipped.
                     // Without a path, only holders whose name looks like FiveM or the game are
                     // kept.
-                    if (path is not null ? context.Game.IsInstallPath(path) : !(GameLocatorModule.IsFiveMProcessName(name) || TargetFilter(name)))
+                    if (path is not null ? GameProfile.IsInstallPath(context.Game, path) : !(GameLocatorModule.IsFiveMProcessName(name) || TargetFilter(name)))
                         continue; // launcher's own helper processes have handles to the game too
 
                     var ctx = new Dictionary<string, string>
@@ -115,7 +115,7 @@ public sealed class ProcessAccessModule : IScanModule
                     // A match against a known artifact has already been reported, so the signature
                     // rating below is skipped.
                     if (context.MatchArtifact(run, path ?? $"{name}.exe", "process with access to the game",
-                            EvidenceKind.ProcessAccess, timestamp: started, details: ctx) is not null)
+                            EvidenceKind.Live, timestamp: started, metadata: ctx) is not null)
                         continue;
                     // Without a path there is nothing to verify or hash, and Windows system
                     // binaries are not rated.
@@ -132,25 +132,25 @@ public sealed class ProcessAccessModule : IScanModule
                     // folder is what identifies it.
                     if (!sig.IsTrusted && KnownApps.IsKnownOverlay(path))
                     {
-                        run.Report(FindingCategory.ReportedSoftware, Severity.Info, EvidenceKind.ProcessAccess, 10,
+                        run.Report(FindingCategory.ProcessAccess, Severity.Info, EvidenceKind.Live, 10,
                             $"Overlay {name} has memory access to the game",
                             $"\"{name}\" is a known overlay or capture tool (by its install folder) and holds a handle to {gameName} with {DescribeRights(access)}. Listed for context.",
-                            path, started, details: ctx);
+                            path, started, metadata: ctx);
                     }
                     else if (!sig.IsTrusted)
                     {
-                        run.Report(FindingCategory.ReportedSoftware, Severity.High, EvidenceKind.ProcessAccess,
+                        run.Report(FindingCategory.ProcessAccess, Severity.High, EvidenceKind.Live,
                             canWrite ? 75 : 65,
                             $"Unsigned program has {(canWrite ? "write" : "read")} access to the game's memory",
                             $"\"{name}\" holds a handle to {gameName} with {DescribeRights(access)}. External cheats (ESP, aimbots, trainers) work exactly this way; legitimate software with such access is normally signed.",
-                            path, started, details: ctx, sha256: FileHasher.Sha256(path));
+                            path, started, metadata: ctx, sha256: FileHasher.Sha256(path));
                     }
                     else
                     {
-                        run.Report(FindingCategory.ReportedSoftware, Severity.Info, EvidenceKind.ProcessAccess, 10,
+                        run.Report(FindingCategory.ProcessAccess, Severity.Info, EvidenceKind.Live, 10,
                             $"{sig.Signer ?? name} has memory access to the game",
                             "A signed program (overlay, recorder, anti-virus, hardware utility) holds a handle with memory rights to the game. Listed for context.",
-                            path, started, details: ctx);
+                            path, started, metadata: ctx);
                     }
                 }
             }

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using BelveVan.Core.Forensics;
 using BelveVan.Core.Native;
 using BelveVan.Core.Scanning;
-using BelveVan.Core.Scanning.Evidence;
 using BelveVan.Shared;
 
 namespace BelveVan.Core.Modules;
@@ -56,15 +55,15 @@ public sealed class ProcessModule : IScanModule
 
                 // A match against a known cheat artifact already reported this process, so no
                 // weaker heuristic finding is added on top of it.
-                if (context.MatchArtifact(run, location, "running process", EvidenceKind.SystemInventory,
+                if (context.MatchArtifact(run, location, "running process", EvidenceKind.Live,
                         started, details) != null)
                     continue;
 
                 // Reverse-engineering / speedhack tools.
                 if (context.Database.IsAnalysisTool(process.ProcessName + ".exe"))
                 {
-                    run.Report(FindingCategory.SuspiciousExecution, Severity.Low,
-                        EvidenceKind.SystemInventory, 25,
+                    run.Report(FindingCategory.LiveProcess, Severity.Low,
+                        EvidenceKind.Live, 25,
                         "Reverse-engineering tool running: " + process.ProcessName + ".exe",
                         "A debugger / memory inspection tool is running during the check. These are legitimate tools but are also used to develop or operate cheats.",
                         location, started, details);
@@ -91,11 +90,11 @@ public sealed class ProcessModule : IScanModule
                     if (sig.State is SignatureState.Unsigned or SignatureState.Invalid)
                     {
                         details["signature"] = sig.State.ToString();
-                        run.Report(FindingCategory.SuspiciousExecution, Severity.Low,
-                            EvidenceKind.SystemInventory, 20,
+                        run.Report(FindingCategory.LiveProcess, Severity.Low,
+                            EvidenceKind.Live, 20,
                             "Unsigned program running from a user folder: " + process.ProcessName + ".exe",
                             "An unsigned executable is running from a user-writable folder. This is common for small tools but also for cheat loaders.",
-                            exePath, started, details, SHA256: FileHasher.Sha256(exePath));
+                            exePath, started, details, sha256: FileHasher.Sha256(exePath));
                     }
                 }
             }
@@ -113,7 +112,7 @@ public sealed class ProcessModule : IScanModule
         var modules = EnumerateModules(process.Id);
         if (modules is null)
         {
-            run.Report(FindingCategory.AnalysisAttempt, Severity.Informational, EvidenceKind.SystemInventory, 5,
+            run.Report(FindingCategory.ScanIntegrity, Severity.Info, EvidenceKind.Live, 5,
                 $"Modules of {process.ProcessName} could not be inspected",
                 "The game process denied module enumeration (FiveM protects its game process). Live module evidence is unavailable; Prefetch module lists are used instead.",
                 exePath);
@@ -128,7 +127,7 @@ public sealed class ProcessModule : IScanModule
             run.Examined();
             var details = new Dictionary<string, string> { ["process"] = process.ProcessName, ["pid"] = process.Id.ToString() };
 
-            if (context.MatchArtifact(run, module, process.ProcessName + " loaded module", EvidenceKind.SystemInventory,
+            if (context.MatchArtifact(run, module, process.ProcessName + " loaded module", EvidenceKind.Live,
                     null, details) != null)
                 continue;
 
@@ -142,12 +141,12 @@ public sealed class ProcessModule : IScanModule
             if (!File.Exists(module))
             {
                 var knownOverlay = KnownApps.IsKnownOverlay(module);
-                run.Report(FindingCategory.SuspiciousExecution, knownOverlay ? Severity.Low : Severity.High,
-                    EvidenceKind.SystemInventory, knownOverlay ? 20 : 70,
+                run.Report(FindingCategory.LiveProcess, knownOverlay ? Severity.Low : Severity.High,
+                    EvidenceKind.Live, knownOverlay ? 20 : 70,
                     "Game has a module loaded whose file was deleted",
                     $"{process.ProcessName} has \"{module}\" loaded, but the file no longer exists on disk. Deleting a DLL after injecting it is a common way to hide a cheat." +
                     (knownOverlay ? " It lies in the folder of a known overlay or hardware tool, which usually means the tool updated itself while the game ran." : ""), module,
-                    details: details);
+                    metadata: details);
                 continue;
             }
 
@@ -160,27 +159,27 @@ public sealed class ProcessModule : IScanModule
                 var userWritable = PathUtil.IsUserWritableLocation(module);
                 var knownOverlay = KnownApps.IsKnownOverlay(module);
                 // Severity, score and title share one rule: user-writable and not a known overlay
-                // gives High/65, a known overlay outside user folders gives Informational/5, any
+                // gives High/65, a known overlay outside user folders gives Info/5, any
                 // other mix gives Low/20.
                 var severity = userWritable && !knownOverlay ? Severity.High
-                             : knownOverlay && !userWritable ? Severity.Informational
+                             : knownOverlay && !userWritable ? Severity.Info
                              : Severity.Low;
                 var score = userWritable && !knownOverlay ? 65 : knownOverlay && !userWritable ? 5 : 20;
                 var title = userWritable && !knownOverlay ? "Unsigned foreign module loaded in the game process"
                           : knownOverlay && !userWritable ? "Unsigned overlay module loaded in the game process"
                           : "Unsigned module loaded in the game process";
-                run.Report(FindingCategory.SuspiciousExecution, severity, EvidenceKind.SystemInventory, score,
+                run.Report(FindingCategory.LiveProcess, severity, EvidenceKind.Live, score,
                     title,
                     $"{process.ProcessName} has an unsigned module loaded from outside the game, FiveM and Windows directories: \"{module}\"." +
                     (knownOverlay ? " It sits in the folder of a known overlay or hardware tool (FPS counter, recorder, RGB)." : ""),
-                    module, details: details, SHA256: FileHasher.Sha256(module));
+                    module, metadata: details, sha256: FileHasher.Sha256(module));
             }
             else
             {
-                run.Report(FindingCategory.SuspiciousExecution, Severity.Informational, EvidenceKind.SystemInventory, 5,
+                run.Report(FindingCategory.LiveProcess, Severity.Info, EvidenceKind.Live, 5,
                     "Third-party signed module loaded in the game process",
                     "Signed by " + (sig.Signer ?? "an unknown publisher") + ". Usually an overlay (Discord, GPU tools, recording software).",
-                    module, details: details);
+                    module, metadata: details);
             }
         }
     }

@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using BelveVan.Core.Forensics;
 using BelveVan.Core.Scanning;
 using BelveVan.Shared;
 
@@ -36,13 +37,12 @@ public sealed class RecentFilesModule : IScanModule
                 if (mtime < context.CutoffUtc) continue;
 
                 context.MatchArtifact(run, target,
-                    "Recent files", EvidenceKind.Registry, mtime,
+                    "Recent files", EvidenceKind.Presence, mtime,
                     new Dictionary<string, string>
                     {
                         ["shortcut"] = Path.GetFileName(lnk),
                         ["note"] = "The user opened this file or folder in Explorer.",
-                    },
-                    corroborationOnly: true);
+                    });
             }
         }
 
@@ -81,10 +81,9 @@ public sealed class RecentFilesModule : IScanModule
             var decoded = System.Text.Encoding.Unicode.GetString(bytes).Split('\0')[0];
             // The MRU values carry no per-entry timestamp, so no time is passed and the cutoff
             // does not apply here.
-            context.MatchArtifact(run, decoded, "RecentDocs", EvidenceKind.Registry,
-                whenUtc: null,
-                evidenceDetail: new Dictionary<string, string> { ["extensionKey"] = extension },
-                corroborationOnly: true);
+            context.MatchArtifact(run, decoded, "RecentDocs", EvidenceKind.Presence,
+                timestamp: null,
+                metadata: new Dictionary<string, string> { ["extensionKey"] = extension });
         }
     }
 }

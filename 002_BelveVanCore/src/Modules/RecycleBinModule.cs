@@ -56,7 +56,7 @@ public sealed class RecycleBinModule : IScanModule
                 // A deleted file with a database match is reported by the match itself.
                 // Program-like deletions that match nothing are collected into one
                 // summary, so a deep scan's worth of game-install churn cannot flood the report.
-                if (context.MatchArtifact(run, original, "Recycle Bin", EvidenceKind.Manual, deleted, metadata) is null
+                if (context.MatchArtifact(run, original, "Recycle Bin", EvidenceKind.Deletion, deleted, metadata) is null
                     && TimelineModule.IsProgramLike(original)
                     && deleted is { } deletedAt && deletedAt > context.CutoffUtc)
                 {
@@ -74,21 +74,21 @@ public sealed class RecycleBinModule : IScanModule
 
         // Every deleted name that looks program-like is listed so staff can compare
         // the deletion times with the session.
-        run.Report(FindingCategory.DeletedFile, Severity.Info, EvidenceKind.Manual, 10,
+        run.Report(FindingCategory.HistoricalActivity, Severity.Info, EvidenceKind.Deletion, 10,
             $"Recycle Bin: {recent.Count} deleted program(s), archive(s) or script(s)",
             "Programs, archives and scripts deleted during the look-back window, newest first (documents and photos are not listed). Compare deletion times with the reported session.",
-            artifactPath: recent[0].Path, timestamp: recent[0].Deleted,
-            details: TimelineModule.NumberedList(recent.Take(40).Select(d => (d.Path, d.Deleted))));
+            path: recent[0].Path, timestamp: recent[0].Deleted,
+            metadata: TimelineModule.NumberedList(recent.Take(40).Select(d => (d.Path, d.Deleted))));
 
         // The clock time is the evidence that matters here — when the user deleted it.
         var lastDay = recent.Where(d => d.Deleted > DateTimeOffset.UtcNow.AddHours(-24)).ToList();
         if (lastDay.Count > 0)
         {
-            run.Report(FindingCategory.HiddenFile, Severity.Review, EvidenceKind.Manual, 25,
+            run.Report(FindingCategory.AntiForensics, Severity.Low, EvidenceKind.Deletion, 25,
                 $"{lastDay.Count} program(s) or archive(s) deleted in the 24 hours before the scan",
                 "Deleting tools shortly before a PC check is a common way to hide them. Staff should look at the names and times.",
-                artifactPath: lastDay[0].Path, timestamp: lastDay[0].Deleted,
-                details: TimelineModule.NumberedList(lastDay.Take(20).Select(d => (d.Path, d.Deleted))));
+                path: lastDay[0].Path, timestamp: lastDay[0].Deleted,
+                metadata: TimelineModule.NumberedList(lastDay.Take(20).Select(d => (d.Path, d.Deleted))));
         }
         return Task.CompletedTask;
     }

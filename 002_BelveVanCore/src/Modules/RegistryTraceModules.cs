@@ -64,7 +64,7 @@ public sealed class BamModule : IScanModule
                     if (lastRun is { } t && t < context.CutoffUtc)
                         continue;
 
-                    context.MatchArtifact(run, path, "BAM", EvidenceKind.Recovered, lastRun,
+                    context.MatchArtifact(run, path, "BAM", EvidenceKind.Execution, lastRun,
                         new Dictionary<string, string>
                         {
                             ["sid"] = sid,
@@ -138,7 +138,7 @@ public sealed class UserAssistModule : IScanModule
                 if (lastRun is { } t && t < context.CutoffUtc)
                     continue;
 
-                context.MatchArtifact(run, path, "UserAssist", EvidenceKind.Recovered, lastRun,
+                context.MatchArtifact(run, path, "UserAssist", EvidenceKind.Execution, lastRun,
                     new Dictionary<string, string>
                     {
                         ["runCount"] = runCount.ToString(),
@@ -152,7 +152,7 @@ public sealed class UserAssistModule : IScanModule
         // not how many were valid.
         if (total < 5)
         {
-            run.Report(FindingCategory.Anomaly, Severity.Info, EvidenceKind.Derived, 25,
+            run.Report(FindingCategory.AntiForensics, Severity.Info, EvidenceKind.Tampering, 25,
                 "UserAssist history is nearly empty",
                 $"Only {total} UserAssist entries exist for this user. They are populated by normal Explorer use; an empty list suggests it was cleared or tracking was turned off.");
         }
@@ -185,7 +185,7 @@ public sealed class AppCompatModule : IScanModule
                     // time and never filtered by the cutoff.
                     context.Executions.Add(new ExecutionRecord(valueName, null, "Compatibility Assistant"));
                     context.MatchArtifact(run, valueName, "Compatibility Assistant Store",
-                        EvidenceKind.Recovered, null);
+                        EvidenceKind.Execution, null);
                 }
             }
         }
@@ -210,7 +210,7 @@ public sealed class AppCompatModule : IScanModule
                     string path = valueName[..split];
                     string? friendly = mui.GetValue(valueName)?.ToString();
                     // The product-name match is tried only when the path itself matched nothing.
-                    if (context.MatchArtifact(run, path, "MuiCache", EvidenceKind.Recovered, null,
+                    if (context.MatchArtifact(run, path, "MuiCache", EvidenceKind.Execution, null,
                         friendly is null ? null : new()
                         {
                             ["friendlyName"] = friendly,
@@ -223,9 +223,9 @@ public sealed class AppCompatModule : IScanModule
                         {
                             run.Report(new Finding
                             {
-                                Category = FindingCategory.KnownCheat,
+                                Category = FindingCategory.KnownCheatArtifact,
                                 Severity = match.Indicator.Severity,
-                                Kind = EvidenceKind.Recovered,
+                                Kind = EvidenceKind.Execution,
                                 Confidence = match.Indicator.Confidence,
                                 Title = match.Indicator.Name + " trace in MuiCache",
                                 Reason = $"The program description \"{friendly}\" recorded in MuiCache matches indicator {match.Indicator.Id}. The file was renamed or deleted, but Windows kept its description.",
@@ -270,7 +270,7 @@ public sealed class AppCompatModule : IScanModule
                     if (lastRun is { } t && t < context.CutoffUtc)
                         continue;
 
-                    context.MatchArtifact(run, path, "PCA launch log", EvidenceKind.Recovered, lastRun);
+                    context.MatchArtifact(run, path, "PCA launch log", EvidenceKind.Execution, lastRun);
                 }
             }
             catch (UnauthorizedAccessException)
@@ -321,7 +321,7 @@ public sealed class ShimcacheModule : IScanModule
         foreach (var (path, lastModified) in ShimcacheParser.Parse(blob))
         {
             run.Examined();
-            context.MatchArtifact(run, path, "Shimcache", EvidenceKind.Observed, lastModified,
+            context.MatchArtifact(run, path, "Shimcache", EvidenceKind.Presence, lastModified,
                 new Dictionary<string, string>
                 {
                     ["note"] = "Shimcache shows the file existed; it does not prove execution on Windows 10/11.",

@@ -88,19 +88,19 @@ public sealed class SecurityStateModule : IScanModule
             // Secure Boot On produces no finding and no note; only the three non-On states are
             // handled here.
             case SecureBootState.Off:
-                run.Report(FindingCategory.System, Severity.Info, EvidenceKind.ConfiguredValue, 15,
+                run.Report(FindingCategory.SystemConfiguration, Severity.Info, EvidenceKind.Configuration, 15,
                     "Secure Boot is turned off",
                     "The PC starts in UEFI mode but Secure Boot is disabled in the firmware settings, so unsigned boot loaders and early-boot drivers can run. Many PCs ship or are left this way (older builds, Linux dual-boot, some GPU or RAID setups); some kernel cheats and spoofers require it off.",
-                    registryKey: @"HKLM\SYSTEM\CurrentControlSet\Control\SecureBoot\State",
-                    metadata: Meta(), fingerprintKey: "security:secureboot");
+                    path: @"HKLM\SYSTEM\CurrentControlSet\Control\SecureBoot\State",
+                    metadata: Meta(), subject: "security:secureboot");
                 break;
             // Both Secure Boot findings share one fingerprint key, and the two states are mutually
             // exclusive.
             case SecureBootState.LegacyBios:
-                run.Report(FindingCategory.System, Severity.None, EvidenceKind.ConfiguredValue, 5,
+                run.Report(FindingCategory.SystemConfiguration, Severity.Info, EvidenceKind.Configuration, 5,
                     "Secure Boot not available (legacy BIOS boot)",
                     "Windows was started in legacy BIOS / CSM mode, where Secure Boot does not exist. This is normal on older PCs and older Windows installs; listed for context.",
-                    metadata: Meta(), fingerprintKey: "security:secureboot");
+                    metadata: Meta(), subject: "security:secureboot");
                 break;
             case SecureBootState.Unknown:
                 run.Note("Secure Boot state could not be read.");
@@ -111,14 +111,14 @@ public sealed class SecurityStateModule : IScanModule
         // combination with the blocklist below.
         if (hvci is HvciState.Off or HvciState.ConfiguredNotRunning)
         {
-            run.Report(FindingCategory.System, Severity.None, EvidenceKind.ConfiguredValue, 10,
+            run.Report(FindingCategory.SystemConfiguration, Severity.Info, EvidenceKind.Configuration, 10,
                 hvci == HvciState.Off ? "Memory Integrity (HVCI) is off" : "Memory Integrity is configured but not running",
                 (hvci == HvciState.Off
                     ? "Core isolation > Memory Integrity is turned off. "
                     : "Memory Integrity is switched on in the settings but is not running (a restart may be pending, or an incompatible driver or missing CPU virtualisation blocks it). ")
                 + "With it on, Windows refuses to load many vulnerable or unsigned kernel drivers that cheats rely on. It is off by default on many PCs and some gamers turn it off for performance, so on its own this is context.",
-                registryKey: @"HKLM\SYSTEM\CurrentControlSet\Control\DeviceGuard\Scenarios\HypervisorEnforcedCodeIntegrity",
-                metadata: Meta(), fingerprintKey: "security:hvci");
+                path: @"HKLM\SYSTEM\CurrentControlSet\Control\DeviceGuard\Scenarios\HypervisorEnforcedCodeIntegrity",
+                metadata: Meta(), subject: "security:hvci");
         }
         else if (hvci == HvciState.Unknown)
         {
@@ -129,19 +129,19 @@ public sealed class SecurityStateModule : IScanModule
         // unsupported, produces just the Note from the reader.
         if (dmaProtection == false)
         {
-            run.Report(FindingCategory.System, Severity.None, EvidenceKind.ConfiguredValue, 5,
+            run.Report(FindingCategory.SystemConfiguration, Severity.Info, EvidenceKind.Configuration, 5,
                 "Kernel DMA Protection is off",
                 "Windows reports Kernel DMA Protection as off. It blocks devices from reading memory directly before they are trusted, which is what DMA cheat cards do. Most desktop motherboards do not support or enable it, so this is very common; listed for context next to the DMA hardware checks.",
-                metadata: Meta(), fingerprintKey: "security:dmaprotection");
+                metadata: Meta(), subject: "security:dmaprotection");
         }
 
         if (blocklistOff)
         {
-            run.Report(FindingCategory.System, Severity.Info, EvidenceKind.ConfiguredValue, 20,
+            run.Report(FindingCategory.SystemConfiguration, Severity.Info, EvidenceKind.Configuration, 20,
                 "Microsoft vulnerable driver blocklist is turned off",
                 "VulnerableDriverBlocklistEnable is 0, so Windows no longer blocks known-vulnerable signed drivers. Kernel cheats and spoofers often load through such a driver. It is also turned off by some users to run old hardware, RGB or fan-control tools that Windows blocks.",
-                registryKey: @"HKLM\SYSTEM\CurrentControlSet\Control\CI\Config",
-                metadata: Meta(), fingerprintKey: "security:driverblocklist");
+                path: @"HKLM\SYSTEM\CurrentControlSet\Control\CI\Config",
+                metadata: Meta(), subject: "security:driverblocklist");
         }
 
         // Weight 40 at Notice is the only above-Info finding here. It relies on blocklistOff,
@@ -153,13 +153,13 @@ public sealed class SecurityStateModule : IScanModule
             var meta = Meta();
             meta["combination"] = "Memory Integrity off + vulnerable driver blocklist off"
                 + (secureBoot is SecureBootState.Off or SecureBootState.LegacyBios ? " + no Secure Boot" : "");
-            run.Report(FindingCategory.System, Severity.Notice, EvidenceKind.ConfiguredValue, 40,
+            run.Report(FindingCategory.SystemConfiguration, Severity.Low, EvidenceKind.Configuration, 40,
                 "Kernel driver protections are both off",
                 "Memory Integrity is not running and the vulnerable driver blocklist has been explicitly turned off. "
                 + "Together these let a known-vulnerable driver load, which is the usual way kernel cheats and HWID spoofers get into the kernel. "
                 + "The blocklist value is normally only 0 when it was switched off in Windows Security or the registry. "
                 + "Innocent reasons exist (old hardware tools, overclocking or fan utilities that Windows blocks), so ask the player why, and compare with the kernel driver findings.",
-                metadata: meta, fingerprintKey: "security:weak-kernel-protections");
+                metadata: meta, subject: "security:weak-kernel-protections");
         }
 
         return Task.CompletedTask;

@@ -122,12 +122,12 @@ public sealed class ShadowCopyModule : IScanModule
             // without a dash fall back to the name minus extension.
             string programGuess = name.Contains('-') ? name[..name.LastIndexOf('-')] : Path.GetFileNameWithoutExtension(name);
 
-            context.MatchArtifact(run, programGuess, "Restore point (deleted prefetch)", EvidenceKind.Prefetch, snap.Created,
+            context.MatchArtifact(run, programGuess, "Restore point (deleted prefetch)", EvidenceKind.Execution, snap.Created,
                 new Dictionary<string, string>
                 {
                     ["prefetchFile"]  = name,
                     ["restorePoint"]  = snap.Created.ToString("u"),
-                }, confidenceFloor: true);
+                });
         }
 
         var survivingPaths = new List<string>();
@@ -139,7 +139,7 @@ public sealed class ShadowCopyModule : IScanModule
                 ["restorePoint"] = snap.Created.ToString("u"),
             };
 
-            var f = context.MatchArtifact(run, shadow, "Restore point (deleted file)", EvidenceKind.RestorePoint, snap.Created, extra, confidenceFloor: true);
+            var f = context.MatchArtifact(run, shadow, "Restore point (deleted file)", EvidenceKind.Deletion, snap.Created, extra);
             // A non-null result means the path matched a known artifact and was reported on its
             // own; only unmatched files go into the summary below.
             if (f is not null)
@@ -154,20 +154,20 @@ public sealed class ShadowCopyModule : IScanModule
         // Twenty is the threshold at which ordinary Windows cleanup is no longer a likely cause.
         if (deletedTraces.Count >= 20)
         {
-            run.Report(FindingCategory.Tampering, Severity.Medium, EvidenceKind.RestorePoint, 20,
+            run.Report(FindingCategory.AntiForensics, Severity.Medium, EvidenceKind.Deletion, 20,
                 $"{deletedTraces.Count} prefetch files exist in a restore point but were deleted since",
                 "Windows removes old prefetch files on its own, but only a few at a time. Many disappearing between a restore point and now suggests the Prefetch folder was cleaned.",
-                correlationKey: "prefetch:cleared",
-                extra: new Dictionary<string, string> { ["examples"] = string.Join(", ", deletedTraces.Keys.Take(30)) });
+                subject: "prefetch:cleared",
+                metadata: new Dictionary<string, string> { ["examples"] = string.Join(", ", deletedTraces.Keys.Take(30)) });
         }
 
         if (survivingPaths.Count > 0)
         {
-            run.Report(FindingCategory.SuspiciousFile, Severity.Info, EvidenceKind.RestorePoint, 10,
+            run.Report(FindingCategory.HistoricalActivity, Severity.Info, EvidenceKind.Deletion, 10,
                 $"Restore points hold {survivingPaths.Count} program(s), archive(s) or script(s) deleted since",
                 "These files were in the user's folders when a restore point was taken and are gone now. They can be recovered from the restore point if staff need to inspect them.",
-                correlationKey: "shadow:deleted",
-                extra: survivingPaths.Take(40).ToDictionary(p => p, p => recovered[p].Snap.Created.ToString("yyyy-MM-dd")));
+                subject: "shadow:deleted",
+                metadata: survivingPaths.Take(40).ToDictionary(p => p, p => recovered[p].Snap.Created.ToString("yyyy-MM-dd")));
         }
 
         return Task.CompletedTask;

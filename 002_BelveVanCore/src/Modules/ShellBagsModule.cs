@@ -242,7 +242,7 @@ public sealed class ShellBagsModule : IScanModule
                     - (hit.Match.MatchedOn == "folder name" ? 10 : 0), 0, 100);
                 run.Report(new Finding
                 {
-                    Category = FindingCategory.FolderEvidence,
+                    Category = FindingCategory.HistoricalActivity,
                     Severity = TextUtil.MinSeverity(indicator.Severity, gone ? Severity.High : Severity.Medium),
                     Kind = gone ? EvidenceKind.Deletion : EvidenceKind.Presence,
                     Confidence = confidence,

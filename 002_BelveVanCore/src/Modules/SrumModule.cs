@@ -2,7 +2,6 @@ using BelveVan.Core.Forensics;
 using BelveVan.Core.Scanning;
 using BelveVan.Shared;
 using Microsoft.Isam.Esent.Interop;
-using Microsoft.Isam.Esent.Interop.Windows10;
 
 namespace BelveVan.Core.Modules;
 
@@ -91,7 +90,7 @@ public sealed class SrumModule : IScanModule
                 // no network rows get no network value.
                 if (app.BytesSent + app.BytesReceived > 0)
                     values["network"] = $"{app.BytesSent / 1024:N0} KB sent, {app.BytesReceived / 1024:N0} KB received";
-                context.MatchArtifact(run, app.Path, "SRUM", EvidenceKind.ExecutionResidue, app.Last, values, informational: true);
+                context.MatchArtifact(run, app.Path, "SRUM", EvidenceKind.Execution, app.Last, values);
             }
         }
         finally { ForensicUtil.DeleteTemp(work); }

@@ -30,10 +30,10 @@ public sealed class SystemConfigModule : IScanModule
         {
             // Prefetch is scored lower than a disabled EventLog or BAM because performance guides
             // commonly turn it off.
-            run.Report(FindingCategory.AntiForensics, Severity.Warning, EvidenceKind.Inferred, 35,
+            run.Report(FindingCategory.AntiForensics, Severity.Medium, EvidenceKind.Configuration, 35,
                 "Prefetch is disabled",
                 "EnablePrefetcher is 0, so Windows no longer records program executions in Prefetch. Some \"FPS boost\" guides do this, but it also hides execution history.",
-                evidencePath: @"HKLM\SYSTEM\CurrentControlSet\Control\Session Manager\Memory Management\PrefetchParameters");
+                path: @"HKLM\SYSTEM\CurrentControlSet\Control\Session Manager\Memory Management\PrefetchParameters");
         }
 
         if (Reg.GetInt(RegistryHive.CurrentUser,
@@ -41,7 +41,7 @@ public sealed class SystemConfigModule : IScanModule
                 "Start_TrackProgs") == 0)
         {
             // Scored low because turning off launch tracking is a normal privacy setting.
-            run.Report(FindingCategory.AntiForensics, Severity.Notice, EvidenceKind.Inferred, 15,
+            run.Report(FindingCategory.AntiForensics, Severity.Low, EvidenceKind.Configuration, 15,
                 "Program launch tracking is disabled",
                 "\"Let Windows track app launches\" is off (Settings > Privacy). It is a normal privacy choice; it also means UserAssist history is missing.");
         }
@@ -54,7 +54,7 @@ public sealed class SystemConfigModule : IScanModule
              "No event logs are being recorded."),
             ("bam", "Background Activity Moderator is disabled", Severity.Critical, 55,
              "BAM execution records are no longer written."),
-            ("SysMain", "SysMain (Superfetch) service is disabled", Severity.Notice, 20,
+            ("SysMain", "SysMain (Superfetch) service is disabled", Severity.Low, 20,
              "Prefetch depends on SysMain. Many gaming tweak guides disable it for performance; it also stops execution tracing."),
         })
         {
@@ -62,8 +62,8 @@ public sealed class SystemConfigModule : IScanModule
             if (Reg.GetInt(RegistryHive.LocalMachine,
                     $@"SYSTEM\CurrentControlSet\Services\{service}", "Start") == 4)
             {
-                run.Report(FindingCategory.AntiForensics, level, EvidenceKind.Inferred, points, title, impact,
-                    evidencePath: $@"HKLM\SYSTEM\CurrentControlSet\Services\{service}");
+                run.Report(FindingCategory.AntiForensics, level, EvidenceKind.Configuration, points, title, impact,
+                    path: $@"HKLM\SYSTEM\CurrentControlSet\Services\{service}");
             }
         }
 
@@ -78,29 +78,29 @@ public sealed class SystemConfigModule : IScanModule
         // fire.
         if (boot.Contains("TESTSIGNING", StringComparison.OrdinalIgnoreCase))
         {
-            run.Report(FindingCategory.System, Severity.Critical, EvidenceKind.Inferred, 60,
+            run.Report(FindingCategory.SystemConfiguration, Severity.Critical, EvidenceKind.Configuration, 60,
                 "Driver test-signing mode is enabled",
                 "Windows was booted with TESTSIGNING, which allows loading kernel drivers that are not signed by Microsoft. Kernel cheats commonly require this.",
-                extra: new() { ["systemStartOptions"] = boot });
+                metadata: new() { ["systemStartOptions"] = boot });
         }
 
         if (boot.Contains("DISABLE_INTEGRITY_CHECKS", StringComparison.OrdinalIgnoreCase) ||
             boot.Contains("NOINTEGRITYCHECKS", StringComparison.OrdinalIgnoreCase))
         {
-            run.Report(FindingCategory.System, Severity.Critical, EvidenceKind.Inferred, 65,
+            run.Report(FindingCategory.SystemConfiguration, Severity.Critical, EvidenceKind.Configuration, 65,
                 "Kernel code-integrity checks are disabled",
                 "Windows was booted with driver signature enforcement disabled.",
-                extra: new() { ["systemStartOptions"] = boot });
+                metadata: new() { ["systemStartOptions"] = boot });
         }
 
         // The leading space stops a match inside another word, so "NODEBUG" does not count as
         // kernel debugging.
         if (boot.Contains(" DEBUG", StringComparison.OrdinalIgnoreCase))
         {
-            run.Report(FindingCategory.System, Severity.Warning, EvidenceKind.Inferred, 35,
+            run.Report(FindingCategory.SystemConfiguration, Severity.Medium, EvidenceKind.Configuration, 35,
                 "Kernel debugging is enabled",
                 "The system was booted with kernel debugging enabled.",
-                extra: new() { ["systemStartOptions"] = boot });
+                metadata: new() { ["systemStartOptions"] = boot });
         }
 
         // All boot checks read one value, so they count as one examined source.
@@ -153,7 +153,7 @@ public sealed class SystemConfigModule : IScanModule
         {
             // A policy switch-off alone is only a Notice. The exclusions below carry the heavier
             // scores.
-            run.Report(FindingCategory.System, Severity.Notice, EvidenceKind.Inferred, 20,
+            run.Report(FindingCategory.SystemConfiguration, Severity.Low, EvidenceKind.Configuration, 20,
                 "Microsoft Defender is disabled by policy",
                 "Defender real-time protection is turned off through policy. Cheat providers often instruct users to do this.");
         }
@@ -222,22 +222,22 @@ public sealed class SystemConfigModule : IScanModule
 
                     // When a known artifact matches this exclusion, the generic exclusion report
                     // for it is skipped.
-                    if (context.MatchArtifact(run, excluded, "Defender exclusion", EvidenceKind.Inferred) != null) continue;
+                    if (context.MatchArtifact(run, excluded, "Defender exclusion", EvidenceKind.Configuration) != null) continue;
 
                     // "Processes" needs its own case because trimming the trailing 's' would give
                     // "Processe". "Paths" becomes "path" and "Extensions" becomes "extension".
                     string label = kind == "Processes" ? "process" : kind.TrimEnd('s').ToLowerInvariant();
 
-                    run.Report(FindingCategory.System,
-                        suspicious ? Severity.Warning : Severity.Info,
-                        EvidenceKind.Inferred,
+                    run.Report(FindingCategory.SystemConfiguration,
+                        suspicious ? Severity.Medium : Severity.Info,
+                        EvidenceKind.Configuration,
                         suspicious ? 40 : 10,
                         $"Defender {label} exclusion: {excluded}",
                         suspicious
                             ? "Microsoft Defender is told to ignore a user-writable location, a whole drive or an executable file type. Cheat loaders frequently ask users to add such exclusions."
                             : "Defender exclusion recorded for context.",
-                        evidencePath: excluded,
-                        extra: new() { ["exclusionType"] = kind, ["setBy"] = rootKey.Contains("Policies") ? "policy" : "Defender settings" });
+                        path: excluded,
+                        metadata: new() { ["exclusionType"] = kind, ["setBy"] = rootKey.Contains("Policies") ? "policy" : "Defender settings" });
                 }
             }
         }

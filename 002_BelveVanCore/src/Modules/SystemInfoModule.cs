@@ -93,13 +93,13 @@ public sealed class SystemInfoModule : IScanModule
             var vmEvidence = new Dictionary<string, string> { ["bios"] = bios };
             if (hypervisor is not null)
                 vmEvidence["hypervisor"] = hypervisor;
-            run.Report(FindingCategory.Advisory, Severity.Medium, EvidenceKind.Config, 40,
+            run.Report(FindingCategory.ScanIntegrity, Severity.Medium, EvidenceKind.Configuration, 40,
                 "Scan is running inside a virtual machine",
                 (biosMarker is not null
                     ? $"BIOS identifies the system as \"{bios}\". "
                     : $"The processor reports the {hypervisor} hypervisor. ")
                 + "A scan performed in a VM may not reflect the PC used to play.",
-                evidence: vmEvidence);
+                metadata: vmEvidence);
         }
 
         // Counts the fixed set of items this module checks, whatever their outcome.
@@ -107,16 +107,16 @@ public sealed class SystemInfoModule : IScanModule
 
         // Anti-evasion: a fresh install or a just-rebooted machine can erase the evidence people hide.
         if (sys.OsInstallDate is { } installed && DateTimeOffset.UtcNow - installed < TimeSpan.FromDays(3))
-            run.Report(FindingCategory.Anomaly, Severity.Informational, EvidenceKind.Config, 15,
+            run.Report(FindingCategory.AntiForensics, Severity.Info, EvidenceKind.Configuration, 15,
                 "Windows was installed very recently",
                 $"Windows records an install date of {installed:u}. Big Windows feature updates also reset this date, so it often just means an update; a real fresh install erases most historical artifacts, so compare with the date of the incident and the oldest Prefetch / event log records.",
-                when: installed);
+                timestamp: installed);
 
         // Boot time derived above is always filled, so this check always runs.
         if (sys.LastBootTime is { } boot && DateTimeOffset.UtcNow - boot < TimeSpan.FromMinutes(15))
-            run.Report(FindingCategory.Advisory, Severity.Informational, EvidenceKind.Config, 10,
+            run.Report(FindingCategory.ScanIntegrity, Severity.Info, EvidenceKind.Configuration, 10,
                 "System was restarted shortly before the scan",
-                $"Last boot at {boot:u}. A restart clears live evidence such as running processes and loaded drivers.", when: boot);
+                $"Last boot at {boot:u}. A restart clears live evidence such as running processes and loaded drivers.", timestamp: boot);
 
         return Task.CompletedTask;
     }

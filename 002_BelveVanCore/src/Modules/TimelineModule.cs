@@ -48,11 +48,11 @@ public sealed class TimelineModule : IScanModule
         values["Temp files (top level)"] = tempCount.ToString();
         values["Recent items"] = recentCount.ToString();
 
-        run.Report(FindingCategory.General, Severity.Info, EvidenceKind.Command, 5,
+        run.Report(FindingCategory.HistoricalActivity, Severity.Info, EvidenceKind.Presence, 5,
             "System timeline",
             "Key moments on this PC, newest first. Staff compare these with the reported incident: " +
             "a fresh Windows install, a reboot, or cleared folders just before the check deserve a closer look.",
-            null, null, values, key: "timeline");
+            null, null, values, subject: "timeline");
 
         // Cleanup just before the scan: evidence of deletion is itself a signal.
         var lastBoot = sys.LastBootTime;
@@ -64,52 +64,52 @@ public sealed class TimelineModule : IScanModule
         // Fires only when the bin holds no items and its folder changed within the last 24 hours.
         if (recycleCount == 0 && recycleWrite is { } recycleTime && now - recycleTime < TimeSpan.FromHours(24))
         {
-            run.Report(FindingCategory.Traces, Severity.Notice, EvidenceKind.FileSystemArtifact, 25,
+            run.Report(FindingCategory.AntiForensics, Severity.Low, EvidenceKind.Tampering, 25,
                 "Recycle Bin was emptied shortly before the scan",
                 $"The Recycle Bin is empty and was last changed {Ago(now - recycleTime)} ago ({recycleTime:u}). " +
                 "Emptying it is normal housekeeping, but also removes evidence of deleted tools.",
-                timeUtc: recycleTime, key: "cleanup:recyclebin");
+                timestamp: recycleTime, subject: "cleanup:recyclebin");
         }
 
         if (installed && recentlyBooted && tempCount < 10 && tempWrite is { } tempTime && now - tempTime < TimeSpan.FromHours(24))
         {
-            run.Report(FindingCategory.Traces, Severity.Notice, EvidenceKind.FileSystemArtifact, 25,
+            run.Report(FindingCategory.AntiForensics, Severity.Low, EvidenceKind.Tampering, 25,
                 "Temp folder was cleared shortly before the scan",
                 $"The user Temp folder holds only {tempCount} files and changed {Ago(now - tempTime)} ago. " +
                 "Temp normally accumulates files; cleaner tools empty it.",
-                Path.GetTempPath(), timeUtc: tempTime, key: "cleanup:temp");
+                Path.GetTempPath(), timestamp: tempTime, subject: "cleanup:temp");
         }
 
         if (installed && recentCount < 5)
         {
-            run.Report(FindingCategory.Traces, Severity.Notice, EvidenceKind.FileSystemArtifact, 25,
+            run.Report(FindingCategory.AntiForensics, Severity.Low, EvidenceKind.Tampering, 25,
                 "Recent items history is nearly empty",
                 $"Only {recentCount} entries exist in Explorer's Recent items although Windows was installed " +
                 "over a week ago. The list is filled by normal use; clearing it hides recently opened files.",
-                Environment.GetFolderPath(Environment.SpecialFolder.Recent), key: "cleanup:recent");
+                Environment.GetFolderPath(Environment.SpecialFolder.Recent), subject: "cleanup:recent");
         }
 
         // Programs recently opened through Explorer, taken from the shortcut files inside Recent.
         var recentPrograms = RecentPrograms(context);
         if (recentPrograms.Count > 0)
         {
-            run.Report(FindingCategory.General, Severity.Info, EvidenceKind.Context, 5,
+            run.Report(FindingCategory.HistoricalActivity, Severity.Info, EvidenceKind.Presence, 5,
                 $"Recently opened programs & archives ({recentPrograms.Count})",
                 "Programs, archives and scripts the user opened through Explorer during the look-back window, " +
                 "newest first. Documents and photos are not listed.",
                 recentPrograms[0].Path, recentPrograms[0].When,
-                NumberedList(recentPrograms.Take(40)), key: "recent-programs");
+                NumberedList(recentPrograms.Take(40)), subject: "recent-programs");
         }
 
         // Fresh executables in Temp.
         var freshTemp = NewTempExecutables(ct);
         if (freshTemp.Count > 0)
         {
-            run.Report(FindingCategory.General, Severity.Info, EvidenceKind.Context, 5,
+            run.Report(FindingCategory.HistoricalActivity, Severity.Info, EvidenceKind.Presence, 5,
                 $"New executables in Temp (last 7 days): {freshTemp.Count}",
                 "Loaders often unpack into Temp. Installers and updaters do too, so this list is context for staff rather than evidence.",
                 freshTemp[0].Path, freshTemp[0].When,
-                NumberedList(freshTemp.Take(40)), key: "temp-executables");
+                NumberedList(freshTemp.Take(40)), subject: "temp-executables");
         }
 
         return Task.CompletedTask;

@@ -46,19 +46,19 @@ public sealed class UsbHistoryModule : IScanModule
             // any device has one.
             var newest = devices.OrderByDescending(d => d.Value).ToList();
             run.Report(
-                FindingCategory.Installed, Severity.Info, EvidenceKind.Context, 10,
+                FindingCategory.Hardware, Severity.Info, EvidenceKind.Presence, 10,
                 $"USB storage devices used on this PC: {devices.Count}",
                 "USB sticks and external drives Windows remembers, newest first. Context for staff: a loader "
                 + "can be run from a stick and unplugged before a check. Compare with the programs that ran "
                 + "from removable or disconnected drives.",
-                time: newest[0].Value,
-                detail: new Dictionary<string, string>
+                timestamp: newest[0].Value,
+                metadata: new Dictionary<string, string>
                 {
                     ["source"] = "USBSTOR, Partition/Diagnostic log",
                     ["devices"] = string.Join("\n", newest.Take(25).Select(d =>
                         d.Value is { } t ? $"{d.Key} (last seen {t:u})" : d.Key)),
                 },
-                evidenceId: "usb-devices");
+                subject: "usb-devices");
         }
         return Task.CompletedTask;
     }
@@ -195,29 +195,29 @@ public sealed class UsbHistoryModule : IScanModule
         // others share one summary finding.
         foreach (var (record, where, near) in ordered.Where(h => h.near).Take(10))
             run.Report(
-                FindingCategory.SuspiciousExecution, Severity.Medium, EvidenceKind.Weak, 30,
+                FindingCategory.HistoricalActivity, Severity.Medium, EvidenceKind.Execution, 30,
                 $"Program ran from a {where} while FiveM was in use: {Path.GetFileName(record.Path)}",
                 $"{record.Source} records \"{record.Path}\" running at {record.Time:u}, close to a FiveM session, "
                 + $"from a {where}. Running a tool from a stick and unplugging it leaves no file behind. "
                 + "Ask the player what it was.",
-                file: record.Path, time: record.Time,
-                detail: new Dictionary<string, string> { ["source"] = record.Source, ["drive"] = where });
+                path: record.Path, timestamp: record.Time,
+                metadata: new Dictionary<string, string> { ["source"] = record.Source, ["drive"] = where });
 
         var others = ordered.Where(h => !h.near).ToList();
         if (others.Count > 0)
             run.Report(
-                FindingCategory.SuspiciousExecution, Severity.Medium, EvidenceKind.Weak, 20,
+                FindingCategory.HistoricalActivity, Severity.Medium, EvidenceKind.Execution, 20,
                 $"{others.Count} program(s) ran from a USB or disconnected drive",
                 "Execution records name programs on drives that are removable or no longer connected. "
                 + "Usually installers and portable apps; listed so staff can spot a tool name they know.",
-                time: others[0].record.Time,
-                detail: new Dictionary<string, string>
+                timestamp: others[0].record.Time,
+                metadata: new Dictionary<string, string>
                 {
                     ["source"] = string.Join(", ", others.Select(o => o.record.Source).Distinct()),
                     ["programs"] = string.Join("\n", others.Take(30).Select(o =>
                         $"{o.record.Time:u}  {o.record.Path}  ({o.where})")),
                 },
-                evidenceId: "usb-executions");
+                subject: "usb-executions");
     }
 
     /// <summary>

@@ -88,13 +88,13 @@ public sealed class UsnJournalModule : IScanModule
             if (error == NativeMethods.ERROR_JOURNAL_NOT_ACTIVE && isSystemVolume)
             {
                 // On the system volume the journal is active by default; it being gone is meaningful.
-                run.Report(FindingCategory.Anomaly, Severity.Suspicious, EvidenceKind.Behavior, 60,
+                run.Report(FindingCategory.AntiForensics, Severity.Medium, EvidenceKind.Tampering, 60,
                     $"USN journal is disabled on {volume}", "The NTFS change journal is active by default on the Windows drive. It being disabled means it was deleted (e.g. 'fsutil usn deletejournal') and not yet recreated.", volume);
             }
             else if (error == NativeMethods.ERROR_JOURNAL_NOT_ACTIVE)
             {
                 // A fresh disk does not automatically have a change journal, so this is a legitimate setup.
-                run.Report(FindingCategory.Anomaly, Severity.Info, EvidenceKind.Behavior, 5,
+                run.Report(FindingCategory.AntiForensics, Severity.Info, EvidenceKind.Tampering, 5,
                     $"USN journal is disabled on {volume}", "This drive has no change journal. That is normal for non-system drives; it just means deleted-file history isn't available there.", volume);
             }
             else
@@ -115,7 +115,7 @@ public sealed class UsnJournalModule : IScanModule
         // ago and journal created 1.5 days ago is 0.5 day apart, so nothing is reported.
         if (isSystemVolume && created is { } cr && DateTimeOffset.UtcNow - cr < TimeSpan.FromDays(3) && (installed is null || cr - installed.Value > TimeSpan.FromDays(1)))
         {
-            run.Report(FindingCategory.Anomaly, Severity.Suspicious, EvidenceKind.Behavior, 65,
+            run.Report(FindingCategory.AntiForensics, Severity.Medium, EvidenceKind.Tampering, 65,
                 $"USN journal on {volume} was recreated recently",
                 $"The change journal was created at {cr:u}, long after Windows was installed{(installed is null ? "" : $" ({installed:u})")}. Deleting the journal erases the history of deleted and renamed files.",
                 volume, cr, new Dictionary<string, string> { ["journalCreated"] = cr.ToString("u") });
@@ -187,7 +187,7 @@ public sealed class UsnJournalModule : IScanModule
         // A threshold of 25 separates a bulk deletion from the few files Windows trims on its own.
         if (recentPrefetch.Count >= 25)
         {
-            run.Report(FindingCategory.Anomaly, Severity.Suspicious, EvidenceKind.Behavior, 65,
+            run.Report(FindingCategory.AntiForensics, Severity.Medium, EvidenceKind.Tampering, 65,
                 $"{recentPrefetch.Count} prefetch files deleted in the last 7 days",
                 "Windows only trims a few prefetch files when the folder is full. Bulk deletion of .pf files is a typical step of trace-cleaning before a PC check.",
                 PrefetchModule.PrefetchDirectory, recentPrefetch.Max(r => r.Time),
@@ -198,7 +198,7 @@ public sealed class UsnJournalModule : IScanModule
         {
             // WHY: updaters and installers delete executables routinely. This is context for staff —
             // correlating the name, time and path with the reported incident — not evidence on its own.
-            run.Report(FindingCategory.Behaviour, Severity.Info, EvidenceKind.Deleted, 10,
+            run.Report(FindingCategory.HistoricalActivity, Severity.Info, EvidenceKind.Deletion, 10,
                 $"{deletedExecutables.Count} executable file(s) deleted on {volume} in the look-back window",
                 "Context for staff, including normal updater and installer activity. Compare names and times with the reported incident.",
                 volume, deletedExecutables.Max(r => r.Time),
@@ -281,7 +281,7 @@ public sealed class UsnJournalModule : IScanModule
             deletedExecutables.Add(record);
         }
 
-        var kind = deleted ? EvidenceKind.Deleted : EvidenceKind.Operational;
+        var kind = deleted ? EvidenceKind.Deletion : EvidenceKind.Modification;
         var action = deleted ? "deleted" : renamedTo ? "renamed" : "created";
         Dictionary<string, string> data = new()
         {
@@ -308,9 +308,9 @@ public sealed class UsnJournalModule : IScanModule
             && oldNames.TryGetValue(record.FileReference, out var old)
             && ExecutableExtensions.Contains(Path.GetExtension(old))
             && DisguiseExtensions.Contains(extension)
-            && context.MatchArtifact(run, old, "USN journal (renamed from)", EvidenceKind.Suggestive, record.Time, data) == null)
+            && context.MatchArtifact(run, old, "USN journal (renamed from)", EvidenceKind.Modification, record.Time, data) == null)
         {
-            run.Report(FindingCategory.Anomaly, Severity.Notable, EvidenceKind.Suggestive, 40,
+            run.Report(FindingCategory.AntiForensics, Severity.Low, EvidenceKind.Modification, 40,
                 $"Executable renamed to \"{record.FileName}\"", $"\"{old}\" was renamed to \"{record.FileName}\", changing an executable extension to a non-executable one. This is used to hide programs from casual inspection.",
                 record.FileName, record.Time, data, PathUtil.FileNameKey(old));
         }

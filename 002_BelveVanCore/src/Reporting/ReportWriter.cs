@@ -74,9 +74,9 @@ details{color:var(--muted)}.note{color:var(--muted);font-size:12px;margin-top:24
 
         sb.Append("<h2>Findings</h2>");
         if (r.Findings.Count == 0) sb.Append("<p class=\"k\">No findings.</p>");
-        // Alert findings are listed first. OrderBy is stable, so the other categories keep their
+        // Correlation findings are listed first. OrderBy is stable, so the other categories keep their
         // first-seen order, as do findings within a group.
-        foreach (var cat in r.Findings.GroupBy(f => f.Category).OrderBy(g => g.Key == FindingCategory.Alert ? 0 : 1))
+        foreach (var cat in r.Findings.GroupBy(f => f.Category).OrderBy(g => g.Key == FindingCategory.Correlation ? 0 : 1))
         {
             sb.Append($"<h2>{E(cat.Key.ToString())}</h2>");
             foreach (var f in cat)

@@ -106,10 +106,10 @@ public sealed class ScanContext
         // A fingerprint that fits is stronger evidence than a name that fits.
         var indicator = match.Indicator;
         var wasHashed = match.MatchedOn is "SHA-256" or "SHA-1";
-        // Indicator confidence 70 matched by hash becomes 90, and a Historic kind adds 10 to make
-        // 100. Confidence 95 Historic becomes 105, which the clamp below caps at 100.
+        // Indicator confidence 70 matched by hash becomes 90, and an Execution kind adds 10 to make
+        // 100. Confidence 95 Execution becomes 105, which the clamp below caps at 100.
         var confidence = wasHashed ? Math.Max(90, indicator.Confidence) : indicator.Confidence;
-        if (kind == EvidenceKind.Historic) confidence += 10;
+        if (kind == EvidenceKind.Execution) confidence += 10;
 
         var details = metadata is null
             ? new Dictionary<string, string>()
@@ -135,16 +135,16 @@ public sealed class ScanContext
         }
 
         var reason = match.Describe();
-        if (kind == EvidenceKind.Historic)
+        if (kind == EvidenceKind.Execution)
             reason += $" {source} records that this program was executed.";
-        if (!exists && isLocalPath && !unc && kind == EvidenceKind.Historic)
+        if (!exists && isLocalPath && !unc && kind == EvidenceKind.Execution)
             reason += " The file no longer exists at the recorded path.";
 
-        // Any hash match is reported as Confirmed regardless of the indicator's own severity.
+        // Any hash match is reported as Critical regardless of the indicator's own severity.
         return run.Report(new Finding
         {
-            Category = FindingCategory.Artifact,
-            Severity = wasHashed ? Severity.Confirmed : indicator.Severity,
+            Category = FindingCategory.KnownCheatArtifact,
+            Severity = wasHashed ? Severity.Critical : indicator.Severity,
             Kind = kind,
             Confidence = Math.Clamp(confidence, 0, 100),
             Title = $"{indicator.Name} trace in {source}",

@@ -49,7 +49,6 @@ public sealed class ScanEngine
         new Core.Modules.EventLogModule(),
         new Core.Modules.PersistenceModule(),
         new Core.Modules.HardwareModule(),
-        new Core.Modules.DmaHardwareModule(),
         new Core.Modules.MacroModule(),
         new Core.Modules.HardwareIdModule(),
         new Core.Modules.CitizenFxLogModule(),
@@ -214,7 +213,7 @@ public sealed class ScanEngine
             DefinitionsSignatureValid = database.SignatureValid,
             ScannerSha256 = Environment.ProcessPath is { } exe ? FileHasher.Sha256(exe) : null,
             Elevated = context.IsElevated,
-            Completed = report.Modules.All(m => m.Status is not (ModuleStatus.Skipped or ModuleStatus.Error)),
+            Completed = report.Modules.All(m => m.Status is not (ModuleStatus.Skipped or ModuleStatus.Failed)),
             ScanType = options.ScanType,
             PathsRedacted = options.RedactPaths,
             // The authenticode signature of the scanner, so the platform can tell whether the copy
@@ -261,7 +260,7 @@ public sealed class ScanEngine
             // Task.Run keeps a module that blocks synchronously off the caller's thread. The token
             // only stops the task from starting; after that the module has to observe it itself.
             await Task.Run(() => module.RunAsync(context, run, ct), ct).ConfigureAwait(false);
-            result.Status = run.IsPartial ? ModuleStatus.Partial : ModuleStatus.Ok;
+            result.Status = run.IsPartial ? ModuleStatus.Partial : ModuleStatus.Completed;
         }
         catch (OperationCanceledException)
         {
@@ -271,7 +270,7 @@ public sealed class ScanEngine
         }
         catch (Exception ex)
         {
-            result.Status = ModuleStatus.Error;
+            result.Status = ModuleStatus.Failed;
             run.Note(ex.GetType().Name + ": " + ex.Message);
         }
         sw.Stop();

@@ -115,7 +115,7 @@ internal static class SelfChecks
         modules
             .Where(m => !PathUtil.IsUnder(m, windowsDir) && !PathUtil.IsUnder(m, ownDir))
             .Where(m => m.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
-            .Where(m => verify(m).State is SignatureState.NotSigned or SignatureState.Untrusted)
+            .Where(m => verify(m).State is SignatureState.Unsigned or SignatureState.Invalid)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 

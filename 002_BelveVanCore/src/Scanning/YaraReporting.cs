@@ -38,7 +38,7 @@ public static class YaraReporting
 
             run.Report(new Finding
             {
-                Category = FindingCategory.Artifact,
+                Category = FindingCategory.KnownCheatArtifact,
                 Severity = m.Rule.Severity,
                 Kind = kind,
                 Confidence = m.Rule.Confidence,
