@@ -295,6 +295,8 @@ public sealed class ScanEngine
 
     public static bool IsElevated()
     {
+        // WindowsIdentity exists only on Windows.
+        if (!OperatingSystem.IsWindows()) return false;
         using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
         var principal = new System.Security.Principal.WindowsPrincipal(identity);
         return principal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);

@@ -35,11 +35,12 @@ internal static class SelfChecks
 
         // Each check is independent, so the list can hold any combination of warnings, or be
         // empty.
-        if (DebuggerAttached())
+        // The debugger and remote-session checks call Windows functions.
+        if (OperatingSystem.IsWindows() && DebuggerAttached())
         {
             warnings.Add("A debugger was attached to the scanner while it ran. Developers do this; a player has no reason to.");
         }
-        if (IsRemoteSession())
+        if (OperatingSystem.IsWindows() && IsRemoteSession())
         {
             warnings.Add("The scan ran in a Remote Desktop session, so it may not have run on the PC the player sits at.");
         }
