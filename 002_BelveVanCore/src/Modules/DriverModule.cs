@@ -37,7 +37,7 @@ public sealed class DriverModule : IScanModule
             ct.ThrowIfCancellationRequested();
             run.Examined();
 
-            if (context.MatchArtifact(run, path, "loaded kernel driver", EvidenceKind.Live) != null)
+            if (context.MatchArtifact(run, path, "loaded kernel driver", EvidenceKind.Live, timestamp: null) != null)
                 continue;
 
             // A known vulnerable or malicious driver produces its own finding, so the location
@@ -83,7 +83,7 @@ public sealed class DriverModule : IScanModule
 
             var serviceDetails = new Dictionary<string, string> { ["service"] = name, ["start"] = key.GetValue("Start")?.ToString() ?? "" };
             if (context.MatchArtifact(run, normalized, "driver service", EvidenceKind.Configuration,
-                    metadata: serviceDetails) != null)
+                    timestamp: null, metadata: serviceDetails) != null)
                 continue;
 
             // Drivers already loaded were hash-checked in the first loop; skipping them here

@@ -110,7 +110,7 @@ public sealed class HardwareModule : IScanModule
                     },
                     // Key the finding to the rule, not the device, so devices matching the same
                     // rule merge into one entry in the review list.
-                    dedupKey: "hw:" + rule.Prefix.ToLowerInvariant());
+                    subject: "hw:" + rule.Prefix.ToLowerInvariant());
             }
         }
         return Task.CompletedTask;

@@ -222,7 +222,7 @@ public sealed class SystemConfigModule : IScanModule
 
                     // When a known artifact matches this exclusion, the generic exclusion report
                     // for it is skipped.
-                    if (context.MatchArtifact(run, excluded, "Defender exclusion", EvidenceKind.Configuration) != null) continue;
+                    if (context.MatchArtifact(run, excluded, "Defender exclusion", EvidenceKind.Configuration, timestamp: null) != null) continue;
 
                     // "Processes" needs its own case because trimming the trailing 's' would give
                     // "Processe". "Paths" becomes "path" and "Extensions" becomes "extension".
