@@ -392,7 +392,7 @@ public sealed class ExplorerHistoryModule : IScanModule
         return null;
     }
 
-    static void Report(ModuleRun run, IndicatorMatch match, string source, string value, int position, int count,
+    internal static void Report(ModuleRun run, IndicatorMatch match, string source, string value, int position, int count,
         DateTimeOffset? time, string title, string reason, string registryKey, EvidenceKind kind = EvidenceKind.Presence)
     {
         var indicator = match.Indicator;
