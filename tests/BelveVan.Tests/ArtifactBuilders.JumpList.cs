@@ -8,7 +8,7 @@ internal static partial class ArtifactBuilders
     private const uint CfbEndOfChain = 0xFFFFFFFE, CfbNoStream = 0xFFFFFFFF;
 
     /// <summary>A shell link whose LinkInfo holds <paramref name="target"/> as its ANSI local base path.</summary>
-    public static byte[] ShellLink(string target)
+    public static byte[] MinimalShellLink(string target)
     {
         // The base path, then an empty common path suffix.
         var path = Encoding.ASCII.GetBytes(target + "\0\0");

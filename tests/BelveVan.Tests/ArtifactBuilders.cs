@@ -5,7 +5,7 @@ using Snappier;
 namespace BelveVan.Tests;
 
 /// <summary>Builds forensic artifact files byte by byte, in the formats the readers parse.</summary>
-internal static class ArtifactBuilders
+internal static partial class ArtifactBuilders
 {
     /// <summary>
     /// An uncompressed version-30 Prefetch file: header, file information (the 224-byte layout, or
