@@ -1,0 +1,67 @@
+using System.Text;
+using BelveVan.Core.Detection;
+using BelveVan.Core.Modules;
+using BelveVan.Core.Scanning;
+using Xunit;
+
+namespace BelveVan.Tests;
+
+[Collection("Environment")]
+public class PersistenceTests
+{
+    const string Definitions = """
+        {"version": "1", "indicators": [
+          {"id": "test-loader", "name": "TestLoader", "fileNames": ["loader.exe"], "domains": ["cheat.example"]}
+        ]}
+        """;
+
+    static DetectionDatabase Database() => DetectionDatabase.FromBytes(Encoding.UTF8.GetBytes(Definitions), null, "test");
+
+    [Theory]
+    [InlineData("\"C:\\Program Files\\Tool\\tool.exe\" --silent", @"C:\Program Files\Tool\tool.exe")]
+    [InlineData("cmd /c start \"\" \"C:\\x\\tool.exe\" -a", @"C:\x\tool.exe")]
+    [InlineData("rundll32.exe \"C:\\x\\helper.dll\",Start", @"C:\x\helper.dll")]
+    [InlineData("rundll32 C:\\x\\helper.dll,Start 1", @"C:\x\helper.dll")]
+    [InlineData("powershell.exe -NoProfile -ExecutionPolicy Bypass -File \"C:\\x\\run.ps1\" -q", @"C:\x\run.ps1")]
+    [InlineData("  ", null)]
+    public void ExecutableFromCommand_UnwrapsLaunchers(string command, string? expected) =>
+        Assert.Equal(expected, PersistenceModule.ExecutableFromCommand(command));
+
+    [Fact]
+    public void MatchHost_MatchesSubdomainsOfListedDomainsOnly()
+    {
+        var db = Database();
+        Assert.Equal("test-loader", DnsCacheModule.MatchHost(db, "cdn.eu.cheat.example")?.Indicator.Id);
+        Assert.Null(DnsCacheModule.MatchHost(db, "mycheat.example"));
+    }
+
+    [Fact]
+    public async Task StartupShortcutToListedProgram_IsReported()
+    {
+        var home = Directory.CreateTempSubdirectory("belvevan-test-");
+        var saved = (Home: Environment.GetEnvironmentVariable("HOME"), Config: Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"));
+        try
+        {
+            Environment.SetEnvironmentVariable("HOME", home.FullName);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home.FullName, "config"));
+            var startup = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                "Microsoft", "Windows", "Start Menu", "Programs", "Startup"));
+            File.WriteAllBytes(Path.Combine(startup.FullName, "Loader.lnk"), ArtifactBuilders.ShellLink(@"C:\Tools\loader.exe"));
+
+            var context = new ScanContext(new ScanOptions(), Database());
+            var module = new PersistenceModule();
+            await module.RunAsync(context, new ModuleRun(context, module.Name), CancellationToken.None);
+
+            var finding = Assert.Single(context.Findings);
+            Assert.Equal(("test-loader", @"C:\Tools\loader.exe"), (finding.IndicatorId, finding.ArtifactPath));
+            Assert.Equal("Startup folder", finding.Metadata["source"]);
+            Assert.EndsWith("Loader.lnk", finding.Metadata["entry"]);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", saved.Home);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved.Config);
+            home.Delete(recursive: true);
+        }
+    }
+}
