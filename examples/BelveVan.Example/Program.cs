@@ -26,9 +26,7 @@ if (Arg("--link") is { } link)
     Console.WriteLine($"Authorized scan {session.ScanId} for {session.ServerName}");
 }
 
-var report = await new ScanEngine().RunAsync(options,
-    new Progress<ScanProgress>(p => Console.WriteLine($"[{p.Index + 1}/{p.Total}] {p.Module}: {p.Description}")),
-    session?.ScanId);
+var report = await new ScanEngine().RunAsync(options, new ConsoleProgress(), session?.ScanId);
 
 Directory.CreateDirectory(outDir);
 ReportWriter.WriteJson(report, Path.Combine(outDir, "report.json"));
@@ -42,4 +40,13 @@ if (client is not null && session is not null)
     await client.SendStateAsync(session, "Completed");
     Console.WriteLine($"Server: accepted={answer.Accepted}, signatureValid={answer.SignatureValid}, {answer.Message}");
     client.Dispose();
+}
+
+/// <summary>
+/// Prints each step when the engine reports it (Progress&lt;T&gt; would print from the thread pool, out
+/// of order), with how far the scan is through.
+/// </summary>
+sealed class ConsoleProgress : IProgress<ScanProgress>
+{
+    public void Report(ScanProgress p) => Console.WriteLine($"[{p.Fraction,4:P0}] {p.Module}: {p.Description}");
 }

@@ -1,6 +1,7 @@
 using BelveVan.Core.Modules;
 using BelveVan.Shared;
 using Xunit;
+using static BelveVan.Tests.TestHome;
 
 namespace BelveVan.Tests;
 

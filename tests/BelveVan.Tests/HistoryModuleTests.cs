@@ -5,6 +5,7 @@ using BelveVan.Core.Modules;
 using BelveVan.Core.Scanning;
 using BelveVan.Shared;
 using Xunit;
+using static BelveVan.Tests.TestHome;
 
 namespace BelveVan.Tests;
 
@@ -21,24 +22,9 @@ public sealed partial class HistoryModuleTests : IDisposable
           "fileNames": ["cheatx.exe", "cheatx.dll"], "domains": ["cheatx.example"]}]}
         """;
 
-    static readonly string[] Variables = ["HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME", "TMPDIR"];
-    readonly Dictionary<string, string?> _saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
-    readonly string _root = Directory.CreateTempSubdirectory("belvevan-test-").FullName;
+    readonly TestHome _home = new();
 
-    public HistoryModuleTests()
-    {
-        foreach (var variable in Variables)
-            Environment.SetEnvironmentVariable(variable, Dir(_root, variable));
-    }
-
-    public void Dispose()
-    {
-        foreach (var (variable, value) in _saved)
-            Environment.SetEnvironmentVariable(variable, value);
-        Directory.Delete(_root, recursive: true);
-    }
-
-    static string Dir(params string[] parts) => Directory.CreateDirectory(Path.Combine(parts)).FullName;
+    public void Dispose() => _home.Dispose();
 
     static string Config => Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!;
 
@@ -109,7 +95,7 @@ public sealed partial class HistoryModuleTests : IDisposable
     [Fact]
     public async Task CitizenFxLogs_AccountsModulesAndKicks_AreCollected()
     {
-        var fiveM = Dir(_root, "FiveM");
+        var fiveM = Dir(_home.Root, "FiveM");
         var started = DateTime.Now.AddHours(-1);
         File.WriteAllText(Path.Combine(Dir(fiveM, "FiveM.app", "logs"), $"CitizenFX_log_{started:yyyy-MM-dd'T'HHmmss}.log"), """
             [      4012] [b3258_GTAProcess]             MainThrd/ Connecting with steam:11000010a1b2c3d, discord:123456789012345678
