@@ -7,25 +7,6 @@ internal static partial class ArtifactBuilders
 {
     private const uint CfbEndOfChain = 0xFFFFFFFE, CfbNoStream = 0xFFFFFFFF;
 
-    /// <summary>A shell link whose LinkInfo holds <paramref name="target"/> as its ANSI local base path.</summary>
-    public static byte[] MinimalShellLink(string target)
-    {
-        // The base path, then an empty common path suffix.
-        var path = Encoding.ASCII.GetBytes(target + "\0\0");
-        var link = new byte[0x4C + 28 + path.Length];
-        BinaryPrimitives.WriteUInt32LittleEndian(link, 0x4C);
-        new Guid("00021401-0000-0000-C000-000000000046").TryWriteBytes(link.AsSpan(4));
-        BinaryPrimitives.WriteUInt32LittleEndian(link.AsSpan(20), 0x2); // HasLinkInfo
-        var info = link.AsSpan(0x4C);
-        BinaryPrimitives.WriteUInt32LittleEndian(info, (uint)(28 + path.Length));
-        BinaryPrimitives.WriteUInt32LittleEndian(info[4..], 28); // header without the Unicode offsets
-        BinaryPrimitives.WriteUInt32LittleEndian(info[8..], 1); // VolumeIDAndLocalBasePath
-        BinaryPrimitives.WriteUInt32LittleEndian(info[16..], 28); // LocalBasePathOffset
-        BinaryPrimitives.WriteUInt32LittleEndian(info[24..], (uint)(28 + target.Length + 1)); // CommonPathSuffixOffset
-        path.CopyTo(info[28..]);
-        return link;
-    }
-
     /// <summary>
     /// A compound file (version 3, 512-byte sectors) with up to three streams. Each stream takes
     /// 4096 bytes, the mini stream cutoff, so all of them live in regular sectors.

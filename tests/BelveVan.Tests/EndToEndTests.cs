@@ -74,7 +74,7 @@ public sealed class EndToEndTests : IDisposable
         var (options, program) = Scan();
         File.WriteAllBytes(Path.Combine(Dir(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "Microsoft", "Windows", "Recent", "AutomaticDestinations"), "5f7b5f1e01b83767.automaticDestinations-ms"),
-            ArtifactBuilders.CompoundFile(("1", ArtifactBuilders.MinimalShellLink(program)), ("DestList", new byte[32])));
+            ArtifactBuilders.CompoundFile(("1", ArtifactBuilders.ShellLink(program)), ("DestList", new byte[32])));
 
         var report = await new ScanEngine([new FileSystemModule(), new JumpListModule()]).RunAsync(options);
 

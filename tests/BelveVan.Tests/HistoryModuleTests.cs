@@ -15,7 +15,7 @@ namespace BelveVan.Tests;
 /// LocalApplicationData (XDG_DATA_HOME), HOME and the temp folder (TMPDIR) point into a test folder.
 /// </summary>
 [Collection("Environment")]
-public sealed partial class HistoryModuleTests : IDisposable
+public sealed class HistoryModuleTests : IDisposable
 {
     const string Definitions = """
         {"version": "test", "indicators": [{"id": "cheatx", "name": "CheatX",
@@ -44,9 +44,9 @@ public sealed partial class HistoryModuleTests : IDisposable
     {
         var recent = Dir(Config, "Microsoft", "Windows", "Recent");
         File.WriteAllBytes(Path.Combine(Dir(recent, "AutomaticDestinations"), "5f7b5f1e01b83767.automaticDestinations-ms"),
-            ArtifactBuilders.CompoundFile(("1", ArtifactBuilders.MinimalShellLink(@"C:\Tools\cheatx.exe")), ("DestList", new byte[32])));
+            ArtifactBuilders.CompoundFile(("1", ArtifactBuilders.ShellLink(@"C:\Tools\cheatx.exe")), ("DestList", new byte[32])));
         File.WriteAllBytes(Path.Combine(Dir(recent, "CustomDestinations"), "9b9cdc69c1c24e2b.customDestinations-ms"),
-            [.. new byte[24], .. ArtifactBuilders.MinimalShellLink(@"C:\Windows\notepad.exe"), .. ArtifactBuilders.MinimalShellLink(@"D:\cheatx.dll")]);
+            [.. new byte[24], .. ArtifactBuilders.ShellLink(@"C:\Windows\notepad.exe"), .. ArtifactBuilders.ShellLink(@"D:\cheatx.dll")]);
 
         var (context, run) = await Run(new JumpListModule());
 
@@ -89,7 +89,25 @@ public sealed partial class HistoryModuleTests : IDisposable
         var download = Assert.Single(context.Findings, f => f.Category == FindingCategory.KnownCheatArtifact);
         Assert.Equal((@"C:\Users\p\Downloads\cheatx.exe", "Browser download (Chrome)", "https://cdn.cheatx.example/cheatx.exe"),
             (download.ArtifactPath, download.Metadata["source"], download.Metadata["url"]));
-        Assert.Empty(Directory.EnumerateFileSystemEntries(Path.GetTempPath()));
+        Assert.Empty(Directory.EnumerateDirectories(Path.GetTempPath(), "belvevan-history-*"));
+    }
+
+    [Fact]
+    public async Task PowerShellHistory_ListedToolAndCleaningCommands_AreReported()
+    {
+        File.WriteAllText(Path.Combine(Dir(Config, "Microsoft", "Windows", "PowerShell", "PSReadLine"), "ConsoleHost_history.txt"),
+            "wevtutil cl System\n& \"C:\\Tools\\cheatx.exe\" --inject\nGet-ChildItem `\n  -Force\nwevtutil cl Security\n");
+
+        var (context, run) = await Run(new PowerShellHistoryModule());
+
+        Assert.Equal(4, run.ItemsExamined); // the two-line command is one
+        Assert.Equal(2, context.Findings.Count);
+        var tool = Assert.Single(context.Findings, f => f.IndicatorId == "cheatx");
+        Assert.Equal((EvidenceKind.Execution, "PowerShell history", "3 of 4 (1 = most recent)"),
+            (tool.Kind, tool.Metadata["source"], tool.Metadata["position"]));
+        var cleaning = Assert.Single(context.Findings, f => f.Category == FindingCategory.AntiForensics);
+        Assert.Equal(("pshistory:eventlog", "wevtutil cl System\nwevtutil cl Security"),
+            (cleaning.Subject, cleaning.Metadata["commands"]));
     }
 
     [Fact]

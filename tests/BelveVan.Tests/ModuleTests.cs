@@ -17,29 +17,19 @@ namespace BelveVan.Tests;
 [Collection("Environment")]
 public sealed class ModuleTests : IDisposable
 {
-    static readonly string[] Variables = ["HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME", "TMPDIR"];
-    readonly Dictionary<string, string?> _saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
+    readonly TestHome _home = new();
     readonly string _cwd = Environment.CurrentDirectory;
-    readonly string _dir = Directory.CreateTempSubdirectory("belvevan-test-").FullName;
-
-    public ModuleTests()
-    {
-        foreach (var (name, folder) in Variables.Zip(["home", "config", "data", "tmp"]))
-            Environment.SetEnvironmentVariable(name, Directory.CreateDirectory(Path.Combine(_dir, folder)).FullName);
-    }
 
     public void Dispose()
     {
-        foreach (var (name, value) in _saved)
-            Environment.SetEnvironmentVariable(name, value);
         Environment.CurrentDirectory = _cwd;
-        Directory.Delete(_dir, true);
+        _home.Dispose();
     }
 
     /// <summary>Writes a file below the test folder, making its folders, and returns its full path.</summary>
     string Place(string relative, byte[] content)
     {
-        var path = Path.Combine(_dir, relative);
+        var path = Path.Combine(_home.Root, relative);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllBytes(path, content);
         return path;
@@ -75,7 +65,7 @@ public sealed class ModuleTests : IDisposable
         Place("Prefetch/BROKEN.EXE-00000000.pf", "not a prefetch file"u8.ToArray());
         // PrefetchModule reads %WINDIR%\Prefetch; where there is no Windows folder (Linux) that is
         // the relative "Prefetch".
-        Environment.CurrentDirectory = _dir;
+        Environment.CurrentDirectory = _home.Root;
 
         var (context, run) = await Run(new PrefetchModule(),
             """ "indicators": [{"id": "c", "name": "Cheat", "fileNames": ["cheat.exe", "loader.exe"]}] """);
@@ -101,7 +91,7 @@ public sealed class ModuleTests : IDisposable
             [(Key("user_id_cache", 4), "\u0001[\"100000000000000001\"]"u8.ToArray())]);
         // Neither id is readable in the raw file bytes, so only a parsed table yields them.
         Assert.DoesNotContain("100000000000000001", Encoding.Latin1.GetString(table));
-        Place("config/discord/Local Storage/leveldb/000005.ldb", table);
+        Place("XDG_CONFIG_HOME/discord/Local Storage/leveldb/000005.ldb", table);
 
         var (context, _) = await Run(new AccountsModule());
 
@@ -114,11 +104,11 @@ public sealed class ModuleTests : IDisposable
     public async Task GameLocator_FindsFiveMAndGtaFromCitizenFxIni()
     {
         var gta = Path.GetDirectoryName(Place("Games/GTAV/steam_api64.dll", []))!;
-        Place("data/FiveM/FiveM.app/CitizenFX.ini", Encoding.ASCII.GetBytes($"[Game]\r\nIVPath={gta}\r\n"));
+        Place("XDG_DATA_HOME/FiveM/FiveM.app/CitizenFX.ini", Encoding.ASCII.GetBytes($"[Game]\r\nIVPath={gta}\r\n"));
 
         var (context, _) = await Run(new GameLocatorModule());
 
-        Assert.Equal((Path.Combine(_dir, "data", "FiveM"), gta, "Steam"),
+        Assert.Equal((Path.Combine(_home.Root, "XDG_DATA_HOME", "FiveM"), gta, "Steam"),
             (context.Game.FiveMPath, context.Game.GtaPath, context.Game.GtaPlatform));
     }
 
@@ -132,7 +122,7 @@ public sealed class ModuleTests : IDisposable
         var (context, _) = await Run(new GameIntegrityModule(), """
             "gameFileRules": [{"id": "asi", "pattern": "*.asi", "severity": "Medium", "confidence": 40, "reason": "ASI loader"},
                               {"id": "plugin", "pattern": "*.dll", "location": "FiveMPlugins", "severity": "Medium", "confidence": 40}]
-            """, setup: c => (c.Game.GtaPath, c.Game.FiveMPath) = (gta, Path.Combine(_dir, "FiveM")));
+            """, setup: c => (c.Game.GtaPath, c.Game.FiveMPath) = (gta, Path.Combine(_home.Root, "FiveM")));
 
         // An unsigned file gains 10 confidence; in a FiveM location it also gains a severity step.
         Assert.Equal([("asi", Severity.Medium, 50, "dinput8.asi"), ("plugin", Severity.High, 50, "overlay.dll")],
@@ -151,11 +141,11 @@ public sealed class ModuleTests : IDisposable
         var (context, _) = await Run(new FileSystemModule(), $$"""
             "indicators": [{"id": "n", "name": "Named", "fileNames": ["cheat.exe"]},
                            {"id": "h", "name": "Hashed", "sha256": ["{{Sha256(payload)}}"]}]
-            """, new ScanOptions { ExtraRoots = [Path.Combine(_dir, "extra")], MaxDriveHashes = 0 });
+            """, new ScanOptions { ExtraRoots = [Path.Combine(_home.Root, "extra")], MaxDriveHashes = 0 });
 
         Assert.Equal([(hashed, "h", "SHA-256", Severity.Critical), (named, "n", "file name", Severity.High)],
             // The drive pass also walks this machine's own drives; only the test's files count here.
-            context.Findings.Where(f => f.IndicatorId is not null && f.ArtifactPath!.StartsWith(_dir)).OrderBy(f => f.IndicatorId)
+            context.Findings.Where(f => f.IndicatorId is not null && f.ArtifactPath!.StartsWith(_home.Root)).OrderBy(f => f.IndicatorId)
                 .Select(f => (f.ArtifactPath, f.IndicatorId, f.Metadata["matchedOn"], f.Severity)));
     }
 
@@ -165,7 +155,7 @@ public sealed class ModuleTests : IDisposable
         byte[] payload = "packed cheat payload"u8.ToArray();
         void Zip(string name, string entry, byte[] content)
         {
-            using var zip = ZipFile.Open(Place("home/Downloads/" + name, []), ZipArchiveMode.Update);
+            using var zip = ZipFile.Open(Place("HOME/Downloads/" + name, []), ZipArchiveMode.Update);
             using var stream = zip.CreateEntry(entry).Open();
             stream.Write(content);
         }
@@ -195,7 +185,7 @@ public sealed class ModuleTests : IDisposable
                 end
             end
             """;
-        var script = Place("data/LGHUB/scripts/recoil.lua", Encoding.ASCII.GetBytes(noRecoil));
+        var script = Place("XDG_DATA_HOME/LGHUB/scripts/recoil.lua", Encoding.ASCII.GetBytes(noRecoil));
 
         var (context, _) = await Run(new MacroModule());
 

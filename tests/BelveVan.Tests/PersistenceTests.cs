@@ -38,30 +38,18 @@ public class PersistenceTests
     [Fact]
     public async Task StartupShortcutToListedProgram_IsReported()
     {
-        var home = Directory.CreateTempSubdirectory("belvevan-test-");
-        var saved = (Home: Environment.GetEnvironmentVariable("HOME"), Config: Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"));
-        try
-        {
-            Environment.SetEnvironmentVariable("HOME", home.FullName);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home.FullName, "config"));
-            var startup = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "Microsoft", "Windows", "Start Menu", "Programs", "Startup"));
-            File.WriteAllBytes(Path.Combine(startup.FullName, "Loader.lnk"), ArtifactBuilders.ShellLink(@"C:\Tools\loader.exe"));
+        using var home = new TestHome();
+        var startup = TestHome.Dir(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            "Microsoft", "Windows", "Start Menu", "Programs", "Startup");
+        File.WriteAllBytes(Path.Combine(startup, "Loader.lnk"), ArtifactBuilders.ShellLink(@"C:\Tools\loader.exe"));
 
-            var context = new ScanContext(new ScanOptions(), Database());
-            var module = new PersistenceModule();
-            await module.RunAsync(context, new ModuleRun(context, module.Name), CancellationToken.None);
+        var context = new ScanContext(new ScanOptions(), Database());
+        var module = new PersistenceModule();
+        await module.RunAsync(context, new ModuleRun(context, module.Name), CancellationToken.None);
 
-            var finding = Assert.Single(context.Findings);
-            Assert.Equal(("test-loader", @"C:\Tools\loader.exe"), (finding.IndicatorId, finding.ArtifactPath));
-            Assert.Equal("Startup folder", finding.Metadata["source"]);
-            Assert.EndsWith("Loader.lnk", finding.Metadata["entry"]);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("HOME", saved.Home);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved.Config);
-            home.Delete(recursive: true);
-        }
+        var finding = Assert.Single(context.Findings);
+        Assert.Equal(("test-loader", @"C:\Tools\loader.exe"), (finding.IndicatorId, finding.ArtifactPath));
+        Assert.Equal("Startup folder", finding.Metadata["source"]);
+        Assert.EndsWith("Loader.lnk", finding.Metadata["entry"]);
     }
 }
