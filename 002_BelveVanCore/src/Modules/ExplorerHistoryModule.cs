@@ -266,7 +266,7 @@ public sealed class ExplorerHistoryModule : IScanModule
     /// The Run history and Explorer text come from an offline hive the player controls;
     /// a regex scan over them must not be able to stall.
     /// </summary>
-    static bool SafeIsMatch(Regex regex, string text)
+    internal static bool SafeIsMatch(Regex regex, string text)
     {
         try { return regex.IsMatch(text.Length > MaxTextLength ? text[..MaxTextLength] : text); }
         catch (RegexMatchTimeoutException) { return false; }

@@ -13,9 +13,6 @@ namespace BelveVan.Core.Modules;
 /// </summary>
 public sealed class PowerShellHistoryModule : IScanModule
 {
-    /// <summary>Longest part of a command a cleaning rule examines. The history is text the player controls.</summary>
-    private const int MaxTextLength = 4096;
-
     public string Name => "PowerShellHistory";
     public string Description => "Checking PowerShell command history for cheat commands and trace cleaning";
     public bool RequiresElevation => false;
@@ -92,7 +89,7 @@ public sealed class PowerShellHistoryModule : IScanModule
                 // As in the Run dialog, a command can feed several rules, matched or not.
                 foreach (var (id, regex, _, _, _) in CleaningRules)
                 {
-                    if (!IsMatch(regex, command)) continue;
+                    if (!ExplorerHistoryModule.SafeIsMatch(regex, command)) continue;
                     if (!campaign.TryGetValue(id, out var hits))
                         campaign[id] = hits = ([], file, written);
                     hits.Hits.Add(ExplorerHistoryModule.Shorten(command));
@@ -141,12 +138,5 @@ public sealed class PowerShellHistoryModule : IScanModule
         }
         if (current.ToString().Trim() is { Length: > 0 } rest) commands.Add(rest);
         return commands;
-    }
-
-    /// <summary>A timeout counts as no match rather than failing the scan.</summary>
-    private static bool IsMatch(Regex regex, string text)
-    {
-        try { return regex.IsMatch(text.Length > MaxTextLength ? text[..MaxTextLength] : text); }
-        catch (RegexMatchTimeoutException) { return false; }
     }
 }
