@@ -1,3 +1,6 @@
+using System.Text;
+using BelveVan.Core.Detection;
+using BelveVan.Core.Scanning;
 using Xunit;
 
 namespace BelveVan.Tests;
@@ -32,4 +35,19 @@ internal sealed class TestHome : IDisposable
 
     /// <summary>Creates the folder (and its parents) and returns its full path.</summary>
     public static string Dir(params string[] parts) => Directory.CreateDirectory(Path.Combine(parts)).FullName;
+
+    /// <summary>
+    /// Runs one module as ScanEngine.RunModuleAsync does (its own ModuleRun, on a worker thread),
+    /// against definitions given as the members of the definitions JSON object.
+    /// </summary>
+    public static async Task<(ScanContext Context, ModuleRun Run)> RunModule(IScanModule module, string definitions = "",
+        ScanOptions? options = null, Action<ScanContext>? setup = null)
+    {
+        var database = DetectionDatabase.FromBytes(Encoding.UTF8.GetBytes("{" + definitions + "}"), null, "test");
+        var context = new ScanContext(options ?? new ScanOptions(), database);
+        setup?.Invoke(context);
+        var run = new ModuleRun(context, module.Name);
+        await Task.Run(() => module.RunAsync(context, run, CancellationToken.None));
+        return (context, run);
+    }
 }

@@ -18,8 +18,8 @@ namespace BelveVan.Tests;
 public sealed class HistoryModuleTests : IDisposable
 {
     const string Definitions = """
-        {"version": "test", "indicators": [{"id": "cheatx", "name": "CheatX",
-          "fileNames": ["cheatx.exe", "cheatx.dll"], "domains": ["cheatx.example"]}]}
+        "version": "test", "indicators": [{"id": "cheatx", "name": "CheatX",
+          "fileNames": ["cheatx.exe", "cheatx.dll"], "domains": ["cheatx.example"]}]
         """;
 
     readonly TestHome _home = new();
@@ -30,11 +30,7 @@ public sealed class HistoryModuleTests : IDisposable
 
     static async Task<(ScanContext Context, ModuleRun Run)> Run(IScanModule module, Action<ScanContext>? setup = null)
     {
-        var context = new ScanContext(new ScanOptions(),
-            DetectionDatabase.FromBytes(Encoding.UTF8.GetBytes(Definitions), null, "test"));
-        setup?.Invoke(context);
-        var run = new ModuleRun(context, module.Name);
-        await module.RunAsync(context, run, CancellationToken.None);
+        var (context, run) = await RunModule(module, Definitions, setup: setup);
         Assert.False(run.IsPartial, string.Join(" | ", run.Notes));
         return (context, run);
     }

@@ -7,6 +7,7 @@ using BelveVan.Core.Modules;
 using BelveVan.Core.Scanning;
 using BelveVan.Shared;
 using Xunit;
+using static BelveVan.Tests.TestHome;
 
 namespace BelveVan.Tests;
 
@@ -35,21 +36,6 @@ public sealed class ModuleTests : IDisposable
         return path;
     }
 
-    /// <summary>
-    /// Runs one module as ScanEngine.RunModuleAsync does (its own ModuleRun, on a worker thread),
-    /// against definitions given as the members of the definitions JSON object.
-    /// </summary>
-    static async Task<(ScanContext Context, ModuleRun Run)> Run(IScanModule module, string definitions = "",
-        ScanOptions? options = null, Action<ScanContext>? setup = null)
-    {
-        var database = DetectionDatabase.FromBytes(Encoding.UTF8.GetBytes("{" + definitions + "}"), null, "test");
-        var context = new ScanContext(options ?? new ScanOptions(), database);
-        setup?.Invoke(context);
-        var run = new ModuleRun(context, module.Name);
-        await Task.Run(() => module.RunAsync(context, run, CancellationToken.None));
-        return (context, run);
-    }
-
     static string Sha256(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));
 
     [Fact]
@@ -67,7 +53,7 @@ public sealed class ModuleTests : IDisposable
         // the relative "Prefetch".
         Environment.CurrentDirectory = _home.Root;
 
-        var (context, run) = await Run(new PrefetchModule(),
+        var (context, run) = await RunModule(new PrefetchModule(),
             """ "indicators": [{"id": "c", "name": "Cheat", "fileNames": ["cheat.exe", "loader.exe"]}] """);
 
         Assert.Equal(referenced, PrefetchParser.Parse(pf).ReferencedFiles);
@@ -93,7 +79,7 @@ public sealed class ModuleTests : IDisposable
         Assert.DoesNotContain("100000000000000001", Encoding.Latin1.GetString(table));
         Place("XDG_CONFIG_HOME/discord/Local Storage/leveldb/000005.ldb", table);
 
-        var (context, _) = await Run(new AccountsModule());
+        var (context, _) = await RunModule(new AccountsModule());
 
         Assert.Equal([("100000000000000001", null, "discord:100000000000000001"), ("234567890123456789", "alice", "discord:234567890123456789")],
             context.System.Accounts.Where(a => a.Platform == "Discord").OrderBy(a => a.AccountId).Select(a => (a.AccountId, a.DisplayName, a.Identifier)));
@@ -106,7 +92,7 @@ public sealed class ModuleTests : IDisposable
         var gta = Path.GetDirectoryName(Place("Games/GTAV/steam_api64.dll", []))!;
         Place("XDG_DATA_HOME/FiveM/FiveM.app/CitizenFX.ini", Encoding.ASCII.GetBytes($"[Game]\r\nIVPath={gta}\r\n"));
 
-        var (context, _) = await Run(new GameLocatorModule());
+        var (context, _) = await RunModule(new GameLocatorModule());
 
         Assert.Equal((Path.Combine(_home.Root, "XDG_DATA_HOME", "FiveM"), gta, "Steam"),
             (context.Game.FiveMPath, context.Game.GtaPath, context.Game.GtaPlatform));
@@ -119,7 +105,7 @@ public sealed class ModuleTests : IDisposable
         Place("GTAV/dinput8.asi", "loader"u8.ToArray());
         Place("FiveM/FiveM.app/plugins/overlay.dll", "plugin"u8.ToArray());
 
-        var (context, _) = await Run(new GameIntegrityModule(), """
+        var (context, _) = await RunModule(new GameIntegrityModule(), """
             "gameFileRules": [{"id": "asi", "pattern": "*.asi", "severity": "Medium", "confidence": 40, "reason": "ASI loader"},
                               {"id": "plugin", "pattern": "*.dll", "location": "FiveMPlugins", "severity": "Medium", "confidence": 40}]
             """, setup: c => (c.Game.GtaPath, c.Game.FiveMPath) = (gta, Path.Combine(_home.Root, "FiveM")));
@@ -138,7 +124,7 @@ public sealed class ModuleTests : IDisposable
         var hashed = Place("extra/update.exe", payload);
 
         // The drive pass hashes none of this machine's own files.
-        var (context, _) = await Run(new FileSystemModule(), $$"""
+        var (context, _) = await RunModule(new FileSystemModule(), $$"""
             "indicators": [{"id": "n", "name": "Named", "fileNames": ["cheat.exe"]},
                            {"id": "h", "name": "Hashed", "sha256": ["{{Sha256(payload)}}"]}]
             """, new ScanOptions { ExtraRoots = [Path.Combine(_home.Root, "extra")], MaxDriveHashes = 0 });
@@ -162,7 +148,7 @@ public sealed class ModuleTests : IDisposable
         Zip("pack.zip", "bin/Cheat.exe", "cheat"u8.ToArray());
         Zip("tools.zip", "x64/helper.dll", payload);
 
-        var (context, _) = await Run(new ArchiveModule(), $$"""
+        var (context, _) = await RunModule(new ArchiveModule(), $$"""
             "indicators": [{"id": "n", "name": "Named", "fileNames": ["cheat.exe"]},
                            {"id": "h", "name": "Hashed", "sha256": ["{{Sha256(payload)}}"]}]
             """);
@@ -187,7 +173,7 @@ public sealed class ModuleTests : IDisposable
             """;
         var script = Place("XDG_DATA_HOME/LGHUB/scripts/recoil.lua", Encoding.ASCII.GetBytes(noRecoil));
 
-        var (context, _) = await Run(new MacroModule());
+        var (context, _) = await RunModule(new MacroModule());
 
         var finding = Assert.Single(context.Findings);
         Assert.Equal((script, Severity.Medium, "NoRecoil"), (finding.ArtifactPath, finding.Severity, finding.Metadata["macroType"]));

@@ -10,12 +10,10 @@ namespace BelveVan.Tests;
 public class PersistenceTests
 {
     const string Definitions = """
-        {"version": "1", "indicators": [
+        "version": "1", "indicators": [
           {"id": "test-loader", "name": "TestLoader", "fileNames": ["loader.exe"], "domains": ["cheat.example"]}
-        ]}
+        ]
         """;
-
-    static DetectionDatabase Database() => DetectionDatabase.FromBytes(Encoding.UTF8.GetBytes(Definitions), null, "test");
 
     [Theory]
     [InlineData("\"C:\\Program Files\\Tool\\tool.exe\" --silent", @"C:\Program Files\Tool\tool.exe")]
@@ -30,7 +28,7 @@ public class PersistenceTests
     [Fact]
     public void MatchHost_MatchesSubdomainsOfListedDomainsOnly()
     {
-        var db = Database();
+        var db = DetectionDatabase.FromBytes(Encoding.UTF8.GetBytes("{" + Definitions + "}"), null, "test");
         Assert.Equal("test-loader", DnsCacheModule.MatchHost(db, "cdn.eu.cheat.example")?.Indicator.Id);
         Assert.Null(DnsCacheModule.MatchHost(db, "mycheat.example"));
     }
@@ -43,9 +41,7 @@ public class PersistenceTests
             "Microsoft", "Windows", "Start Menu", "Programs", "Startup");
         File.WriteAllBytes(Path.Combine(startup, "Loader.lnk"), ArtifactBuilders.ShellLink(@"C:\Tools\loader.exe"));
 
-        var context = new ScanContext(new ScanOptions(), Database());
-        var module = new PersistenceModule();
-        await module.RunAsync(context, new ModuleRun(context, module.Name), CancellationToken.None);
+        var (context, _) = await TestHome.RunModule(new PersistenceModule(), Definitions);
 
         var finding = Assert.Single(context.Findings);
         Assert.Equal(("test-loader", @"C:\Tools\loader.exe"), (finding.IndicatorId, finding.ArtifactPath));
