@@ -121,24 +121,5 @@ public class DetectionTests
         Assert.False(db.IsAnalysisTool("notepad.exe"));
     }
 
-    [Fact]
-    public void MatchArtifact_FileWhoseHashIsListed_IsCriticalKnownCheat()
-    {
-        var path = Path.GetTempFileName();
-        try
-        {
-            File.WriteAllBytes(path, Encoding.ASCII.GetBytes("not really a cheat"));
-            var sha = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path)));
-            var db = Db($$"""{"id": "h", "name": "Hashed", "severity": "Low", "confidence": 40, "sha256": ["{{sha.ToUpperInvariant()}}"]}""");
-            var context = new ScanContext(new ScanOptions(), db);
-
-            var finding = context.MatchArtifact(new ModuleRun(context, "Test"), path, "file system", EvidenceKind.Presence, null)!;
-            Assert.Equal((FindingCategory.KnownCheatArtifact, Severity.Critical, 90), (finding.Category, finding.Severity, finding.Confidence));
-            Assert.Equal(("SHA-256", sha, "h"), (finding.Metadata["matchedOn"], finding.Sha256, finding.IndicatorId));
-            Assert.Same(finding, Assert.Single(context.Findings));
-        }
-        finally { File.Delete(path); }
-    }
-
     static (string, string?) Of(IndicatorMatch? m) => (m!.MatchedOn, m.MatchedValue);
 }

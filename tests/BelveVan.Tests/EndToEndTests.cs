@@ -87,6 +87,24 @@ public sealed class EndToEndTests : IDisposable
     }
 
     [Fact]
+    public async Task ProfilePaths_AreRedacted_InTheReport()
+    {
+        var (options, program) = Scan();
+        var user = Path.GetFileName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+        var seen = $@"C:\Users\{user}\Downloads\{Path.GetFileName(program)}";
+        File.WriteAllBytes(Path.Combine(Dir(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                "Microsoft", "Windows", "Recent", "AutomaticDestinations"), "5f7b5f1e01b83767.automaticDestinations-ms"),
+            ArtifactBuilders.CompoundFile(("1", ArtifactBuilders.ShellLink(seen)), ("DestList", new byte[32])));
+
+        var report = await new ScanEngine([new JumpListModule()]).RunAsync(options);
+
+        var finding = Assert.Single(report.Findings, f => f.IndicatorId == "cheatx");
+        Assert.Equal($@"%USERPROFILE%\Downloads\{Path.GetFileName(program)}", finding.ArtifactPath);
+        Assert.DoesNotContain(seen, finding.Reason);
+        Assert.Equal((true, "%USERNAME%"), (report.Integrity.PathsRedacted, report.System.UserName));
+    }
+
+    [Fact]
     public async Task Client_AuthorizesByLink_SendsState_AndUploadsASignedReport_ToTheStandInServer()
     {
         var definitions = Path.Combine(_home.Root, "definitions.json");

@@ -92,18 +92,18 @@ public sealed class HistoryModuleTests : IDisposable
     public async Task PowerShellHistory_ListedToolAndCleaningCommands_AreReported()
     {
         File.WriteAllText(Path.Combine(Dir(Config, "Microsoft", "Windows", "PowerShell", "PSReadLine"), "ConsoleHost_history.txt"),
-            "wevtutil cl System\n& \"C:\\Tools\\cheatx.exe\" --inject\nGet-ChildItem `\n  -Force\nwevtutil cl Security\n");
+            "wevtutil cl System\n& \"C:\\Tools\\cheatx.exe\" --inject\nRemove-Item `\n  C:\\Windows\\Prefetch\\* -Force\nwevtutil cl Security\n");
 
         var (context, run) = await Run(new PowerShellHistoryModule());
 
         Assert.Equal(4, run.ItemsExamined); // the two-line command is one
-        Assert.Equal(2, context.Findings.Count);
+        Assert.Equal(3, context.Findings.Count);
         var tool = Assert.Single(context.Findings, f => f.IndicatorId == "cheatx");
         Assert.Equal((EvidenceKind.Execution, "PowerShell history", "3 of 4 (1 = most recent)"),
             (tool.Kind, tool.Metadata["source"], tool.Metadata["position"]));
-        var cleaning = Assert.Single(context.Findings, f => f.Category == FindingCategory.AntiForensics);
-        Assert.Equal(("pshistory:eventlog", "wevtutil cl System\nwevtutil cl Security"),
-            (cleaning.Subject, cleaning.Metadata["commands"]));
+        var cleaning = context.Findings.Where(f => f.Category == FindingCategory.AntiForensics).ToDictionary(f => f.Subject!, f => f.Metadata["commands"]);
+        Assert.Equal("wevtutil cl System\nwevtutil cl Security", cleaning["pshistory:eventlog"]);
+        Assert.Equal(@"Remove-Item    C:\Windows\Prefetch\* -Force", cleaning["pshistory:prefetch"]);
     }
 
     [Fact]

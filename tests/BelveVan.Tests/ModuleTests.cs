@@ -66,7 +66,7 @@ public sealed class ModuleTests : IDisposable
     }
 
     [Fact]
-    public async Task Accounts_DiscordIds_FromRawAndSnappyLevelDbBlocks()
+    public async Task Accounts_DiscordIds_FromRawAndSnappyLevelDbBlocks_AndOnceWhenAFiveMLogNamesOne()
     {
         static byte[] Key(string name, byte sequence) =>
             [.. "_https://discord.com\0\u0001"u8, .. Encoding.ASCII.GetBytes(name), 1, sequence, 0, 0, 0, 0, 0, 0];
@@ -78,12 +78,17 @@ public sealed class ModuleTests : IDisposable
         // Neither id is readable in the raw file bytes, so only a parsed table yields them.
         Assert.DoesNotContain("100000000000000001", Encoding.Latin1.GetString(table));
         Place("XDG_CONFIG_HOME/discord/Local Storage/leveldb/000005.ldb", table);
+        // FiveM's log names one of them too; CitizenFxLogs runs after Accounts and updates that account.
+        Place($"XDG_DATA_HOME/FiveM/FiveM.app/logs/CitizenFX_log_{DateTime.Now:yyyy-MM-dd'T'HHmmss}.log",
+            "[ 10] [b3258_GTAProcess] MainThrd/ Connecting with discord:100000000000000001\n"u8.ToArray());
 
-        var (context, _) = await RunModule(new AccountsModule());
+        var report = await new ScanEngine(ScanEngine.DefaultModules().Where(m => m is GameLocatorModule or AccountsModule or CitizenFxLogModule).ToList())
+            .RunAsync(new ScanOptions());
 
+        Assert.Equal(ModuleStatus.Completed, report.Modules.Single(m => m.Module == "Accounts").Status);
         Assert.Equal([("100000000000000001", null, "discord:100000000000000001"), ("234567890123456789", "alice", "discord:234567890123456789")],
-            context.System.Accounts.Where(a => a.Platform == "Discord").OrderBy(a => a.AccountId).Select(a => (a.AccountId, a.DisplayName, a.Identifier)));
-        Assert.Contains(context.Findings, f => f.Title == "Accounts on this PC (2)");
+            report.System.Accounts.Where(a => a.Platform == "Discord").OrderBy(a => a.AccountId).Select(a => (a.AccountId, a.DisplayName, a.Identifier)));
+        Assert.Contains(report.Findings, f => f.Title == "Accounts on this PC (2)");
     }
 
     [Fact]
@@ -133,6 +138,24 @@ public sealed class ModuleTests : IDisposable
             // The drive pass also walks this machine's own drives; only the test's files count here.
             context.Findings.Where(f => f.IndicatorId is not null && f.ArtifactPath!.StartsWith(_home.Root)).OrderBy(f => f.IndicatorId)
                 .Select(f => (f.ArtifactPath, f.IndicatorId, f.Metadata["matchedOn"], f.Severity)));
+    }
+
+    [Fact]
+    public async Task FileSystem_ContentStringsAndYaraRules_MatchFileContent()
+    {
+        // Content is searched in executables in user-writable folders, such as Downloads.
+        var lower = Place("HOME/Downloads/lib.exe", "xx cheatcore xx"u8.ToArray());
+        var yara = Place("HOME/Downloads/data.exe", "xx inject-payload xx"u8.ToArray());
+
+        var (context, _) = await RunModule(new FileSystemModule(), """
+            "indicators": [{"id": "upper", "name": "Upper", "contentStrings": ["CheatCore"], "minContentMatches": 1},
+                           {"id": "lower", "name": "Lower", "contentStrings": ["cheatcore"], "minContentMatches": 1}],
+            "yaraRules": ["rule Injector { strings: $a = \"inject-payload\" condition: $a }"]
+            """, new ScanOptions { MaxDriveHashes = 0 });
+
+        Assert.Equal([(yara, "YARA:Injector"), (lower, "lower")],
+            context.Findings.Where(f => f.ArtifactPath!.StartsWith(_home.Root)).OrderBy(f => f.IndicatorId, StringComparer.Ordinal)
+                .Select(f => (f.ArtifactPath, f.IndicatorId)));
     }
 
     [Fact]

@@ -1,7 +1,4 @@
-using System.Text;
-using BelveVan.Core.Detection;
 using BelveVan.Core.Modules;
-using BelveVan.Core.Scanning;
 using Xunit;
 
 namespace BelveVan.Tests;
@@ -11,7 +8,7 @@ public class PersistenceTests
 {
     const string Definitions = """
         "version": "1", "indicators": [
-          {"id": "test-loader", "name": "TestLoader", "fileNames": ["loader.exe"], "domains": ["cheat.example"]}
+          {"id": "test-loader", "name": "TestLoader", "fileNames": ["loader.exe", "loader.bat"]}
         ]
         """;
 
@@ -26,26 +23,20 @@ public class PersistenceTests
         Assert.Equal(expected, PersistenceModule.ExecutableFromCommand(command));
 
     [Fact]
-    public void MatchHost_MatchesSubdomainsOfListedDomainsOnly()
-    {
-        var db = DetectionDatabase.FromBytes(Encoding.UTF8.GetBytes("{" + Definitions + "}"), null, "test");
-        Assert.Equal("test-loader", DnsCacheModule.MatchHost(db, "cdn.eu.cheat.example")?.Indicator.Id);
-        Assert.Null(DnsCacheModule.MatchHost(db, "mycheat.example"));
-    }
-
-    [Fact]
-    public async Task StartupShortcutToListedProgram_IsReported()
+    public async Task StartupShortcutAndFile_ListedPrograms_AreReported()
     {
         using var home = new TestHome();
         var startup = TestHome.Dir(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "Microsoft", "Windows", "Start Menu", "Programs", "Startup");
         File.WriteAllBytes(Path.Combine(startup, "Loader.lnk"), ArtifactBuilders.ShellLink(@"C:\Tools\loader.exe"));
+        // A file in the folder is started itself; its path holds "Start Menu".
+        var bat = Path.Combine(startup, "loader.bat");
+        File.WriteAllText(bat, "@echo off");
 
         var (context, _) = await TestHome.RunModule(new PersistenceModule(), Definitions);
 
-        var finding = Assert.Single(context.Findings);
-        Assert.Equal(("test-loader", @"C:\Tools\loader.exe"), (finding.IndicatorId, finding.ArtifactPath));
-        Assert.Equal("Startup folder", finding.Metadata["source"]);
-        Assert.EndsWith("Loader.lnk", finding.Metadata["entry"]);
+        Assert.Equal([(bat, "loader.bat"), (@"C:\Tools\loader.exe", "Loader.lnk")],
+            context.Findings.OrderBy(f => f.ArtifactPath, StringComparer.Ordinal).Select(f => (f.ArtifactPath!, Path.GetFileName(f.Metadata["entry"]))));
+        Assert.All(context.Findings, f => Assert.Equal(("test-loader", "Startup folder"), (f.IndicatorId, f.Metadata["source"])));
     }
 }

@@ -10,7 +10,7 @@ public static class KnownApps
     {
         "svchost.exe", "explorer.exe", "csrss.exe", "lsass.exe", "winlogon.exe", "conhost.exe",
         "dllhost.exe", "rundll32.exe", "RuntimeBroker.exe", "taskhostw.exe",
-        "Discord.exe", "steam.exe", "obs64.exe", "FiveM.exe", "NVIDIA Share.exe",
+        "Discord.exe", "steam.exe", "obs64.exe", "FiveM.exe", "NVIDIA Share.exe", "Spotify.exe",
     };
 
     // Install folders of overlays and capture tools that hook into the game.

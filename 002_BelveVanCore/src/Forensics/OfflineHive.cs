@@ -17,6 +17,12 @@ public sealed class OfflineHive : IDisposable
     /// <summary>Loads the hive, or returns null with the reason in <paramref name="error"/>.</summary>
     public static OfflineHive? Open(string hivePath, out string? error)
     {
+        // RegLoadAppKey creates a missing hive, which would hide that the file was deleted.
+        if (!File.Exists(hivePath))
+        {
+            error = "the file does not exist";
+            return null;
+        }
         try
         {
             var status = NativeMethods.RegLoadAppKey(hivePath, out var handle, NativeMethods.KEY_READ, 0, 0);

@@ -116,12 +116,17 @@ public sealed partial class CitizenFxLogModule : IScanModule
         return Task.CompletedTask;
     }
 
-    /// <summary>Adds each identifier once to the accounts of the scan, keeping its newest use.</summary>
+    /// <summary>
+    /// Adds each identifier once to the accounts of the scan, keeping its newest use; an account that
+    /// AccountsModule already found is updated instead.
+    /// </summary>
     private static void Account(ScanContext context, Dictionary<string, LinkedAccount> accounts, string identifier, DateTimeOffset time)
     {
-        if (accounts.TryGetValue(identifier, out var known))
+        if (accounts.TryGetValue(identifier, out var known) || (known = context.System.Accounts.FirstOrDefault(a =>
+                string.Equals(a.Identifier, identifier, StringComparison.OrdinalIgnoreCase))) is not null)
         {
-            if (time > known.LastUsed) known.LastUsed = time;
+            if (known.LastUsed is not { } used || time > used) known.LastUsed = time;
+            accounts[identifier] = known;
             return;
         }
         var colon = identifier.IndexOf(':');
@@ -135,7 +140,10 @@ public sealed partial class CitizenFxLogModule : IScanModule
                 "live" => "Microsoft",
                 _ => "Rockstar",
             },
-            AccountId = identifier[(colon + 1)..],
+            // The log holds a SteamID64 in hex; AccountsModule stores it in decimal.
+            AccountId = identifier[..colon] == "steam"
+                ? ulong.Parse(identifier[(colon + 1)..], NumberStyles.HexNumber).ToString()
+                : identifier[(colon + 1)..],
             Identifier = identifier,
             LastUsed = time,
             Source = Source,

@@ -62,16 +62,8 @@ public sealed class DnsCacheModule : IScanModule
         return Task.CompletedTask;
     }
 
-    /// <summary>The host, then each parent domain ("a.b.example.com", "b.example.com", "example.com").</summary>
-    public static IndicatorMatch? MatchHost(DetectionDatabase db, string host)
-    {
-        for (var name = host.Trim().TrimEnd('.'); name.Contains('.'); name = name[(name.IndexOf('.') + 1)..])
-        {
-            if (db.MatchDomain(name) is { } match)
-                return match;
-        }
-        return null;
-    }
+    /// <summary>The indicator listing the host or one of its parent domains.</summary>
+    public static IndicatorMatch? MatchHost(DetectionDatabase db, string host) => db.MatchDomain(host);
 
     /// <summary>The cleaned host names in the DNS client cache; the whole list is read and freed.</summary>
     private static HashSet<string> ReadCache(ModuleRun run)

@@ -65,7 +65,8 @@ public sealed class PersistenceModule : IScanModule
                 // A shortcut starts its target; any other file in the folder is opened itself.
                 var target = file.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) ? LnkParser.TargetPath(file) : file;
                 if (target is null) continue;
-                Check(context, run, "Startup folder", file, target,
+                // Quoted, as the path is one program whatever spaces it holds ("Start Menu").
+                Check(context, run, "Startup folder", file, $"\"{target}\"",
                     new DateTimeOffset(File.GetLastWriteTimeUtc(file), TimeSpan.Zero));
             }
         }

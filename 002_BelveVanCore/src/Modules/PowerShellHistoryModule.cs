@@ -129,7 +129,7 @@ public sealed class PowerShellHistoryModule : IScanModule
         {
             if (line.EndsWith('`'))
             {
-                current.Append(line, 0, line.Length - 1).Append('\n');
+                current.Append(line, 0, line.Length - 1).Append(' ');
                 continue;
             }
             var command = current.Append(line).ToString().Trim();
