@@ -8,10 +8,11 @@ using BelveVan.Shared;
 namespace BelveVan.Core.Modules;
 
 /// <summary>
-/// Programs that start with Windows: the Run and RunOnce keys, the Startup folders and the
-/// scheduled tasks. Each program is matched against the definitions; one that matches nothing but
-/// starts, unsigned, from a folder the user can write to is reported for a look. Services stay
-/// with DriverModule.
+/// Programs that start with Windows: the Run and RunOnce keys, the Startup folders, the
+/// scheduled tasks and the services, and programs Windows loads into others (Winlogon Shell and
+/// Userinit, AppInit_DLLs, Image File Execution Options debuggers). Each program is matched
+/// against the definitions; one that matches nothing but starts, unsigned, from a folder the user
+/// can write to is reported for a look. Kernel driver services stay with DriverModule.
 /// </summary>
 public sealed class PersistenceModule : IScanModule
 {
@@ -19,7 +20,7 @@ public sealed class PersistenceModule : IScanModule
         [@"Microsoft\Windows\CurrentVersion\Run", @"Microsoft\Windows\CurrentVersion\RunOnce"];
 
     public string Name => "Persistence";
-    public string Description => "Checking Run keys, Startup folders and scheduled tasks for cheat programs";
+    public string Description => "Checking Run keys, Startup folders, scheduled tasks, services and programs Windows loads for cheat programs";
     public bool RequiresElevation => false;
 
     public Task RunAsync(ScanContext context, ModuleRun run, CancellationToken ct)
@@ -27,6 +28,8 @@ public sealed class PersistenceModule : IScanModule
         RunKeyEntries(context, run, ct);
         StartupFolders(context, run, ct);
         ScheduledTasks(context, run, ct);
+        Services(context, run, ct);
+        LoadedPrograms(context, run, ct);
         return Task.CompletedTask;
     }
 
@@ -105,6 +108,52 @@ public sealed class PersistenceModule : IScanModule
         }
         if (unreadable > 0)
             run.Partial($"{unreadable:N0} scheduled task file(s) could not be read" + (context.IsElevated ? "." : " (needs administrator)."));
+    }
+
+    private static void Services(ScanContext context, ModuleRun run, CancellationToken ct)
+    {
+        const string services = @"SYSTEM\CurrentControlSet\Services";
+        using var root = Reg.Open(RegistryHive.LocalMachine, services);
+        foreach (var name in root?.GetSubKeyNames() ?? [])
+        {
+            ct.ThrowIfCancellationRequested();
+            var path = $@"{services}\{name}";
+            using var key = Reg.Open(RegistryHive.LocalMachine, path);
+            // 0x10 and 0x20 mark a service in its own process or in a shared one (svchost).
+            if (key?.GetValue("Type") is not int type || (type & 0x30) == 0) continue;
+            if (key.GetValue("ImagePath") is string command)
+                Check(context, run, "service", $@"HKLM\{path}\ImagePath", command, OfflineHive.LastWrite(key));
+            // A service hosted by svchost names its DLL here; quoting keeps a path with spaces in one piece.
+            using var parameters = Reg.Open(RegistryHive.LocalMachine, path + @"\Parameters");
+            if (parameters?.GetValue("ServiceDll") is string dll)
+                Check(context, run, "service", $@"HKLM\{path}\Parameters\ServiceDll", $"\"{dll.Trim('"')}\"",
+                    OfflineHive.LastWrite(parameters));
+        }
+    }
+
+    private static void LoadedPrograms(ScanContext context, ModuleRun run, CancellationToken ct)
+    {
+        const string nt = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
+        // Shell and Userinit list programs split at commas; AppInit_DLLs lists DLLs split at spaces or commas.
+        foreach (var (sub, name, source, separators) in new[]
+                 { ("Winlogon", "Shell", "Winlogon", ","), ("Winlogon", "Userinit", "Winlogon", ","), ("Windows", "AppInit_DLLs", "AppInit_DLLs", ", ") })
+        {
+            using var key = Reg.Open(RegistryHive.LocalMachine, $@"{nt}\{sub}");
+            if (key?.GetValue(name) is not string list) continue;
+            foreach (var item in list.Split(separators.ToCharArray(), StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                Check(context, run, source, $@"HKLM\{nt}\{sub}\{name}", item, OfflineHive.LastWrite(key));
+        }
+
+        // A Debugger under Image File Execution Options starts in place of the program its key names.
+        const string ifeo = nt + @"\Image File Execution Options";
+        using var options = Reg.Open(RegistryHive.LocalMachine, ifeo);
+        foreach (var name in options?.GetSubKeyNames() ?? [])
+        {
+            ct.ThrowIfCancellationRequested();
+            using var key = Reg.Open(RegistryHive.LocalMachine, $@"{ifeo}\{name}");
+            if (key?.GetValue("Debugger") is string debugger)
+                Check(context, run, "IFEO debugger", $@"HKLM\{ifeo}\{name}\Debugger", debugger, OfflineHive.LastWrite(key));
+        }
     }
 
     private static string? Child(XElement element, string name) =>
