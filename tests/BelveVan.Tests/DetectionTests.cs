@@ -59,7 +59,7 @@ public class DetectionTests
         finally { dir.Delete(true); }
 
         var bundled = DetectionDatabase.Load(null);
-        Assert.Equal(("bundled", false), (bundled.Source, bundled.SignatureValid));
+        Assert.Equal(("bundled", true), (bundled.Source, bundled.SignatureValid));
     }
 
     [Fact]

@@ -69,6 +69,15 @@ public sealed class EndToEndTests : IDisposable
     }
 
     [Fact]
+    public async Task ScanWithoutDefinitionsPath_ReportsTheBundledDefinitionsAsSigned()
+    {
+        var report = await new ScanEngine([]).RunAsync(ScanOptions.ForScanType("quick"));
+
+        Assert.True(report.Integrity.DefinitionsSignatureValid);
+        Assert.DoesNotContain(report.Integrity.Warnings, w => w.Contains("not signed"));
+    }
+
+    [Fact]
     public async Task ProgramOnDiskAndInAJumpList_IsOneCorrelation_NamingBothSources()
     {
         var (options, program) = Scan();

@@ -1,0 +1,1 @@
+m1E0wFBY6Rnbcs9TNOCKh/k9t4ST+xDyoyB1ySve/EH9ofUIdKlYyHX78ixKZfxuhoUJCPYr27NxuLYws/LKuA==
