@@ -38,7 +38,6 @@ public sealed partial class CitizenFxLogModule : IScanModule
             return Task.CompletedTask;
         }
 
-        var accounts = new Dictionary<string, LinkedAccount>();
         var modules = new Dictionary<string, (DateTimeOffset Time, string Log)>(StringComparer.OrdinalIgnoreCase);
         var kicks = new List<(DateTimeOffset Time, string Reason)>();
         foreach (var log in logs)
@@ -63,7 +62,7 @@ public sealed partial class CitizenFxLogModule : IScanModule
                         : written;
 
                     foreach (Match id in Identifier().Matches(text))
-                        Account(context, accounts, id.Value.ToLowerInvariant(), time);
+                        Account(context, id.Value.ToLowerInvariant(), time);
 
                     if (LoadedModule().Match(text) is { Success: true } loaded)
                     {
@@ -117,16 +116,15 @@ public sealed partial class CitizenFxLogModule : IScanModule
     }
 
     /// <summary>
-    /// Adds each identifier once to the accounts of the scan, keeping its newest use; an account that
-    /// AccountsModule already found is updated instead.
+    /// Adds each identifier once to the accounts of the scan, keeping its newest use; an account already
+    /// there (found by AccountsModule or earlier in the logs) is updated instead.
     /// </summary>
-    private static void Account(ScanContext context, Dictionary<string, LinkedAccount> accounts, string identifier, DateTimeOffset time)
+    private static void Account(ScanContext context, string identifier, DateTimeOffset time)
     {
-        if (accounts.TryGetValue(identifier, out var known) || (known = context.System.Accounts.FirstOrDefault(a =>
-                string.Equals(a.Identifier, identifier, StringComparison.OrdinalIgnoreCase))) is not null)
+        if (context.System.Accounts.FirstOrDefault(a =>
+                string.Equals(a.Identifier, identifier, StringComparison.OrdinalIgnoreCase)) is { } known)
         {
             if (known.LastUsed is not { } used || time > used) known.LastUsed = time;
-            accounts[identifier] = known;
             return;
         }
         var colon = identifier.IndexOf(':');
@@ -148,7 +146,6 @@ public sealed partial class CitizenFxLogModule : IScanModule
             LastUsed = time,
             Source = Source,
         };
-        accounts[identifier] = account;
         context.System.Accounts.Add(account);
     }
 
