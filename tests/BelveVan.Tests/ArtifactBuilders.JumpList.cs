@@ -7,6 +7,12 @@ internal static partial class ArtifactBuilders
 {
     private const uint CfbEndOfChain = 0xFFFFFFFE, CfbNoStream = 0xFFFFFFFF;
 
+    /// <summary>Writes an automatic jump list whose one entry links to the target into the user's Recent folder.</summary>
+    public static void AutomaticJumpList(string target) =>
+        File.WriteAllBytes(Path.Combine(TestHome.Dir(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                "Microsoft", "Windows", "Recent", "AutomaticDestinations"), "5f7b5f1e01b83767.automaticDestinations-ms"),
+            CompoundFile(("1", ShellLink(target)), ("DestList", new byte[32])));
+
     /// <summary>
     /// A compound file (version 3, 512-byte sectors) with up to three streams. Each stream takes
     /// 4096 bytes, the mini stream cutoff, so all of them live in regular sectors.

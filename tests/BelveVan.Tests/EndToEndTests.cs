@@ -81,9 +81,7 @@ public sealed class EndToEndTests : IDisposable
     public async Task ProgramOnDiskAndInAJumpList_IsOneCorrelation_NamingBothSources()
     {
         var (options, program) = Scan();
-        File.WriteAllBytes(Path.Combine(Dir(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "Microsoft", "Windows", "Recent", "AutomaticDestinations"), "5f7b5f1e01b83767.automaticDestinations-ms"),
-            ArtifactBuilders.CompoundFile(("1", ArtifactBuilders.ShellLink(program)), ("DestList", new byte[32])));
+        ArtifactBuilders.AutomaticJumpList(program);
 
         var report = await new ScanEngine([new FileSystemModule(), new JumpListModule()]).RunAsync(options);
 
@@ -101,9 +99,7 @@ public sealed class EndToEndTests : IDisposable
         var (options, program) = Scan();
         var user = Path.GetFileName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
         var seen = $@"C:\Users\{user}\Downloads\{Path.GetFileName(program)}";
-        File.WriteAllBytes(Path.Combine(Dir(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "Microsoft", "Windows", "Recent", "AutomaticDestinations"), "5f7b5f1e01b83767.automaticDestinations-ms"),
-            ArtifactBuilders.CompoundFile(("1", ArtifactBuilders.ShellLink(seen)), ("DestList", new byte[32])));
+        ArtifactBuilders.AutomaticJumpList(seen);
 
         var report = await new ScanEngine([new JumpListModule()]).RunAsync(options);
 

@@ -39,8 +39,7 @@ public sealed class HistoryModuleTests : IDisposable
     public async Task JumpLists_LinksToListedFiles_AreReported()
     {
         var recent = Dir(Config, "Microsoft", "Windows", "Recent");
-        File.WriteAllBytes(Path.Combine(Dir(recent, "AutomaticDestinations"), "5f7b5f1e01b83767.automaticDestinations-ms"),
-            ArtifactBuilders.CompoundFile(("1", ArtifactBuilders.ShellLink(@"C:\Tools\cheatx.exe")), ("DestList", new byte[32])));
+        ArtifactBuilders.AutomaticJumpList(@"C:\Tools\cheatx.exe");
         File.WriteAllBytes(Path.Combine(Dir(recent, "CustomDestinations"), "9b9cdc69c1c24e2b.customDestinations-ms"),
             [.. new byte[24], .. ArtifactBuilders.ShellLink(@"C:\Windows\notepad.exe"), .. ArtifactBuilders.ShellLink(@"D:\cheatx.dll")]);
 
