@@ -297,7 +297,9 @@ public static class YaraLite
             {
                 int end = i + 1;
                 while (end < content.Length && content[end] != '"') end += content[end] == '\\' ? 2 : 1;
-                string literal = Unescape(content[(i + 1)..end]);
+                // The text is taken as its UTF-8 bytes, one Latin1 char each, before escapes are
+                // read, so "é" becomes C3 A9.
+                string literal = Unescape(Encoding.Latin1.GetString(Encoding.UTF8.GetBytes(content[(i + 1)..end])));
                 i = end + 1;
 
                 var mods = ReadModifiers(content, ref i);

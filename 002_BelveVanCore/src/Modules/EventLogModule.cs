@@ -34,12 +34,12 @@ public sealed class EventLogModule : IScanModule
                 subject: "Security", timestamp: Utc(ev), metadata: new() { ["eventId"] = "1102" });
         });
 
-        Query(run, "System", Time("EventID=104"), 50, ev =>
+        Query(run, "System", Time("Provider[@Name='Microsoft-Windows-Eventlog'] and EventID=104"), 50, ev =>
         {
             if (Utc(ev) is { } t) context.TimelineEvents.TryAdd("An event log was last cleared", t);
             run.Report(FindingCategory.AntiForensics, Severity.High, EvidenceKind.Tampering, 50,
-                "Event log '" + (Prop(ev, 1) ?? "unknown") + "' was cleared",
-                "An event log was cleared" + User(ev) + ".", subject: Prop(ev, 1), timestamp: Utc(ev), metadata: new() { ["eventId"] = "104" });
+                "Event log '" + (Prop(ev, 2) ?? "unknown") + "' was cleared",
+                "An event log was cleared" + User(ev) + ".", subject: Prop(ev, 2), timestamp: Utc(ev), metadata: new() { ["eventId"] = "104" });
         });
 
         Query(run, "System", $"*[System[Provider[@Name='Microsoft-Windows-Kernel-General'] and EventID=1 and TimeCreated[timediff(@SystemTime) <= {windowMs}]]]", 500, ev =>

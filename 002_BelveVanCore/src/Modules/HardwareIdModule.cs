@@ -331,6 +331,8 @@ public sealed class HardwareIdModule : IScanModule
     private static void Query(string wql, Action<ManagementBaseObject> handle, ModuleRun run,
                               string scope = @"root\cimv2")
     {
+        // The WMI class after FROM names the query in partial-scan notes.
+        string cls = wql.Split(' ').SkipWhile(w => !w.Equals("FROM", StringComparison.OrdinalIgnoreCase)).Skip(1).FirstOrDefault() ?? wql;
         try
         {
             var searchScope = new ManagementScope(scope);
@@ -348,17 +350,17 @@ public sealed class HardwareIdModule : IScanModule
         catch (ManagementException ex)
         {
             // WMI repository corruption etc. — the scan must still run to completion, not crash the process.
-            run.Partial($"{wql.Split(' ').Last()}: {ex.Message}");
+            run.Partial($"{cls}: {ex.Message}");
         }
         catch (UnauthorizedAccessException)
         {
-            run.Partial($"{wql.Split(' ').Last()}: access denied");
+            run.Partial($"{cls}: access denied");
         }
         catch (System.Runtime.InteropServices.COMException ex)
         {
             // The HRESULT is shown as 8 uppercase hex digits. Negative COM codes appear in their
             // usual 8XXXXXXX form.
-            run.Partial($"{wql.Split(' ').Last()}: WMI error {ex.HResult:X8}");
+            run.Partial($"{cls}: WMI error {ex.HResult:X8}");
         }
     }
 }

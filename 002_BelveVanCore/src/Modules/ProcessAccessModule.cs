@@ -99,9 +99,9 @@ public sealed class ProcessAccessModule : IScanModule
                     string name;
                     try { using var p = Process.GetProcessById(pid); name = p.ProcessName; } catch { name = $"pid {pid}"; }
                     // With a known path, holders inside the game install folder are skipped.
-                    // Without a path, only holders whose name looks like FiveM or the game are
-                    // kept.
-                    if (path is not null ? GameProfile.IsInstallPath(context.Game, path) : !(GameLocatorModule.IsFiveMProcessName(name) || TargetFilter(name)))
+                    // Without a path, holders whose name looks like FiveM or the game are
+                    // skipped.
+                    if (path is not null ? GameProfile.IsInstallPath(context.Game, path) : GameLocatorModule.IsFiveMProcessName(name) || TargetFilter(name))
                         continue; // launcher's own helper processes have handles to the game too
 
                     var ctx = new Dictionary<string, string>
@@ -157,9 +157,10 @@ public sealed class ProcessAccessModule : IScanModule
         }
         finally
         {
-            // Our anchor handles and debug mode are released on every path, including early
-            // returns.
+            // Our anchor handles, the game Process objects and debug mode are released on every
+            // path, including early returns.
             foreach (var h in ours.Values) h.Dispose();
+            foreach (var g in games) g.Dispose();
             if (debugMode)
             {
                 try { Process.LeaveDebugMode(); } catch { }

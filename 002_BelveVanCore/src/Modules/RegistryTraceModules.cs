@@ -199,11 +199,10 @@ public sealed class AppCompatModule : IScanModule
                 foreach (string valueName in mui.GetValueNames())
                 {
                     run.Examined();
-                    // FriendlyAppName is tried before ApplicationCompany. A split at position 0
-                    // means there is no path before the suffix, so the value is skipped.
+                    // Only FriendlyAppName values are read: the ApplicationCompany value beside each
+                    // names the same path again and holds the company, not the description. A split
+                    // at position 0 means there is no path before the suffix, so the value is skipped.
                     int split = valueName.LastIndexOf(".FriendlyAppName", StringComparison.OrdinalIgnoreCase);
-                    if (split < 0)
-                        split = valueName.LastIndexOf(".ApplicationCompany", StringComparison.OrdinalIgnoreCase);
                     if (split <= 0)
                         continue;
 

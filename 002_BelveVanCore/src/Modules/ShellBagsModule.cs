@@ -180,7 +180,7 @@ public sealed class ShellBagsModule : IScanModule
                         // latest write time seen.
                         if (_hits.TryGetValue(path, out var existing))
                         {
-                            if (seen > existing.Written) existing.Written = seen;
+                            if (seen > (existing.Written ?? DateTimeOffset.MinValue)) existing.Written = seen;
                             folderHit = existing;
                         }
                         else

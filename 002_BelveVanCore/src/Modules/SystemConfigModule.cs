@@ -206,9 +206,9 @@ public sealed class SystemConfigModule : IScanModule
                     // overwritten.
                     if (kind == "Extensions")
                     {
-                        // Extensions may be stored with or without a leading dot, so ".exe" and
-                        // "exe" both compare as "exe".
-                        string ext = excluded.TrimStart('.');
+                        // Extensions may be stored with or without a leading dot and in any case,
+                        // so ".exe", "exe" and ".EXE" all compare as "exe".
+                        string ext = excluded.TrimStart('.').ToLowerInvariant();
                         // Excluding extensions only matters for the executables a cheat ships as.
                         suspicious = ext is "exe" or "dll" or "sys";
                     }

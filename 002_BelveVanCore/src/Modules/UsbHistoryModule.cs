@@ -182,8 +182,8 @@ public sealed class UsbHistoryModule : IScanModule
                 // over an unrelated one, and otherwise the most recent run wins.
                 if (existing.near && !near) continue;
                 // A comparison with a null time is false, so an untimed record never replaces a
-                // timed one of equal nearness.
-                if (near == existing.near && !(e.Time > existing.record.Time)) continue;
+                // timed one of equal nearness, and a timed one replaces an untimed one.
+                if (near == existing.near && !(e.Time > (existing.record.Time ?? DateTimeOffset.MinValue))) continue;
             }
             hits[e.Path] = (e, where, near);
         }
