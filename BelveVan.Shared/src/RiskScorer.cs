@@ -38,7 +38,7 @@ public static class RiskScorer
     /// indicator id.
     /// </summary>
     public static bool HasCheatEvidence(IReadOnlyList<Finding> findings) =>
-        findings.Any(f => (int)f.Severity >= (int)Severity.High
+        findings.Any(f => f.Severity >= Severity.High
             && (f.Category is FindingCategory.LiveProcess
                             or FindingCategory.KnownCheatArtifact or FindingCategory.GameIntegrity
                 || (f.Category == FindingCategory.Correlation && f.IndicatorId is not null)));
@@ -72,7 +72,7 @@ public static class RiskScorer
         var verdict = !IsCheatConfirmed(findings)
             ? (namedHit || score >= 70 ? RiskVerdict.Critical :
                score >= 40 ? RiskVerdict.Suspicious :
-               score >= 12 || findings.Any(f => (int)f.Severity >= (int)Severity.Medium) ? RiskVerdict.LowRisk : RiskVerdict.Safe)
+               score >= 12 || findings.Any(f => f.Severity >= Severity.Medium) ? RiskVerdict.LowRisk : RiskVerdict.Safe)
             : RiskVerdict.CheatDetected;
 
         // Counts include both correlations and their member findings. Distinct keeps the first
@@ -88,7 +88,7 @@ public static class RiskScorer
             Low = findings.Count(f => f.Severity == Severity.Low),
             Info = findings.Count(f => f.Severity == Severity.Info),
             // Correlations first, then by severity and confidence; at most six distinct titles.
-            Headlines = findings.Where(f => (int)f.Severity >= (int)Severity.Medium)
+            Headlines = findings.Where(f => f.Severity >= Severity.Medium)
                 .OrderByDescending(f => f.Category == FindingCategory.Correlation).ThenByDescending(f => f.Severity).ThenByDescending(f => f.Confidence)
                 .Select(f => f.Title).Distinct().Take(6).ToList(),
         };

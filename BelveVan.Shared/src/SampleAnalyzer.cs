@@ -76,7 +76,7 @@ public static partial class SampleAnalyzer
         foreach (Match m in AsciiRun().Matches(text))
             if (m.Length >= min) yield return m.Value;
         // UTF-16 strings
-        foreach (Match m in Utf16Run().Matches(System.Text.Encoding.Latin1.GetString(data)))
+        foreach (Match m in Utf16Run().Matches(text))
         {
             // Removing the interleaved zero bytes turns "a\0b\0" into "ab", giving the same form
             // as an ASCII hit.

@@ -33,7 +33,6 @@ public static partial class ScannerFileName
             return null;
         // Only the scheme, host and port are kept; a default port is omitted, and a port outside
         // the valid range makes TryCreate fail, which returns null.
-        var origin = uri.GetLeftPart(System.UriPartial.Authority);
-        return origin;
+        return uri.GetLeftPart(System.UriPartial.Authority);
     }
 }

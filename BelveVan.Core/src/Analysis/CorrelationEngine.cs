@@ -55,7 +55,7 @@ public static class CorrelationEngine
             {
                 // The lead is the highest severity, with confidence breaking ties; its subject,
                 // title, kind and indicator stand for the whole group.
-                var lead = items.MaxBy(f => ((int)f.Severity, f.Confidence))!;
+                var lead = items.MaxBy(f => (f.Severity, f.Confidence))!;
                 // Noisy-OR combination: the chance that at least one finding is right, treating
                 // each as independent. Confidences of 60 and 50 give 1 - 0.4*0.5 = 0.8, so 80. Any
                 // finding at 100 pins the result at 100 before the bumps and the clamp below.

@@ -18,15 +18,15 @@ public sealed class BelveVanApiClient : IDisposable
     {
         // Appending a slash keeps the last path segment when relative "api/client/..." paths are
         // resolved; without it, a base such as ".../v1" would lose "v1".
-        var b = new Uri(baseUrl.TrimEnd('/') + "/");
+        var baseUri = new Uri(baseUrl.TrimEnd('/') + "/");
         // Plain HTTP is refused except for loopback addresses, so a local test server still works.
-        if (b.Scheme != Uri.UriSchemeHttps && !b.IsLoopback)
+        if (baseUri.Scheme != Uri.UriSchemeHttps && !baseUri.IsLoopback)
             throw new ArgumentException("The BelveVan server must use HTTPS.", nameof(baseUrl));
         // HttpClient's own timeout surfaces as TaskCanceledException, which IsTransient treats as
         // retryable while the caller's token is live.
-        _http = new HttpClient { BaseAddress = b, Timeout = TimeSpan.FromMinutes(2) };
+        _http = new HttpClient { BaseAddress = baseUri, Timeout = TimeSpan.FromMinutes(2) };
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("BelveVan/" + ScanEngine.ScannerVersion);
-        _http.DefaultRequestHeaders.Add("X-BelveVan-Version", ScanEngine.ScannerVersion);
+        _http.DefaultRequestHeaders.Add(ApiHeaders.ScannerVersion, ScanEngine.ScannerVersion);
     }
 
     private static string? OwnSha256()
@@ -117,7 +117,7 @@ public sealed class BelveVanApiClient : IDisposable
             Content = content,
         };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.Token);
-        request.Headers.Add("X-BelveVan-Signature", ReportSignature.Compute(bytes, session.SessionKey));
+        request.Headers.Add(ApiHeaders.ReportSignature, ReportSignature.Compute(bytes, session.SessionKey));
         using var response = await _http.SendAsync(request, ct).ConfigureAwait(false);
         await EnsureSuccess(response, ct).ConfigureAwait(false);
         return await response.Content.ReadFromJsonAsync<UploadReportResponse>(ReportJson.Options, ct).ConfigureAwait(false);

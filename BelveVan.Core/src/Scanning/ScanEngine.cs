@@ -131,14 +131,14 @@ public sealed class ScanEngine
         var enabled = _modules.Where(m => !options.DisabledModules.Contains(m.Name)).ToList();
         try
         {
-        for (var i = 0; i < enabled.Count; i++)
-        {
-            var module = enabled[i];
-            // Checked before each module starts, so cancelling takes effect between modules.
-            cancellationToken.ThrowIfCancellationRequested();
-            progress?.Report(new ScanProgress { Module = module.Name, Description = module.Description, Index = i, Total = enabled.Count });
-            report.Modules.Add(await RunModuleAsync(module, context, cancellationToken).ConfigureAwait(false));
-        }
+            for (var i = 0; i < enabled.Count; i++)
+            {
+                var module = enabled[i];
+                // Checked before each module starts, so cancelling takes effect between modules.
+                cancellationToken.ThrowIfCancellationRequested();
+                progress?.Report(new ScanProgress { Module = module.Name, Description = module.Description, Index = i, Total = enabled.Count });
+                report.Modules.Add(await RunModuleAsync(module, context, cancellationToken).ConfigureAwait(false));
+            }
         }
         finally
         {
@@ -169,14 +169,14 @@ public sealed class ScanEngine
         report.Summary = RiskScorer.Summarize(report.Findings);
         if (options.UploadHashes)
         {
-            report.ObservedHashes = FileHasher.ProgramHashes(40_000);
+            report.ObservedHashes = FileHasher.ProgramHashes(ScanReport.MaxObservedHashes);
             // Keeps one run per SHA-1, the most recently recorded one, and at most the 20,000
             // newest of those.
             report.ObservedRuns = context.AmcacheRuns
                 .GroupBy(r => r.Sha1)
                 .Select(g => g.OrderByDescending(r => r.Recorded).First())
                 .OrderByDescending(r => r.Recorded)
-                .Take(20_000)
+                .Take(ScanReport.MaxObservedRuns)
                 .ToList();
         }
         report.System = context.System;
@@ -192,13 +192,13 @@ public sealed class ScanEngine
 
         // Re-run after the scan: a debugger that attached half way or a DLL injected while it ran
         // are things the start of the scan can't see.
-        foreach (var finding in SelfChecks.Run())
+        foreach (var warning in SelfChecks.Run())
         {
             // The warnings are plain strings, so a check that fires both before and after the scan
             // is listed once.
-            if (!selfChecks.Contains(finding))
+            if (!selfChecks.Contains(warning))
             {
-                selfChecks.Add(finding);
+                selfChecks.Add(warning);
             }
         }
         context.Warnings.AddRange(selfChecks);

@@ -93,10 +93,10 @@ public sealed class ScanOptions
         }
     }
 
-    /// Modules to skip, by module and finding identifier.
+    /// Modules to skip, by module name.
     public HashSet<string> DisabledModules { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
-    /// Extra libraries and signatures delivered with this scan.
+    /// Custom file signatures delivered with this scan.
     public List<CustomSignature> CustomSignatures { get; set; } = [];
 
     /// Whether this is a deep scan. Controlled by the scan type; see <see cref="ForScanType"/>.
