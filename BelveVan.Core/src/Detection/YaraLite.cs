@@ -239,10 +239,10 @@ public static class YaraLite
             if (c == '"') { inString = true; continue; }
             // Only a keyword that starts a word counts: an identifier such as
             // "$my_condition" must not start a new section.
-            bool atLineStart = i == 0 || !(char.IsLetterOrDigit(body[i - 1]) || body[i - 1] is '#' or '$' or '_');
+            bool atWordStart = i == 0 || !(char.IsLetterOrDigit(body[i - 1]) || body[i - 1] is '#' or '$' or '_');
             // The test looks only at the previous character, so "meta:" inside a word such as
             // "$my_meta:" is not taken as a section.
-            if (!atLineStart) continue;
+            if (!atWordStart) continue;
             var m = marker.Match(body, i);
             if (m.Success)
             {
@@ -415,8 +415,7 @@ public static class YaraLite
         if (hex.IndexOfAny(new[] { '[', '(', '|', '~' }) >= 0)
             throw new NotSupportedException("hex jumps, alternatives and negation are not supported");
 
-        var tokens = hex.Where(c => !char.IsWhiteSpace(c)).ToArray();
-        string digits = new(tokens);
+        string digits = new(hex.Where(c => !char.IsWhiteSpace(c)).ToArray());
         // An empty hex string is reported with the same odd-digit message.
         if (digits.Length == 0 || digits.Length % 2 != 0)
             throw new FormatException("hex string has an odd number of digits");

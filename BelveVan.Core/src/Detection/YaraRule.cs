@@ -3,7 +3,7 @@ using BelveVan.Shared;
 
 namespace BelveVan.Core.Detection;
 
-/// <summary>The YARA subset the bundled rules are written in -- see <see cref="YaraRuleSet"/>.</summary>
+/// <summary>The YARA subset the bundled rules are written in -- see <see cref="YaraLite"/>.</summary>
 public sealed class YaraRule
 {
     public string Name { get; init; } = "";

@@ -155,11 +155,11 @@ public sealed class CompoundFile
     private byte[]? ReadChain(uint start, long size, bool mini)
     {
         var table = mini ? _miniFat : _fat;
-        var chainSector = mini ? _miniSectorSize : _sectorSize;
+        var sectorSize = mini ? _miniSectorSize : _sectorSize;
         using MemoryStream output = new();
         // A chain cannot be longer than the number of sectors the backing data could hold. For
         // example, 1 MB of 512-byte sectors gives 2049 steps, capped at MaxChain.
-        long limit = Math.Min(MaxChain, (mini ? _miniStream.Length : _data.Length) / Math.Max(1, chainSector) + 1);
+        long limit = Math.Min(MaxChain, (mini ? _miniStream.Length : _data.Length) / Math.Max(1, sectorSize) + 1);
         HashSet<uint> seen = new();
         var sector = start;
         uint steps = 0;
@@ -174,17 +174,17 @@ public sealed class CompoundFile
 
             if (mini)
             {
-                var position = (long)sector * chainSector;
+                var position = (long)sector * sectorSize;
                 if (position >= _miniStream.Length)
                 {
                     throw new InvalidDataException("Mini sector out of range.");
                 }
-                output.Write(_miniStream, (int)position, (int)Math.Min(chainSector, _miniStream.Length - position));
+                output.Write(_miniStream, (int)position, (int)Math.Min(sectorSize, _miniStream.Length - position));
             }
             else
             {
                 var offset = Offset(sector);
-                output.Write(_data, offset, Math.Min(chainSector, _data.Length - offset));
+                output.Write(_data, offset, Math.Min(sectorSize, _data.Length - offset));
             }
 
             sector = sector < table.Length ? table[(int)sector] : EndOfChain;

@@ -49,16 +49,15 @@ public static class LnkParser
         // end of the data returns null.
         if ((flags & HasLinkInfoFlag) == 0 || p + 28 > data.Length) return null;
         int info = p;
-        uint infoSize = BinaryPrimitives.ReadUInt32LittleEndian(data[(info + 4)..]);
+        uint headerSize = BinaryPrimitives.ReadUInt32LittleEndian(data[(info + 4)..]);
         uint infoFlags = BinaryPrimitives.ReadUInt32LittleEndian(data[(info + 8)..]);
         // Shortcuts to network or other non-local targets have no LocalBasePath, so they yield
         // null.
         if ((infoFlags & LocalBasePathFlag) == 0) return null;
-        // This offset is used below as the location of the common path suffix that follows the
-        // ANSI base path.
-        uint unicodeOffset = BinaryPrimitives.ReadUInt32LittleEndian(data[(info + 24)..]);
+        // The common path suffix follows the ANSI base path.
+        uint suffixOffset = BinaryPrimitives.ReadUInt32LittleEndian(data[(info + 24)..]);
         // LocalBasePathOffsetUnicode is present only when the header size covers it.
-        if (infoSize >= 0x24)
+        if (headerSize >= 0x24)
         {
             uint unicodeRel = BinaryPrimitives.ReadUInt32LittleEndian(data[(info + 28)..]);
             string uni = ReadUnicode(data, info + (int)unicodeRel);
@@ -67,7 +66,7 @@ public static class LnkParser
         }
         uint ansiRel = BinaryPrimitives.ReadUInt32LittleEndian(data[(info + 16)..]);
         string ansi = ReadAnsi(data, info + (int)ansiRel);
-        string suffix = unicodeOffset > 0 ? ReadAnsi(data, info + (int)unicodeOffset) : "";
+        string suffix = suffixOffset > 0 ? ReadAnsi(data, info + (int)suffixOffset) : "";
         // An empty ANSI base path gives null even if a suffix exists.
         return !string.IsNullOrEmpty(ansi) ? ansi + suffix : null;
     }

@@ -131,7 +131,7 @@ public static class SignatureVerifier
 
         try
         {
-            using var file = NativeMethods.CreateFile(path, 0x8000_0000, 0x3, IntPtr.Zero, 3, 0, IntPtr.Zero);
+            using var file = NativeMethods.CreateFile(path, 0x8000_0000, NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE, IntPtr.Zero, NativeMethods.OPEN_EXISTING, 0, IntPtr.Zero);
             if (file.IsInvalid)
             {
                 return false;

@@ -21,8 +21,8 @@ public static class VolumeIndex
         var drive = driveLetter.TrimEnd('\\', ':') + ":";
         // Opening the raw volume needs administrator rights; the read and write share flags let
         // other processes keep using the drive.
-        using var volume = NativeMethods.CreateFile(@"\\.\" + drive, 0x8000_0000 /* GENERIC_READ */, 0x2 | 0x1 /* R/W */,
-            IntPtr.Zero, 3 /* OPEN_EXISTING */, 0, IntPtr.Zero);
+        using var volume = NativeMethods.CreateFile(@"\\.\" + drive, 0x8000_0000 /* GENERIC_READ */, NativeMethods.FILE_SHARE_WRITE | NativeMethods.FILE_SHARE_READ,
+            IntPtr.Zero, NativeMethods.OPEN_EXISTING, 0, IntPtr.Zero);
         if (volume.IsInvalid)
         {
             throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -51,7 +51,7 @@ public static class VolumeIndex
                         buffer, bufferSize, out var returned, IntPtr.Zero))
                 {
                     var error = Marshal.GetLastWin32Error();
-                    if (error == 38 /* ERROR_HANDLE_EOF */)
+                    if (error == NativeMethods.ERROR_HANDLE_EOF)
                     {
                         break;
                     }
