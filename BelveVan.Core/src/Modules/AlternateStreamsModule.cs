@@ -50,7 +50,7 @@ public sealed class AlternateStreamsModule : IScanModule
         // The budget is never below 20,000 files even when the configured MaxFiles is smaller, so
         // a low setting cannot cut the pass short.
         var budget = Math.Max(20_000, context.Options.MaxFiles);
-        var leads = new List<(string Host, long Size, string Reason)>();
+        var leads = new List<(string Stream, long Size, string Reason)>();
         var seenFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var (root, maxDepth) in Roots(context))
@@ -92,7 +92,7 @@ public sealed class AlternateStreamsModule : IScanModule
                 metadata: new Dictionary<string, string>
                 {
                     ["source"] = "NTFS streams",
-                    ["streams"] = string.Join('\n', leads.Take(20).Select(s => $"{s.Host}  ({s.Size:N0} bytes, {s.Reason})")),
+                    ["streams"] = string.Join('\n', leads.Take(20).Select(s => $"{s.Stream}  ({s.Size:N0} bytes, {s.Reason})")),
                 }, subject: "ads-large");
         }
         return Task.CompletedTask;
@@ -100,7 +100,7 @@ public sealed class AlternateStreamsModule : IScanModule
 
     /// <summary>If the stream body is a Win32 program, treat it like any other hidden payload.</summary>
     private static void InspectStream(ScanContext context, ModuleRun run, string host, string stream, string name,
-        long size, List<(string Host, long Size, string Reason)> suspicious)
+        long size, List<(string Stream, long Size, string Reason)> suspicious)
     {
         // Peek at just the first two bytes without reading the whole stream.
         var headerIsProgram = false;
@@ -155,7 +155,7 @@ public sealed class AlternateStreamsModule : IScanModule
                     return;
                 }
                 if (context.Options.ContentScan && YaraReporting.ScanAndReport(context, run, bytes, stream,
-                        $"hidden data stream", EvidenceKind.Presence, hostTime, metadata, sha256) > 0)
+                        "hidden data stream", EvidenceKind.Presence, hostTime, metadata, sha256) > 0)
                 {
                     // ScanAndReport returns how many rules reported; any hit ends inspection so
                     // the stream is not reported twice.

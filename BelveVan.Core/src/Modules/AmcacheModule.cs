@@ -38,7 +38,7 @@ public sealed class AmcacheModule : IScanModule
 
             // Entries without a timestamp are kept; only those dated before the cutoff are
             // skipped.
-            if (entry.Recorded is { } when2 && when2 < context.CutoffUtc) continue;
+            if (entry.Recorded is { } recorded && recorded < context.CutoffUtc) continue;
 
             var meta = new Dictionary<string, string>();
             if (entry.Sha1 is not null) meta["sha1"] = entry.Sha1;

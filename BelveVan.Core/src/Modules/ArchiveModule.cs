@@ -152,7 +152,7 @@ public sealed class ArchiveModule : IScanModule
 
         // Solid archives (most .7z, some .rar) decode front to back: reading entry N alone
         // costs entries 1..N-1, so per-entry seeking is quadratic. Enumerate once, in order.
-        var hasher = new byte[64 * 1024];
+        var buffer = new byte[64 * 1024];
         long unpacked = 0;
 
         bool Hashed(IEntry entry, Stream stream)
@@ -160,7 +160,7 @@ public sealed class ArchiveModule : IScanModule
             using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             long read = 0;
             int n;
-            while ((n = stream.Read(hasher, 0, hasher.Length)) > 0)
+            while ((n = stream.Read(buffer, 0, buffer.Length)) > 0)
             {
                 read += n;
                 // The unpacked total is shared by every entry in this archive, so many medium
@@ -169,7 +169,7 @@ public sealed class ArchiveModule : IScanModule
                 // Returning false drops this entry's hash. The shared unpacked total also stops
                 // the solid loop, because its condition checks it before the next entry.
                 if (read > MaxHashedEntryBytes || unpacked > MaxUnpackedBytes) return false;
-                sha.AppendData(hasher, 0, n);
+                sha.AppendData(buffer, 0, n);
             }
 
             var entryHash = Convert.ToHexString(sha.GetHashAndReset()).ToLowerInvariant();

@@ -66,7 +66,6 @@ public sealed class EventLogModule : IScanModule
             // "file:_" prefix.
             string file = (Prop(ev, 21) ?? "").Replace("file:_", "", StringComparison.OrdinalIgnoreCase).Split(';')[0];
 
-            // If the same detection already yields a real artifact, the file finding carries it.
             var evidence = new Dictionary<string, string> { ["threat"] = threat, ["eventId"] = ev.Id.ToString(), ["category"] = Prop(ev, 11) ?? "" };
             // When the file matches a known artifact, that finding is reported instead and no
             // Defender finding follows.

@@ -47,13 +47,13 @@ public sealed class ExplorerHistoryModule : IScanModule
     /// <summary>HKCU is the player's own account: no impersonation needed.</summary>
     public Task RunAsync(ScanContext context, ModuleRun run, CancellationToken ct)
     {
-        var reported = 0;
+        var keysFound = 0;
 
         using (var key = Reg.Open(RegistryHive.CurrentUser, Explorer + @"\WordWheelQuery"))
         {
             if (key is not null)
             {
-                reported++;
+                keysFound++;
                 Searches(context, run, key);
             }
         }
@@ -64,7 +64,7 @@ public sealed class ExplorerHistoryModule : IScanModule
         {
             if (key is not null)
             {
-                reported++;
+                keysFound++;
                 TypedPaths(context, run, key);
             }
         }
@@ -74,7 +74,7 @@ public sealed class ExplorerHistoryModule : IScanModule
         {
             if (key is not null)
             {
-                reported++;
+                keysFound++;
                 RunCommands(context, run, key);
             }
         }
@@ -86,13 +86,13 @@ public sealed class ExplorerHistoryModule : IScanModule
             using var key = Reg.Open(RegistryHive.CurrentUser, Explorer + @"\FeatureUsage\" + sub);
             if (key is null)
                 continue;
-            reported++;
+            keysFound++;
             FeatureUsage(context, run, key, sub, kind);
         }
 
         // The count rises for every key that exists, even with no values, so this note means none
         // of the keys exist at all.
-        if (reported == 0)
+        if (keysFound == 0)
             run.Note("No Explorer search, typed path, Run or taskbar history found (never used, or cleared).");
 
         return Task.CompletedTask;
@@ -101,7 +101,7 @@ public sealed class ExplorerHistoryModule : IScanModule
     static void Searches(ScanContext context, ModuleRun run, RegistryKey key)
     {
         var order = DecodeMruListEx(key.GetValue("MRUListEx") as byte[]);
-        var opened = OfflineHive.LastWrite(key);
+        var written = OfflineHive.LastWrite(key);
         var values = new List<(int Index, string Text)>();
         foreach (var name in key.GetValueNames())
         {
@@ -124,7 +124,7 @@ public sealed class ExplorerHistoryModule : IScanModule
             var position = order.IndexOf(index) + 1; // 1 = most recent
             // Only the most recent entry gets the key's last-write time as its timestamp. That
             // write is when this entry was placed first, so older entries carry no time.
-            Report(run, match, "Explorer search", text, position, order.Count, position == 1 ? opened : null,
+            Report(run, match, "Explorer search", text, position, order.Count, position == 1 ? written : null,
                 $"Searched Explorer for \"{Shorten(text)}\"",
                 $"The Explorer search box history has the search \"{Shorten(text)}\"" +
                 $"{Position(position, order.Count)}. {match.Describe()} " +
@@ -135,7 +135,7 @@ public sealed class ExplorerHistoryModule : IScanModule
 
     static void TypedPaths(ScanContext context, ModuleRun run, RegistryKey key)
     {
-        var opened = OfflineHive.LastWrite(key);
+        var written = OfflineHive.LastWrite(key);
         var values = key.GetValueNames().Where(n => n.StartsWith("url", StringComparison.OrdinalIgnoreCase)).ToList();
         run.Examined(values.Count);
         foreach (var name in values)
@@ -152,7 +152,7 @@ public sealed class ExplorerHistoryModule : IScanModule
 
             var domain = match.MatchedOn == "website";
             Report(run, match, "Explorer address bar", domain ? BrowserHistoryModule.StripQuery(typed) : typed,
-                position, values.Count, position == 1 ? opened : null,
+                position, values.Count, position == 1 ? written : null,
                 domain ? $"Typed the {match.Indicator.Name} website in Explorer" : $"Typed a {match.Indicator.Name} path in Explorer",
                 $"\"{Shorten(domain ? BrowserHistoryModule.StripQuery(typed) : typed)}\" was typed into the Explorer address bar" +
                 Position(position, values.Count) + $". {match.Describe()}",
@@ -192,7 +192,7 @@ public sealed class ExplorerHistoryModule : IScanModule
         // The MRUList string holds one letter per entry, most recent first. "cab" becomes
         // ['c','a','b'], so entry "a" is position 2.
         var order = (key.GetValue("MRUList") as string ?? "").ToList();
-        var opened = OfflineHive.LastWrite(key);
+        var written = OfflineHive.LastWrite(key);
         // Cleaners, tuning guides and honest admins all do the same handful of
         // things through Win+R, so cleaning commands are grouped per rule and
         // reported once each.
@@ -214,7 +214,7 @@ public sealed class ExplorerHistoryModule : IScanModule
             var match = MatchCommand(context.Database, command);
             if (match is not null)
                 Report(run, match, "Run dialog", command, position, order.Count,
-                    position == 1 ? opened : null,
+                    position == 1 ? written : null,
                     match.MatchedOn == "website" ? $"Opened the {match.Indicator.Name} website from Win+R" : $"Ran a {match.Indicator.Name} command from Win+R",
                     $"The Run dialog (Win+R) history has \"{Shorten(command)}\"{Position(position, order.Count)}. {match.Describe()} " +
                     $"Commands typed in Win+R were run by the user.",
@@ -222,7 +222,7 @@ public sealed class ExplorerHistoryModule : IScanModule
 
             // Cleaning rules are checked for every command, whether or not it matched an
             // indicator. One command can feed several rules.
-            foreach (var (id, regex, detail, severity, flag) in PowerShellHistoryModule.CleaningRules)
+            foreach (var (id, regex, _, _, _) in PowerShellHistoryModule.CleaningRules)
             {
                 if (!SafeIsMatch(regex, command))
                     continue;
@@ -239,11 +239,11 @@ public sealed class ExplorerHistoryModule : IScanModule
             // First throws if no rule has this id. The id always came from CleaningRules in the
             // loop above.
             var rule = PowerShellHistoryModule.CleaningRules.First(r => r.Id == id);
-            run.Report(FindingCategory.AntiForensics, rule.Severity, EvidenceKind.Tampering, confidence: rule.Flag,
+            run.Report(FindingCategory.AntiForensics, rule.Severity, EvidenceKind.Tampering, confidence: rule.Confidence,
                 $"Run dialog command that {rule.Detail}",
                 $"The Run dialog (Win+R) history has {hits.Count} command(s) that {rule.Detail}. " +
                 $"Some tuning guides and \"PC cleaner\" scripts do this too; compare with what else is missing from this PC.",
-                @"HKCU\Software\Microsoft\Windows\CurrentVersion\Explorer\RunMRU", opened,
+                @"HKCU\Software\Microsoft\Windows\CurrentVersion\Explorer\RunMRU", written,
                 new Dictionary<string, string>
                 {
                     ["source"] = "Run dialog history",
@@ -425,7 +425,7 @@ public sealed class ExplorerHistoryModule : IScanModule
     static string Position(int position, int count) => position > 0 ? $" (entry {position} of {count}, 1 = most recent)" : "";
 
     /// <summary>
-    /// A RegBinary search value: UTF-16LE wide characters, terminated by NUL, often
+    /// A REG_BINARY search value: UTF-16LE wide characters, terminated by NUL, often
     /// followed by uninitialised bytes left over from a longer earlier search.
     /// </summary>
     internal static string DecodeMruString(byte[] data)

@@ -396,10 +396,10 @@ public sealed class FileSystemModule : IScanModule
         // YARA/byte rule carries far less confidence on its own than a hash match,
         // so running it on a legitimate system binary is a recurring source of
         // false positives.
-        bool contentProcess = context.Options.ContentScan && context.Database.Yara.Count > 0;
+        bool yaraScan = context.Options.ContentScan && context.Database.Yara.Count > 0;
         // Content scanning needs at least one needle or an active YARA pass, a file under 40 MB,
         // and a user-writable location.
-        if (!(needles.Count > 0 || contentProcess) || file.Length >= MaxContentScanBytes
+        if (!(needles.Count > 0 || yaraScan) || file.Length >= MaxContentScanBytes
             || !PathUtil.IsUserWritableLocation(file.FullName))
             return;
 
@@ -410,7 +410,7 @@ public sealed class FileSystemModule : IScanModule
         try { data = File.ReadAllBytes(file.FullName); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return; }
 
-        if (contentProcess)
+        if (yaraScan)
         {
             var yaraReported = YaraReporting.ScanAndReport(context, run, data, file.FullName,
                 "file content", EvidenceKind.Presence, timestamp,
@@ -423,22 +423,22 @@ public sealed class FileSystemModule : IScanModule
         var matched = ScanContent(data, needles);
         if (matched.Count == 0) return;
 
-        var hits = context.Database.MatchContent(matched);
-        if (hits is null) return;
+        var match = context.Database.MatchContent(matched);
+        if (match is null) return;
 
-        metadata["matchedStrings"] = hits.MatchedValue;
+        metadata["matchedStrings"] = match.MatchedValue;
         metadata["signature"] = signature.State.ToString();
         run.Report(new Finding
         {
             Category = FindingCategory.KnownCheatArtifact,
-            Severity = hits.Indicator.Severity,
+            Severity = match.Indicator.Severity,
             Kind = EvidenceKind.Presence,
-            Confidence = Math.Max(hits.Indicator.Confidence, 70),
-            Title = hits.Indicator.Name + " content signature",
-            Reason = hits.Describe() + " The strings were found inside the binary, so the match holds even if the file was renamed.",
+            Confidence = Math.Max(match.Indicator.Confidence, 70),
+            Title = match.Indicator.Name + " content signature",
+            Reason = match.Describe() + " The strings were found inside the binary, so the match holds even if the file was renamed.",
             ArtifactPath = file.FullName,
             Sha256 = FileHasher.Sha256(file.FullName),
-            IndicatorId = hits.Indicator.Id,
+            IndicatorId = match.Indicator.Id,
             Timestamp = timestamp,
             Subject = PathUtil.FileNameKey(file.FullName),
             Metadata = metadata,

@@ -33,7 +33,7 @@ public sealed class GameIntegrityModule : IScanModule
         return Task.CompletedTask;
     }
 
-    /// <summary>Apply the known-bad file rules to a folder (non-recursive by default).</summary>
+    /// <summary>Apply the known-bad file rules to a folder.</summary>
     private static void ApplyRules(ScanContext context, ModuleRun run, string location, string dir, SearchOption option)
     {
         // The enumeration is lazy, so this try only covers the call itself; files that vanish or
@@ -182,12 +182,12 @@ public sealed class GameIntegrityModule : IScanModule
     {
         ApplyRules(context, run, "FiveMApp", app, SearchOption.TopDirectoryOnly);
 
-        // plugins\\ holds client-side plugins; anything dropped there loads automatically with the client
+        // plugins\ holds client-side plugins; anything dropped there loads automatically with the client
         var plugins = Path.Combine(app, "plugins");
         if (Directory.Exists(plugins))
             ApplyRules(context, run, "FiveMPlugins", plugins, SearchOption.AllDirectories);
 
-        // mods\\ holds client-side RPF mods (FiveM loads them: graphics packs, and on some servers prohibited
+        // mods\ holds client-side RPF mods (FiveM loads them: graphics packs, and on some servers prohibited
         // advantages like missing props)
         var mods = Path.Combine(app, "mods");
         if (Directory.Exists(mods))

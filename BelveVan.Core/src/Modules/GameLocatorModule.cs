@@ -92,12 +92,12 @@ public sealed class GameLocatorModule : IScanModule
         var protoScheme = Profile.ClientProtocol;
         if (protoScheme is not null)
         {
-            var proto = Reg.GetString(RegistryHive.CurrentUser, $@"Software\Classes\{protoScheme}\shell\open\command", "");
-            if (proto is not null)
+            var openCommand = Reg.GetString(RegistryHive.CurrentUser, $@"Software\Classes\{protoScheme}\shell\open\command", "");
+            if (openCommand is not null)
             {
                 // Splitting on quotes takes the first quoted or unquoted token, so a command such
                 // as a quoted exe path followed by "%1" yields just the executable path.
-                var exe = proto.Trim().Split('"', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+                var exe = openCommand.Trim().Split('"', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
                 var dir = exe is null ? null : Path.GetDirectoryName(exe);
                 if (IsClientFolder(dir)) return dir;
             }
@@ -143,9 +143,9 @@ public sealed class GameLocatorModule : IScanModule
 
     private static string? FindGameFromRegistry()
     {
-        foreach (var l in Profile.GameInstallValues)
+        foreach (var locator in Profile.GameInstallValues)
         {
-            var v = Reg.GetString(l.Hive, l.Key, l.Value);
+            var v = Reg.GetString(locator.Hive, locator.Key, locator.Value);
             if (string.IsNullOrWhiteSpace(v)) continue;
             // Trailing backslashes are trimmed so the returned folder has one canonical form
             // whether or not the registry value ended with one.

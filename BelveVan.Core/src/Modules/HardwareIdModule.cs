@@ -188,18 +188,18 @@ public sealed class HardwareIdModule : IScanModule
     private static void CheckMacOverrides(ModuleRun run, List<(string Mac, string Name, string Pnp)> macs)
     {
         // 1) Override written to the driver ("Locally Administered Address") — the reliable artifact
-        using (var enu = Reg.Open(RegistryHive.LocalMachine, NetClass))
-        if (enu is not null)
+        using (var classKey = Reg.Open(RegistryHive.LocalMachine, NetClass))
+        if (classKey is not null)
         {
             // Adapter instances are four-digit subkeys such as "0001". Non-numeric siblings such
             // as "Properties" are skipped.
-            foreach (var sub in enu.GetSubKeyNames().Where(n => n.All(char.IsDigit)))
+            foreach (var sub in classKey.GetSubKeyNames().Where(n => n.All(char.IsDigit)))
             {
-                using var k = enu.OpenSubKey(sub);
-                // A missing subkey (k null) yields null here and is skipped, so k is non-null
-                // below.
-                if (string.IsNullOrWhiteSpace(k?.GetValue("NetworkAddress")?.ToString())) continue;
-                var desc = k.GetValue("DriverDesc")?.ToString() ?? sub;
+                using var adapterKey = classKey.OpenSubKey(sub);
+                // A missing subkey (adapterKey null) yields null here and is skipped, so adapterKey is
+                // non-null below.
+                if (string.IsNullOrWhiteSpace(adapterKey?.GetValue("NetworkAddress")?.ToString())) continue;
+                var desc = adapterKey.GetValue("DriverDesc")?.ToString() ?? sub;
                 // Virtual adapters legitimately carry a NetworkAddress override, so they are not
                 // reported.
                 if (IsVirtualAdapter(desc)) continue;

@@ -19,10 +19,9 @@ public sealed class PowerShellHistoryModule : IScanModule
 
     /// <summary>
     /// Commands that wipe traces Windows keeps. ExplorerHistoryModule checks Run-dialog commands
-    /// against the same rules and reports "command(s) that {Detail}" at Severity, with Flag as
-    /// the confidence.
+    /// against the same rules and reports "command(s) that {Detail}" at Severity and Confidence.
     /// </summary>
-    public static IReadOnlyList<(string Id, Regex Regex, string Detail, Severity Severity, int Flag)> CleaningRules { get; } =
+    public static IReadOnlyList<(string Id, Regex Regex, string Detail, Severity Severity, int Confidence)> CleaningRules { get; } =
     [
         ("eventlog", Rule(@"\bwevtutil(?:\.exe)?\s+(?:cl|clear-log)\b|\b(?:Clear|Remove)-EventLog\b|\.ClearLog\s*\("),
             "clear Windows event logs", Severity.Medium, 40),
@@ -100,7 +99,7 @@ public sealed class PowerShellHistoryModule : IScanModule
         foreach (var (id, (hits, file, time)) in campaign)
         {
             var rule = CleaningRules.First(r => r.Id == id);
-            run.Report(FindingCategory.AntiForensics, rule.Severity, EvidenceKind.Tampering, confidence: rule.Flag,
+            run.Report(FindingCategory.AntiForensics, rule.Severity, EvidenceKind.Tampering, confidence: rule.Confidence,
                 $"PowerShell command that {rule.Detail}",
                 $"The PowerShell command history has {hits.Count} command(s) that {rule.Detail}. " +
                 "Some tuning guides and \"PC cleaner\" scripts do this too; compare with what else is missing from this PC.",
