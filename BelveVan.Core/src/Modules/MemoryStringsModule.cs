@@ -70,7 +70,7 @@ public sealed class MemoryStringsModule : IScanModule
         run.Note("csrss.exe is a protected Windows process: its memory can't be read without a kernel driver, " +
                  "which BelveVan does not use. Staff who need it can check it by hand (System Informer, csrss.exe, Memory, Strings).");
 
-        var jobs = new List<(int Pid, string Name, bool HostsTarget, bool Trace)>();
+        var jobs = new List<(int Pid, string Name, bool HostsTarget, bool RecordsRuns)>();
         foreach (var explorer in Process.GetProcessesByName("explorer"))
             using (explorer) jobs.Add((explorer.Id, "explorer", false, false));
 
@@ -104,7 +104,7 @@ public sealed class MemoryStringsModule : IScanModule
         var searched = new List<string>();
         var traces = new Dictionary<string, Trace>(StringComparer.OrdinalIgnoreCase);
         var domains = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var (pid, name, hostsTarget, trace) in jobs)
+        foreach (var (pid, name, hostsTarget, recordsRuns) in jobs)
         {
             ct.ThrowIfCancellationRequested();
             if (left() <= TimeSpan.Zero)
@@ -151,7 +151,7 @@ public sealed class MemoryStringsModule : IScanModule
                 // Only Execution or Live is chosen here. A path seen in several processes
                 // keeps the first process's source, unless a later one records a run and the first
                 // did not.
-                var kind = selfReported || (trace && isExe && np.IsFullPath) ? EvidenceKind.Execution : EvidenceKind.Live;
+                var kind = selfReported || (recordsRuns && isExe && np.IsFullPath) ? EvidenceKind.Execution : EvidenceKind.Live;
                 if (!traces.TryGetValue(np.Path, out var existing))
                     traces[np.Path] = existing = new Trace { Path = np, Source = $"{name} memory", Pid = pid, Kind = kind };
                 else if (kind == EvidenceKind.Execution && existing.Kind != EvidenceKind.Execution)
@@ -199,7 +199,7 @@ public sealed class MemoryStringsModule : IScanModule
         // Recorded runs first, newest first.
         var ordered = all.OrderByDescending(t => t.Kind == EvidenceKind.Execution).ThenByDescending(t => t.Time).ToList();
         var matched = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
-        var gone = new List<Trace>();
+        var outside = new List<Trace>();
         foreach (var trace in ordered)
         {
             ct.ThrowIfCancellationRequested();
@@ -207,17 +207,17 @@ public sealed class MemoryStringsModule : IScanModule
             // Execution records are made only for full program paths.
             if (trace.Path.IsFullPath && path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                 context.Executions.Add(new ExecutionRecord(path, trace.Time, trace.Source));
-            var namePlanted = !trace.Path.IsFullPath
+            var nameMatched = !trace.Path.IsFullPath
                 ? matched.TryGetValue(path, out var known) ? known : matched[path] = context.Database.MatchName(path) != null
                 : context.Database.MatchName(path) != null;
-            if (namePlanted)
+            if (nameMatched)
                 context.MatchArtifact(run, path, trace.Source, trace.Kind, trace.Time, Meta(trace));
             else if (trace.Path.IsFullPath
                      && ProgramExtensions.Contains(Path.GetExtension(path)) && !IsOrdinaryLocation(context, path))
-                gone.Add(trace);
+                outside.Add(trace);
         }
-        if (gone.Count > MaxUnknownPaths)
-            run.Note($"{gone.Count} program paths from memory are outside Windows and Program Files; the first {MaxUnknownPaths} were checked on disk.");
+        if (outside.Count > MaxUnknownPaths)
+            run.Note($"{outside.Count} program paths from memory are outside Windows and Program Files; the first {MaxUnknownPaths} were checked on disk.");
 
         // Program paths outside the ordinary locations are checked on disk: missing files and files on drives
         // that are not connected are listed as gone; present files without a trusted signature are matched and
@@ -230,9 +230,9 @@ public sealed class MemoryStringsModule : IScanModule
             try { volumeDrives[drive.Name[..2]] = drive.DriveType; }
             catch (IOException) { }
         }
-        var gone2 = new List<(Trace Trace, string? Drive)>();
+        var gone = new List<(Trace Trace, string? Drive)>();
         var unsigned = new List<(Trace Trace, SignatureInfo Signature, string? Sha256)>();
-        foreach (var trace in gone.Take(MaxUnknownPaths))
+        foreach (var trace in outside.Take(MaxUnknownPaths))
         {
             ct.ThrowIfCancellationRequested();
             if (left() <= TimeSpan.Zero) { run.Partial("Stopped checking program paths from memory on disk (time limit)."); break; }
@@ -246,7 +246,7 @@ public sealed class MemoryStringsModule : IScanModule
             // disk.
             if (drive == "drive that is no longer connected" || !File.Exists(path))
             {
-                gone2.Add((trace, drive));
+                gone.Add((trace, drive));
                 continue;
             }
             var signature = SignatureVerifier.Verify(path);
@@ -262,7 +262,7 @@ public sealed class MemoryStringsModule : IScanModule
             if (context.MatchArtifact(run, path, trace.Source, trace.Kind, trace.Time, Meta(trace)) != null) continue;
             unsigned.Add((trace, signature, FileHasher.Sha256(path)));
         }
-        ReportGone(run, gone2);
+        ReportGone(run, gone);
         ReportUnsigned(run, unsigned);
     }
 
@@ -592,7 +592,7 @@ public sealed class MemoryStringsModule : IScanModule
                 if (ok) return result;
                 // The buffer only grows when a call returned nothing, meaning not even one entry
                 // fit. The extra 1 KB covers name strings that grew between calls.
-                if (returned == 0) size = Math.Max(size * 2, (int)needed + 1024);
+                if (returned == 0) size = Math.Max(size * 2, needed + 1024);
             }
             finally { Marshal.FreeHGlobal(buffer); }
         }
@@ -654,8 +654,7 @@ public sealed class MemoryStringsModule : IScanModule
     /// </summary>
     internal static MemoryRead ReadMemory(int pid, bool includeImages, TimeSpan budget, CancellationToken ct, RegionHandler onRegion)
     {
-        // 0x1000: PROCESS_QUERY_LIMITED_INFORMATION.
-        using var process = NativeMethods.OpenProcess(0x1000 | PROCESS_VM_READ, false, pid);
+        using var process = NativeMethods.OpenProcess(NativeMethods.PROCESS_QUERY_LIMITED_INFORMATION | PROCESS_VM_READ, false, pid);
         if (process.IsInvalid)
             return new MemoryRead(false, Marshal.GetLastPInvokeError(), 0, false);
 
@@ -720,7 +719,7 @@ public sealed class MemoryStringsModule : IScanModule
                         // Only newly read bytes count toward total and offset. The carried overlap
                         // was already counted, so BytesRead is not inflated by 600 bytes per
                         // piece.
-                        total += (long)read; offset += (long)read;
+                        total += read; offset += read;
                         // After a partial read the bytes up to the failure were searched, but the
                         // rest of the region is given up rather than retried at an address that
                         // just failed.

@@ -111,7 +111,7 @@ public sealed class PrefetchModule : IScanModule
             if (ext is not (".dll" or ".asi" or ".exe" or ".sys"))
                 continue;
 
-            Dictionary<string, string>? metadata = new Dictionary<string, string>
+            var metadata = new Dictionary<string, string>
             {
                 ["gamePrefetch"] = Path.GetFileName(entry.SourceFile),
                 ["gameLastRun"] = entry.LastRun?.ToString("u") ?? "",

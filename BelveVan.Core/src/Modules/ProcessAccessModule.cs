@@ -104,7 +104,7 @@ public sealed class ProcessAccessModule : IScanModule
                     if (path is not null ? GameProfile.IsInstallPath(context.Game, path) : GameLocatorModule.IsFiveMProcessName(name) || TargetFilter(name))
                         continue; // launcher's own helper processes have handles to the game too
 
-                    var ctx = new Dictionary<string, string>
+                    var metadata = new Dictionary<string, string>
                     {
                         ["holderPid"] = pid.ToString(),
                         ["holder"] = name,
@@ -115,15 +115,15 @@ public sealed class ProcessAccessModule : IScanModule
                     // A match against a known artifact has already been reported, so the signature
                     // rating below is skipped.
                     if (context.MatchArtifact(run, path ?? $"{name}.exe", "process with access to the game",
-                            EvidenceKind.Live, timestamp: started, metadata: ctx) is not null)
+                            EvidenceKind.Live, timestamp: started, metadata: metadata) is not null)
                         continue;
                     // Without a path there is nothing to verify or hash, and Windows system
                     // binaries are not rated.
                     if (path is null || PathUtil.IsWindowsPath(path)) continue;
 
                     var sig = SignatureVerifier.Verify(path);
-                    ctx["signature"] = sig.State.ToString();
-                    if (sig.Signer is not null) ctx["signer"] = sig.Signer;
+                    metadata["signature"] = sig.State.ToString();
+                    if (sig.Signer is not null) metadata["signer"] = sig.Signer;
                     // Thread creation is treated like write access, so either one raises the
                     // confidence from 65 to 75.
                     bool canWrite = (access & (PROCESS_VM_WRITE | PROCESS_CREATE_THREAD)) != 0;
@@ -135,7 +135,7 @@ public sealed class ProcessAccessModule : IScanModule
                         run.Report(FindingCategory.ProcessAccess, Severity.Info, EvidenceKind.Live, 10,
                             $"Overlay {name} has memory access to the game",
                             $"\"{name}\" is a known overlay or capture tool (by its install folder) and holds a handle to {gameName} with {DescribeRights(access)}. Listed for context.",
-                            path, started, metadata: ctx);
+                            path, started, metadata: metadata);
                     }
                     else if (!sig.IsTrusted)
                     {
@@ -143,14 +143,14 @@ public sealed class ProcessAccessModule : IScanModule
                             canWrite ? 75 : 65,
                             $"Unsigned program has {(canWrite ? "write" : "read")} access to the game's memory",
                             $"\"{name}\" holds a handle to {gameName} with {DescribeRights(access)}. External cheats (ESP, aimbots, trainers) work exactly this way; legitimate software with such access is normally signed.",
-                            path, started, metadata: ctx, sha256: FileHasher.Sha256(path));
+                            path, started, metadata: metadata, sha256: FileHasher.Sha256(path));
                     }
                     else
                     {
                         run.Report(FindingCategory.ProcessAccess, Severity.Info, EvidenceKind.Live, 10,
                             $"{sig.Signer ?? name} has memory access to the game",
                             "A signed program (overlay, recorder, anti-virus, hardware utility) holds a handle with memory rights to the game. Listed for context.",
-                            path, started, metadata: ctx);
+                            path, started, metadata: metadata);
                     }
                 }
             }
