@@ -358,16 +358,16 @@ public static class ShimcacheParser
                 yield break;
 
             int entrySize = BitConverter.ToInt32(data, offset + 8);
-            int entryEnd = offset + 12;
-            if (entrySize <= 0 || entryEnd + entrySize > data.Length)
+            int dataStart = offset + 12;
+            if (entrySize <= 0 || dataStart + entrySize > data.Length)
                 yield break;
 
-            int pathLength = BitConverter.ToUInt16(data, entryEnd);
+            int pathLength = BitConverter.ToUInt16(data, dataStart);
             // The string length is capped at entrySize - 2, so a path-length field that is too
             // large cannot read past its own entry.
-            string path = Encoding.Unicode.GetString(data, entryEnd + 2, Math.Min(pathLength, entrySize - 2));
+            string path = Encoding.Unicode.GetString(data, dataStart + 2, Math.Min(pathLength, entrySize - 2));
 
-            int stampAt = entryEnd + 2 + pathLength;
+            int stampAt = dataStart + 2 + pathLength;
             // The timestamp sits right after the path. If it would run off the end of the blob the
             // stamp is null, but the path is still returned.
             DateTimeOffset? stamp = stampAt + 8 <= data.Length
@@ -375,7 +375,7 @@ public static class ShimcacheParser
                 : null;
 
             yield return (PathUtil.NormalizeDevicePath(path), stamp);
-            offset = entryEnd + entrySize;
+            offset = dataStart + entrySize;
         }
     }
 }

@@ -42,9 +42,9 @@ public sealed class SecurityStateModule : IScanModule
     public Task RunAsync(ScanContext context, ModuleRun run, CancellationToken ct)
     {
         // --- Secure Boot ------------------------------------------------------------
-        int? ucsbEnabled = Reg.GetInt(RegistryHive.LocalMachine, SecureBootKey, "UEFISecureBootEnabled");
+        int? uefiSecureBootEnabled = Reg.GetInt(RegistryHive.LocalMachine, SecureBootKey, "UEFISecureBootEnabled");
         int? firmware = ReadFirmwareType();
-        var secureBoot = ResolveSecureBoot(ucsbEnabled, firmware);
+        var secureBoot = ResolveSecureBoot(uefiSecureBootEnabled, firmware);
         // One examined item per protection, whatever the outcome, so the count stays at four even
         // when reads fail.
         run.Examined(1);
@@ -69,7 +69,7 @@ public sealed class SecurityStateModule : IScanModule
         var states = new Dictionary<string, string>
         {
             ["secureBoot"] = secureBoot.ToString(),
-            ["UEFISecureBootEnabled"] = Raw(ucsbEnabled),
+            ["UEFISecureBootEnabled"] = Raw(uefiSecureBootEnabled),
             ["firmwareType"] = firmware switch { 1 => "legacy BIOS", 2 => "UEFI", _ => "unknown" },
             ["memoryIntegrity"] = hvci.ToString(),
             ["HypervisorEnforcedCodeIntegrity.Enabled"] = Raw(hvciRegistry),
@@ -107,7 +107,7 @@ public sealed class SecurityStateModule : IScanModule
                 break;
         }
 
-        // Severity None with weight 10: on its own this is context, and it is escalated only in
+        // Severity Info with weight 10: on its own this is context, and it is escalated only in
         // combination with the blocklist below.
         if (hvci is HvciState.Off or HvciState.ConfiguredNotRunning)
         {
@@ -144,7 +144,7 @@ public sealed class SecurityStateModule : IScanModule
                 metadata: Meta(), subject: "security:driverblocklist");
         }
 
-        // Weight 40 at Notice is the only above-Info finding here. It relies on blocklistOff,
+        // Weight 40 at Low is the only above-Info finding here. It relies on blocklistOff,
         // which by then has already produced its own Info finding.
         if (IsWeakKernelCombination(hvci, blocklistOff))
         {
@@ -167,10 +167,10 @@ public sealed class SecurityStateModule : IScanModule
 
     private static string Raw(int? value) => value?.ToString() ?? "not set";
 
-    internal static SecureBootState ResolveSecureBoot(int? uefiSecureBootEnabled, int? peFirmwareType)
+    internal static SecureBootState ResolveSecureBoot(int? uefiSecureBootEnabled, int? firmwareType)
     {
         // A legacy BIOS boot wins; otherwise the UEFI variable gives the answer when it is set.
-        if (peFirmwareType == 1) return SecureBootState.LegacyBios;
+        if (firmwareType == 1) return SecureBootState.LegacyBios;
         if (uefiSecureBootEnabled == 1) return SecureBootState.On;
         if (uefiSecureBootEnabled == 0) return SecureBootState.Off;
         return SecureBootState.Unknown;

@@ -218,7 +218,7 @@ public sealed class ShellBagsModule : IScanModule
                     ["folderExists"] = state is FolderPresence.Exists ? "yes" : state is FolderPresence.Unknown ? "unknown" : "no",
                 };
                 if (hit.Written is { } seen) metadata["slotLastWritten"] = seen.ToString("u");
-                if (hit.Modified is { } created) metadata["folderModified"] = created.ToString("u");
+                if (hit.Modified is { } modified) metadata["folderModified"] = modified.ToString("u");
                 if (hit.Subfolders > 0) metadata["subfoldersOpened"] = hit.Subfolders.ToString();
                 if (state == FolderPresence.DriveMissing)
                 {
@@ -228,14 +228,14 @@ public sealed class ShellBagsModule : IScanModule
                 var shown = ShellBagsModule.Shorten(hit.Path);
                 var word = hit.Match.Describe();
                 var inside = hit.Subfolders > 0 ? $" {hit.Subfolders} subfolder(s) inside it were opened too." : "";
-                var gone2 = state switch
+                var goneText = state switch
                 {
                     FolderPresence.Deleted => " The folder no longer exists: it was opened and later deleted or renamed.",
                     FolderPresence.DriveMissing => " It was on a drive that is not connected now, such as a USB stick.",
                     _ => "",
                 };
                 var reason = $"Explorer's folder history (ShellBags) shows the folder \"{shown}\" was opened. "
-                    + $"{word}{inside}{gone2} Opening a folder is not running a cheat; compare with the execution history.";
+                    + $"{word}{inside}{goneText} Opening a folder is not running a cheat; compare with the execution history.";
 
                 // A folder that is gone gains 10 points; a match on the folder name alone loses 10.
                 var confidence = Math.Clamp(indicator.Confidence + (gone ? 10 : 0)

@@ -204,8 +204,8 @@ public sealed class SrumModule : IScanModule
             if (++examined % 0x1000 == 0) ct.ThrowIfCancellationRequested();
             var app = Accept(row.AppId, row.Time, cutoff, names, usage);
             if (app is null) continue;
-            app.BytesSent += row.A;
-            app.BytesReceived += row.B;
+            app.BytesSent += row.BytesSent;
+            app.BytesReceived += row.BytesReceived;
         }
 
         return usage;
@@ -248,10 +248,10 @@ public sealed class SrumModule : IScanModule
         return map;
     }
 
-    private readonly record struct UsageRow(int AppId, DateTimeOffset Time, long A, long B);
+    private readonly record struct UsageRow(int AppId, DateTimeOffset Time, long BytesSent, long BytesReceived);
 
     private static IEnumerable<UsageRow> Rows(Session session, JET_DBID db, string tableName,
-        string appCol, string timeCol, string? aCol, string? bCol)
+        string appCol, string timeCol, string? sentCol, string? receivedCol)
     {
         Table? table;
         // A missing table yields no rows instead of failing, so a database without the network
@@ -264,8 +264,8 @@ public sealed class SrumModule : IScanModule
             var cols = Api.GetColumnDictionary(session, table);
             if (!cols.TryGetValue(appCol, out var app) || !cols.TryGetValue(timeCol, out var time))
                 yield break;
-            JET_COLUMNID? a = aCol is not null && cols.TryGetValue(aCol, out var ac) ? ac : null;
-            JET_COLUMNID? b = bCol is not null && cols.TryGetValue(bCol, out var bc) ? bc : null;
+            JET_COLUMNID? sent = sentCol is not null && cols.TryGetValue(sentCol, out var sentId) ? sentId : null;
+            JET_COLUMNID? received = receivedCol is not null && cols.TryGetValue(receivedCol, out var receivedId) ? receivedId : null;
             if (!Api.TryMoveFirst(session, table)) yield break;
             do
             {
@@ -277,8 +277,8 @@ public sealed class SrumModule : IScanModule
                 // without those columns adds nothing.
                 yield return new UsageRow(appId.Value,
                     new DateTimeOffset(DateTime.SpecifyKind(dt.Value, DateTimeKind.Utc)),
-                    a is { } ja ? Api.RetrieveColumnAsInt64(session, table, ja) ?? 0 : 0,
-                    b is { } jb ? Api.RetrieveColumnAsInt64(session, table, jb) ?? 0 : 0);
+                    sent is { } sentColumn ? Api.RetrieveColumnAsInt64(session, table, sentColumn) ?? 0 : 0,
+                    received is { } receivedColumn ? Api.RetrieveColumnAsInt64(session, table, receivedColumn) ?? 0 : 0);
             } while (Api.TryMoveNext(session, table));
         }
     }

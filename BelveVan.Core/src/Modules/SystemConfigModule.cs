@@ -119,12 +119,12 @@ public sealed class SystemConfigModule : IScanModule
     {
         // These resolve the current user's profile folders. FiveM data under LocalAppData or
         // CitizenFX under Roaming count as game folders.
-        string appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         string roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
         // Either check is enough. Null game paths are skipped when the game was not found.
         return PrefetchModule.IsExpectedGameLocation(context, path) ||
-               new[] { context.Game.FiveMPath, context.Game.GtaPath, Path.Combine(appData, "FiveM"), Path.Combine(roaming, "CitizenFX") }
+               new[] { context.Game.FiveMPath, context.Game.GtaPath, Path.Combine(localAppData, "FiveM"), Path.Combine(roaming, "CitizenFX") }
                    .Any(root => root != null && IsAtOrUnder(path, root));
     }
 
@@ -151,7 +151,7 @@ public sealed class SystemConfigModule : IScanModule
             Reg.GetInt(RegistryHive.LocalMachine, @"SOFTWARE\Policies\Microsoft\Windows Defender",
                 "DisableAntiSpyware") == 1)
         {
-            // A policy switch-off alone is only a Notice. The exclusions below carry the heavier
+            // A policy switch-off alone is only Low. The exclusions below carry the heavier
             // scores.
             run.Report(FindingCategory.SystemConfiguration, Severity.Low, EvidenceKind.Configuration, 20,
                 "Microsoft Defender is disabled by policy",

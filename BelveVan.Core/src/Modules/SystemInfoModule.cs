@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using BelveVan.Core.Scanning;
 using BelveVan.Shared;
-using ShareSystemInfo = BelveVan.Shared.SystemInfo;
 
 namespace BelveVan.Core.Modules;
 
@@ -17,7 +16,7 @@ public sealed class SystemInfoModule : IScanModule
 
     public Task RunAsync(ScanContext context, ModuleRun run, CancellationToken ct)
     {
-        ShareSystemInfo sys = context.System;
+        SystemInfo sys = context.System;
 
         sys.MachineName = Environment.MachineName;
         sys.UserName = Environment.UserName;

@@ -38,12 +38,12 @@ public sealed class TimelineModule : IScanModule
 
         var timeline = context.TimelineEvents
             .OrderByDescending(kv => kv.Value)
-            .Select(kv => new { Time = kv.Key, When = (DateTimeOffset?)kv.Value })
+            .Select(kv => new { Label = kv.Key, When = (DateTimeOffset?)kv.Value })
             .ToList();
         var values = new Dictionary<string, string>();
         // Events without a time are listed with an empty value; a repeated label overwrites the
         // earlier entry.
-        foreach (var ev in timeline) values[ev.Time] = ev.When.HasValue ? $"{ev.When:u}  ({Ago(now - ev.When.Value)})" : "";
+        foreach (var ev in timeline) values[ev.Label] = ev.When.HasValue ? $"{ev.When:u}  ({Ago(now - ev.When.Value)})" : "";
         values["Recycle Bin items"] = recycleCount.ToString();
         values["Temp files (top level)"] = tempCount.ToString();
         values["Recent items"] = recentCount.ToString();
@@ -56,7 +56,7 @@ public sealed class TimelineModule : IScanModule
 
         // Cleanup just before the scan: evidence of deletion is itself a signal.
         var lastBoot = sys.LastBootTime;
-        var recentlyBooted = lastBoot.HasValue && now - lastBoot.Value > TimeSpan.FromHours(6);
+        var bootedOverSixHoursAgo = lastBoot.HasValue && now - lastBoot.Value > TimeSpan.FromHours(6);
         // True only when Windows was installed more than seven days ago, so the Temp and Recent
         // checks below never fire on a fresh install where sparse folders are expected.
         var installed = sys.OsInstallDate.HasValue && now - sys.OsInstallDate.Value > TimeSpan.FromDays(7);
@@ -71,7 +71,7 @@ public sealed class TimelineModule : IScanModule
                 timestamp: recycleTime, subject: "cleanup:recyclebin");
         }
 
-        if (installed && recentlyBooted && tempCount < 10 && tempWrite is { } tempTime && now - tempTime < TimeSpan.FromHours(24))
+        if (installed && bootedOverSixHoursAgo && tempCount < 10 && tempWrite is { } tempTime && now - tempTime < TimeSpan.FromHours(24))
         {
             run.Report(FindingCategory.AntiForensics, Severity.Low, EvidenceKind.Tampering, 25,
                 "Temp folder was cleared shortly before the scan",

@@ -68,17 +68,17 @@ public sealed class UsbHistoryModule : IScanModule
     {
         using var root = Reg.Open(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Enum\USBSTOR");
         if (root is null) return;
-        foreach (var vendor in root.GetSubKeyNames())
+        foreach (var modelName in root.GetSubKeyNames())
         {
-            using var model = root.OpenSubKey(vendor);
-            if (model is null) continue;
-            foreach (var instance in model.GetSubKeyNames())
+            using var modelKey = root.OpenSubKey(modelName);
+            if (modelKey is null) continue;
+            foreach (var instance in modelKey.GetSubKeyNames())
             {
                 run.Examined();
-                using var key = model.OpenSubKey(instance);
+                using var key = modelKey.OpenSubKey(instance);
                 if (key is null) continue;
-                // FriendlyName is preferred. The parsed model key is only a fallback.
-                var name = key.GetValue("FriendlyName") as string ?? DescribeModel(vendor);
+                // FriendlyName is preferred. The parsed model name is only a fallback.
+                var name = key.GetValue("FriendlyName") as string ?? DescribeModel(modelName);
                 seen(name, OfflineHive.LastWrite(key));
             }
         }

@@ -140,7 +140,7 @@ public sealed class UsnJournalModule : IScanModule
                 break;
             }
 
-            // WHY: a rename in this window can have its "old name" record just before the window —
+            // A rename in this window can have its "old name" record just before the window —
             // read a little further back only to pick up those names.
             Dictionary<ulong, string> oldNames = new();
             List<UsnRecord> records = new();
@@ -196,7 +196,7 @@ public sealed class UsnJournalModule : IScanModule
 
         if (deletedExecutables.Count > 0)
         {
-            // WHY: updaters and installers delete executables routinely. This is context for staff —
+            // Updaters and installers delete executables routinely. This is context for staff —
             // correlating the name, time and path with the reported incident — not evidence on its own.
             run.Report(FindingCategory.HistoricalActivity, Severity.Info, EvidenceKind.Deletion, 10,
                 $"{deletedExecutables.Count} executable file(s) deleted on {volume} in the look-back window",
